@@ -1,0 +1,10 @@
+namespace SuperWingman.MidiCommunication
+{
+    public enum ConnectionFailureReason
+    {
+        UnsupportedDevice,
+        ConnectionRefused,
+        NoResponse,
+        UnsupportedFirmware
+    }
+}

@@ -1,0 +1,8 @@
+namespace SuperWingman.MidiCommunication {
+    public enum ConnectionStatus {
+        NotConnected,
+        Connected,
+        Connecting,
+        NoMidiConnections
+    }
+}

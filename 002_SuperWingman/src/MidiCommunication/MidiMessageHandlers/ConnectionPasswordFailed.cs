@@ -1,0 +1,33 @@
+using System;
+
+namespace SuperWingman.MidiCommunication.MidiMessageHandlers
+{
+	internal class ConnectionPasswordFailed : SystemExclusiveSinkBase
+	{
+		private readonly MidiController _controller;
+
+		public ConnectionPasswordFailed(MidiController midiController)
+		{
+			_controller = midiController ?? throw new ArgumentNullException(nameof(midiController));
+		}
+
+		protected override void OnDataAppended()
+		{
+			
+            if (Data[Data.Count - 1] != MidiConstants.SYSEX_END)
+            {
+                // not done to parse
+                return;
+            }
+
+            // Only the header length is checked; the payload is not read.
+            if (Data.Count < 6)
+			{
+				// not long enough
+				return;
+			}
+
+			_controller.HandlePasswordFailure();
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace SuperWingman.Utilities
+{
+    public interface IAppVersionProvider
+    {
+        /// <summary>
+        /// Version text shown to the user, supplied by each platform.
+        /// </summary>
+        string AppVersion { get; }
+    }
+}

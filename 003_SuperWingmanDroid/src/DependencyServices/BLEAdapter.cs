@@ -1,0 +1,17 @@
+using SuperWingman.Bluetooth;
+using BluetoothLE.Core;
+
+namespace SuperWingman.Droid.DependencyServices
+{
+    public class BLEAdapter : IBLEAdapter
+    {
+        public BLEAdapter()
+        {
+            // The platform adapter is created once per BLEAdapter and exposed as a read-only
+            // property.
+            this.BTAdapter = new BluetoothLE.Platform.Adapter(true);
+        }
+
+        public IAdapter BTAdapter { get; }
+    }
+}

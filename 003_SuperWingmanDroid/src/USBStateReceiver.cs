@@ -1,0 +1,90 @@
+using System;
+using Android.Content;
+
+using Xamarin.Forms;
+
+using SuperWingman.USBDetection;
+
+namespace SuperWingman.Droid
+{
+    /// <summary>
+    /// Sends each change of the derived USB state to Xamarin.Forms subscribers through
+    /// MessagingCenter under "USBStateEvent".
+    /// </summary>
+    public class USBStateReceiver : BroadcastReceiver
+    {
+        public override void OnReceive(Context context, Intent intent)
+        {
+            // Source: https://developer.android.com/reference/android/hardware/usb/UsbManager.html?hl=cs#getCurrentFunction()
+            bool adb = intent.GetBooleanExtra("connected", false);
+            bool hostConnected = intent.GetBooleanExtra("host_connected", false);
+            bool configured = intent.GetBooleanExtra("configured", false);
+            bool isAdbEnabled = intent.GetBooleanExtra("adb", false);
+            bool isUsbMidiEnabled = intent.GetBooleanExtra("midi", false);
+            bool isRndisEnabled = intent.GetBooleanExtra("rndis", false);
+            bool isMtpEnabled = intent.GetBooleanExtra("mtp", false);
+            bool isPtpEnabled = intent.GetBooleanExtra("ptp", false);
+            bool isAudioSourceEnabled = intent.GetBooleanExtra("audio_source", false);
+            String accessory = intent.GetStringExtra("accessory");
+
+            USBState usbState = USBState.Disconnected;
+
+            // When the "connected" extra is false the state becomes PowerOnly and is sent even if
+            // it is already PowerOnly, because this path skips the duplicate check.
+            if (!adb)
+            {
+                this.CurrentState = USBState.PowerOnly;
+                return;
+            }
+            // The order sets the priority when several functions are on at once: MIDI, then MTP,
+            // PTP, audio source. Connected with none of them falls through to USBaccessPoint.
+            if (isUsbMidiEnabled)
+            {
+                usbState = USBState.Ready;
+            }
+            else if (isMtpEnabled)
+            {
+                usbState = USBState.MTP;
+            }
+            else if (isPtpEnabled)
+            {
+                usbState = USBState.PTP;
+            }
+            else if (isAudioSourceEnabled)
+            {
+                usbState = USBState.AudioSource;
+            }
+            else
+            {
+                usbState = USBState.USBaccessPoint;
+            }
+
+            // Repeated broadcasts with the same state send no new message.
+            if (usbState ==this.CurrentState)
+            {
+                // Already set.
+                return;
+            }
+
+            this.CurrentState = usbState;
+        }
+
+        private USBState _CurrentState = USBState.Disconnected;
+        /// <summary>
+        /// Every assignment sends the state name as a string, so the setter should run only on a
+        /// real change.
+        /// </summary>
+        private USBState CurrentState
+        {
+            get
+            {
+                return _CurrentState;
+            }
+            set
+            {
+                _CurrentState = value;
+                MessagingCenter.Send(value.ToString(), "USBStateEvent");
+            }
+        }
+    }
+}
