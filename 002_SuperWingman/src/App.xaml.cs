@@ -11,7 +11,6 @@ namespace SuperWingman
     using SuperWingman.Models.TransportModel;
     using SuperWingman.Models.UnitSettingsModel;
     using SuperWingman.MidiCommunication;
-    using SuperWingman.ViewModels.EightSeriesTabletMainPage;
     using System;
     using System.Collections.Generic;
     using Xamarin.Essentials;

@@ -14,7 +14,7 @@ using SuperWingman.Models.Timecode;
 using SuperWingman.Models.TakeListModel;
 using SuperWingman.Models.TransportModel;
 using SuperWingman.MidiCommunication;
-using SuperWingman.MidiCommunication.TelneMex;
+using static SuperWingman.MidiCommunication.TelneMex;
 using SuperWingman.Utilities;
 using SuperWingman.ViewModels;
 using SuperWingman.Views;
@@ -22,7 +22,6 @@ using SuperWingman.Views.Buses;
 using SuperWingman.Views.ChannelSettings;
 using SuperWingman.Views.Connection;
 using SuperWingman.Views.FileTransfer;
-using SuperWingman.Views.LoadingScreen;
 using SuperWingman.Views.Meters;
 using SuperWingman.Views.PrefsView;
 using SuperWingman.Views.RemotePassword;
@@ -35,6 +34,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Xamarin.Forms.Xaml;
+using ConnectionFailureReason = SuperWingman.MidiCommunication.ConnectionFailureReason;
 
 namespace SuperWingman
 {

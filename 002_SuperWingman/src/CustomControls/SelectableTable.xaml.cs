@@ -11,6 +11,7 @@ using SuperWingman.Models.TransportModel;
 using SuperWingman.ViewModels;
 using SuperWingman.Views.TakeListView;
 using SuperWingman.Graphics;
+using TakeListModel = SuperWingman.Models.TakeListModel;
 
 namespace SuperWingman.CustomControls
 {

@@ -1,5 +1,6 @@
 using SuperWingman.Models;
 using System;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
 
 namespace SuperWingman.Meters
 {

@@ -23,7 +23,6 @@ using SuperWingman.Models.TransportModel;
 using SuperWingman.Models.SoundReportsModel;
 using SuperWingman.Meters;
 using SuperWingman.MidiCommunication.MidiMessageHandlers;
-using SuperWingman.Rw.Characteristics;
 using SuperWingman.USBDetection;
 using SuperWingman.Utilities;
 using SuperWingman.Views;

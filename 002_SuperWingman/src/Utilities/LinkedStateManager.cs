@@ -4,6 +4,7 @@ using SuperWingman.Graphics;
 using SuperWingman.ViewModels;
 using System;
 using System.Collections.Generic;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
 
 namespace SuperWingman.Utilities
 {

@@ -1,6 +1,6 @@
 using SuperWingman.Models;
 using Xamarin.Forms.Internals;
-using static SuperWingman.Models.ChannelSettingsModel;
+using SuperWingman.Models.ChannelSettingsModel;
 using static SuperWingman.Models.EightSeriesSignals;
 using Model = SuperWingman.Models.Connection.ModelID;
 using static SuperWingman.MidiCommunication.TelneMex;

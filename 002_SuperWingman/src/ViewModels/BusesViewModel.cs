@@ -8,7 +8,6 @@ using Xamarin.Essentials;
 using SuperWingman.MidiCommunication;
 using SuperWingman.Models.Connection;
 using SuperWingman.Models;
-using SuperWingman.Controls;
 using SuperWingman.Meters;
 using SuperWingman.Models.ChannelSettingsModel;
 using SuperWingman.Views.MetaDataBar;
@@ -17,7 +16,7 @@ using SuperWingman.Models.AnalogOutputs;
 using SuperWingman.Models.DigitalOutputs;
 using SuperWingman.Utilities;
 using SuperWingman.Models.UnitSettingsModel;
-using SuperWingman.MidiCommunication.TelneMex;
+using static SuperWingman.MidiCommunication.TelneMex;
 using TelneMex = SuperWingman.MidiCommunication.TelneMex;
 
 namespace SuperWingman.ViewModels

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using SuperWingman.Models;
-using static SuperWingman.Models.DigitalOutputs;
+using SuperWingman.Models.DigitalOutputs;
 
 namespace SuperWingman.MidiCommunication.MidiMessageHandlers
 {

@@ -1,5 +1,5 @@
 using SuperWingman.Models.Connection;
-using SuperWingman.MidiCommunication.TelneMex;
+using static SuperWingman.MidiCommunication.TelneMex;
 
 namespace SuperWingman.Models.AnalogOutputs
 {

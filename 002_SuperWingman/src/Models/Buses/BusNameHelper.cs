@@ -1,7 +1,6 @@
 using System;
 using SuperWingman.MidiCommunication;
 using SuperWingman.Models.Connection;
-using SuperWingman.Models.Connection.DeviceInformation;
 using static SuperWingman.MidiCommunication.TelneMex;
 
 namespace SuperWingman.Models.Buses

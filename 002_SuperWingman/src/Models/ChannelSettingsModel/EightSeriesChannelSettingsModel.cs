@@ -1,6 +1,5 @@
 using System;
 using SuperWingman.MidiCommunication;
-using SuperWingman.SDcardStream;
 using SuperWingman.Utilities;
 using SuperWingman.Views.MetaDataBar;
 

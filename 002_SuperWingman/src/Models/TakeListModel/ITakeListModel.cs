@@ -8,6 +8,7 @@ using SuperWingman.Views;
 using SuperWingman.MidiCommunication;
 using SuperWingman.MidiCommunication.MidiPackets;
 using SuperWingman.MidiCommunication.MidiMessageHandlers;
+using TakeListView = SuperWingman.Views.TakeListView;
 
 
 namespace SuperWingman.Models.TakeListModel

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 
-using SuperWingman.Extensions;
 using SuperWingman.Models.SoundReportsModel;
 using SuperWingman.MidiCommunication;
 using SuperWingman.MidiCommunication.MidiPackets;

@@ -5,7 +5,6 @@ using Xamarin.Forms;
 
 using SuperWingman.MidiCommunication;
 using SuperWingman.Models.TransportModel;
-using SuperWingman.Services;
 
 namespace SuperWingman.Models.Timecode
 {

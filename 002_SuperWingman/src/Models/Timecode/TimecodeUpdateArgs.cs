@@ -1,6 +1,5 @@
 using System;
 
-using SuperWingman.Services;
 
 namespace SuperWingman.Models.Timecode
 {

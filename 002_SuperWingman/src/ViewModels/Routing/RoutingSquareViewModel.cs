@@ -1,12 +1,11 @@
 using Xamarin.Forms;
 using System;
 using SuperWingman.Views.Routing;
-using SuperWingman.Custom_Controls;
 using SuperWingman.Models.Connection;
 using SuperWingman.Models;
 using SuperWingman.Models.ChannelSettingsModel;
 using SuperWingman.MidiCommunication;
-using SuperWingman.MidiCommunication.TelneMex;
+using static SuperWingman.MidiCommunication.TelneMex;
 using SuperWingman.Graphics;
 using SuperWingman.Models.DigitalOutputs;
 

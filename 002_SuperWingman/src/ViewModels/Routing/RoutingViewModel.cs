@@ -9,7 +9,6 @@ using SuperWingman.Models.Connection;
 using SuperWingman.Models.DigitalOutputs;
 using SuperWingman.MidiCommunication;
 using SuperWingman.Models.TakeListModel;
-using SuperWingman.Services;
 using SuperWingman.Views;
 using SuperWingman.Views.Routing;
 using Xamarin.Forms;

@@ -15,10 +15,8 @@ using SuperWingman.Models.TakeListModel;
 using SuperWingman.Models.ChannelSettingsModel;
 using SuperWingman.Models.AnalogOutputs;
 
-using static SuperWingman.LinkUtilities.LinkedParameter;
 using static SuperWingman.Models.EightSeriesSignals;
-using SuperWingman.Multiview;
-using SuperWingman.MidiCommunication.TelneMex;
+using static SuperWingman.MidiCommunication.TelneMex;
 
 namespace SuperWingman.Views.Buses
 {

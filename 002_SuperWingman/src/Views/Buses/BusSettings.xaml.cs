@@ -1,7 +1,7 @@
 using System;
 using SuperWingman.Graphics;
 using SuperWingman.Meters;
-using SuperWingman.MidiCommunication.TelneMex;
+using static SuperWingman.MidiCommunication.TelneMex;
 using SuperWingman.Models;
 using SuperWingman.Models.AnalogOutputs;
 using SuperWingman.Models.Buses;
@@ -11,6 +11,8 @@ using SuperWingman.Utilities;
 using SuperWingman.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
+using UnitSettingsModel = SuperWingman.Models.UnitSettingsModel;
 
 namespace SuperWingman.Views.Buses
 {

@@ -6,17 +6,15 @@ using SuperWingman.Models;
 using SuperWingman.Models.AnalogOutputs;
 using SuperWingman.Models.Buses;
 using SuperWingman.Models.Connection;
-using SuperWingman.Services.MidiOut;
 using SuperWingman.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Essentials;
 using SuperWingman.Graphics;
 using SuperWingman.Utilities;
 using SuperWingman.Meters;
-using SuperWingman.Meters.Buses;
-using SuperWingman.Meters.Channels;
-using SuperWingman.Models.Buses.BusMeters;
 using static SuperWingman.MidiCommunication.TelneMex;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
+using UnitSettingsModel = SuperWingman.Models.UnitSettingsModel;
 
 namespace SuperWingman.Views.Buses
 {

@@ -6,14 +6,10 @@ using SuperWingman.Models.AnalogOutputs;
 using SuperWingman.Models.Buses;
 using SuperWingman.Models.ChannelSettingsModel;
 using SuperWingman.MidiCommunication;
-using SuperWingman.MidiCommunication.TelneMex;
+using static SuperWingman.MidiCommunication.TelneMex;
 using SuperWingman.Utilities;
-using SuperWingman.Views.Buses.Shared_Elements;
-using SuperWingman.Views.Shared_Elements.MatrixElements;
-using SuperWingman.Views.Shared_Elements.Settings;
-using SuperWingman.Views.Shared_Elements.Settings.IO_ChannelSettings;
-using SuperWingman.Views.Shared_Elements.Settings.IO_ChannelSettings.Bus;
 using Xamarin.Forms;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
 
 namespace SuperWingman.Views.Buses
 {

@@ -8,6 +8,7 @@ using SuperWingman.Models;
 using SuperWingman.Graphics;
 using SuperWingman.Utilities;
 using SuperWingman.CustomControls;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
 
 namespace SuperWingman.Views.Buses {
 	[XamlCompilation(XamlCompilationOptions.Compile)]

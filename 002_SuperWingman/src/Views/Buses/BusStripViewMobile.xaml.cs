@@ -5,6 +5,7 @@ using SuperWingman.Models;
 using SuperWingman.ViewModels;
 using SuperWingman.Utilities;
 using SuperWingman.CustomControls;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
 
 namespace SuperWingman.Views.Buses {
     [XamlCompilation(XamlCompilationOptions.Compile)]

@@ -15,6 +15,8 @@ namespace SuperWingman.Views.Buses
     using SuperWingman.Models;
     using Microsoft.AppCenter.Crashes;
     using SuperWingman.Models.Connection;
+    using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
+    using UnitSettingsModel = SuperWingman.Models.UnitSettingsModel;
 
     /// <summary>
     /// View that contains meters and Bus strip views.

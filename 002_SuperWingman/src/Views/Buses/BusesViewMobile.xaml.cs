@@ -11,9 +11,8 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using static SuperWingman.Models.ChannelSettingsModel;
+using SuperWingman.Models.ChannelSettingsModel;
 using SuperWingman.Meters;
-using SuperWingman.Adaptors;
 using SuperWingman.Models.TakeListModel;
 using Xamarin.Forms.Xaml;
 

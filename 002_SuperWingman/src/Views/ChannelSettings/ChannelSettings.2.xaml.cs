@@ -2,20 +2,18 @@ using System;
 using System.Drawing;
 using System.Linq;
 using Newtonsoft.Json;
-using Plugin.BLE.Abstractions.Extensions;
-using SuperWingman.AccessoryModels.Scenes;
 using SuperWingman.Graphics;
 using SuperWingman.Meters;
-using SuperWingman.Midi.Data_Classes;
 using SuperWingman.Models;
 using SuperWingman.Utilities;
-using SuperWingman.Views.Carousels;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Button = Xamarin.Forms.Button;
 using static SuperWingman.Graphics.Art;
-using static SuperWingman.Models.ChannelSettingsModel;
-using static SuperWingman.Models.TakeListModel;
+using SuperWingman.Models.ChannelSettingsModel;
+using SuperWingman.Models.TakeListModel;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
+using UnitSettingsModel = SuperWingman.Models.UnitSettingsModel;
 
 namespace SuperWingman.Views.ChannelSettings
 {

@@ -1,6 +1,5 @@
 using SuperWingman.Meters;
 using SuperWingman.Models;
-using SuperWingman.Networking;
 using SuperWingman.Utilities;
 using SuperWingman.ViewModels;
 using SuperWingman.Views.Buses;
@@ -10,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
 
 namespace SuperWingman.Views.ChannelSettings {
     [XamlCompilation(XamlCompilationOptions.Compile)]

@@ -1,16 +1,9 @@
-using SuperWingman.Controllers;
-using SuperWingman.Events;
 using SuperWingman.Graphics;
-using SuperWingman.Interfaces.Views;
 using SuperWingman.Models;
-using SuperWingman.Models.Fields;
-using SuperWingman.Models.MixerDataStructures;
 using SuperWingman.Meters;
 using SuperWingman.MidiCommunication;
 using SuperWingman.Utilities;
 using SuperWingman.ViewModels;
-using SuperWingman.Views.HelperViews;
-using SuperWingman.Views.TransportMode;
 using System;
 using System.Runtime.CompilerServices;
 using Xamarin.Essentials;

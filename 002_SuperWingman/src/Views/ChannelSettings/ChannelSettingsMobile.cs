@@ -9,6 +9,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using System.Windows.Input;
 using SuperWingman.MidiCommunication;
+using TakeListModel = SuperWingman.Models.TakeListModel;
 
 namespace SuperWingman.Views.ChannelSettings
 {

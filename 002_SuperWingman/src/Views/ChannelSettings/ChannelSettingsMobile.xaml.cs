@@ -7,19 +7,13 @@ using Xamarin.Essentials;
 using SuperWingman.Utilities;
 using SuperWingman.Models;
 using SuperWingman.Meters;
-using SuperWingman.TypeConverters;
 using SuperWingman.Graphics;
-using SuperWingman.Layouts;
 
-using SuperWingman.Models.RawMidi;
-using SuperWingman.Models.RawMidi.ProtocolElements;
 using SuperWingman.Models.TakeListModel;
 using SuperWingman.Models.ChannelSettingsModel;
 using SuperWingman.Models.UnitSettingsModel;
-using SuperWingman.Models.GlobalSettingsModel;
 using SuperWingman.Views.Meters;
 using SuperWingman.Views.Buses;
-using SuperWingman.Views.MeterBridge;
 
 namespace SuperWingman.Views.ChannelSettings
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Windows.Input;
 using SuperWingman.MidiCommunication;
-using SuperWingman.Language;
-using SuperWingman.Views.StartView.Strings;
 using SuperWingman.Graphics;
 using Xamarin.Forms;
 

@@ -2,10 +2,8 @@ using System;
 using Xamarin.Forms;
 using SuperWingman.Graphics;
 using SuperWingman.ViewModels;
-using SuperWingman.Services;
-using static SuperWingman.Models.TakeListModel;
+using SuperWingman.Models.TakeListModel;
 using SuperWingman.Models;
-using static SuperWingman.Models.Keys;
 
 namespace SuperWingman.Views.MetaDataBar
 {

@@ -1,6 +1,6 @@
 using System;
 using SuperWingman.MidiCommunication;
-using static SuperWingman.Models.ChannelSettingsModel;
+using SuperWingman.Models.ChannelSettingsModel;
 
 namespace SuperWingman.Views.MetaDataBar
 {

@@ -8,6 +8,7 @@ using SuperWingman.Utilities;
 using SuperWingman.Graphics;
 using SuperWingman.CustomControls;
 using static SuperWingman.Utilities.LinkedStateManager;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
 
 namespace SuperWingman.Views.Meters
 {

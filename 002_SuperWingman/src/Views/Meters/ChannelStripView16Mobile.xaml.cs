@@ -6,6 +6,7 @@ using System;
 using SuperWingman.Models;
 using System.Timers;
 using SuperWingman.Graphics;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
 
 namespace SuperWingman.Views.Meters
 {

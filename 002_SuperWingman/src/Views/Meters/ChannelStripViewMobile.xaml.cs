@@ -1,10 +1,9 @@
 using SuperWingman.Graphics;
 using SuperWingman.Models;
-using SuperWingman.Models.EnsUI;
 using SuperWingman.Utilities;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static SuperWingman.Models.ChannelSettingsModel;
+using SuperWingman.Models.ChannelSettingsModel;
 
 namespace SuperWingman.Views.Meters
 {

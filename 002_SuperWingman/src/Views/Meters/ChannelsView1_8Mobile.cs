@@ -6,7 +6,6 @@ using SuperWingman.Models.Buses;
 using SuperWingman.Models.ChannelSettingsModel;
 using SuperWingman.Models.TakeListModel;
 using SuperWingman.Models.UnitSettingsModel;
-using SuperWingman.Settings;
 using SuperWingman.Utilities;
 using SuperWingman.ViewModels;
 using System;

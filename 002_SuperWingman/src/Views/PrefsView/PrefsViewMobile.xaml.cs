@@ -2,7 +2,6 @@ using SuperWingman.Graphics;
 using SuperWingman.MidiCommunication;
 using SuperWingman.Models.ChannelSettingsModel;
 using SuperWingman.Models.Connection;
-using SuperWingman.Models.DeviceModel;
 using SuperWingman.Models.TransportModel;
 using SuperWingman.ViewModels;
 using System;

@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 
 namespace SuperWingman.Views.ReportsView
 {
-    [XamlFilePath("Views/ReportsView/BusyModal.xaml")]
     public partial class BusyModal : ContentView
     {
         /// <summary>

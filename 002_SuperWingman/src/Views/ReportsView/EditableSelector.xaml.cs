@@ -1,5 +1,4 @@
 using System;
-using SuperWingman.Services;
 using SuperWingman.Models.SoundReportsModel;
 using SuperWingman.Graphics;
 using Xamarin.Forms;

@@ -9,9 +9,8 @@ using SuperWingman.Models.AnalogOutputs;
 using SuperWingman.Models.Connection;
 using SuperWingman.Models.Buses;
 using SuperWingman.Models.DigitalOutputs;
-using SuperWingman.MidiCommunication.TelneMex;
+using static SuperWingman.MidiCommunication.TelneMex;
 using SuperWingman.ViewModels;
-using SuperWingman.ViewModels.Cells;
 using SuperWingman.ViewModels.Routing;
 
 namespace SuperWingman.Views.Routing

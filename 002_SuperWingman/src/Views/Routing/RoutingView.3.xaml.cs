@@ -4,7 +4,7 @@ using SuperWingman.Models.AnalogOutputs;
 using SuperWingman.Models.Buses;
 using SuperWingman.Models.DigitalOutputs;
 using SuperWingman.MidiCommunication;
-using SuperWingman.MidiCommunication.TelneMex;
+using static SuperWingman.MidiCommunication.TelneMex;
 using SuperWingman.ViewModels.Routing;
 using System;
 using System.Linq;

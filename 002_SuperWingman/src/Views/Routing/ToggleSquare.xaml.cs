@@ -2,7 +2,6 @@ using Commons.Music.Midi;
 using System;
 using SuperWingman.Graphics;
 using SuperWingman.MidiCommunication;
-using SuperWingman.MidiCommunication.SimpleDevice;
 using SuperWingman.Models;
 using SuperWingman.ViewModels.Routing;
 using Xamarin.Forms;
@@ -10,9 +9,8 @@ using Xamarin.Forms.Xaml;
 using System.ComponentModel;
 using Xamarin.Essentials;
 using SuperWingman.Models.Buses;
-using SuperWingman.Serializing;
 using SuperWingman.Models.AnalogOutputs;
-using SuperWingman.MidiCommunication.TelneMex;
+using static SuperWingman.MidiCommunication.TelneMex;
 
 namespace SuperWingman.Views.Routing
 {

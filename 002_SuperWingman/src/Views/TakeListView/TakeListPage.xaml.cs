@@ -1,13 +1,11 @@
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using SuperWingman.Models.BluetoothLE;
 using SuperWingman.CustomControls;
 using Xamarin.Essentials;
 using SuperWingman.ViewModels;
 using SuperWingman.Graphics;
 using SuperWingman.Utilities;
-using static SuperWingman.Utilities.Extensions;
 using SuperWingman.Models;
 using SuperWingman.Models.TakeListModel;
 using static SuperWingman.Models.TransportModel.TransportStateExtensions;

@@ -8,10 +8,7 @@ using SuperWingman.Models.TransportModel;
 using SuperWingman.Utilities;
 using SuperWingman.Graphics;
 using SuperWingman.CustomControls;
-using SuperWingman.Models.SocketModel;
-using SuperWingman.Models.TrackModel;
-using SuperWingman.Models.BTLEModel;
-using static SuperWingman.Models.TakeListModel;
+using SuperWingman.Models.TakeListModel;
 
 namespace SuperWingman.Views.TakeListView
 {

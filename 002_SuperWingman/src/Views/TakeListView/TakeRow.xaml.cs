@@ -4,7 +4,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using SuperWingman.Graphics;
-using SuperWingman.Models.MidiModel;
 using SuperWingman.Models.TakeListModel;
 
 namespace SuperWingman.Views.TakeListView

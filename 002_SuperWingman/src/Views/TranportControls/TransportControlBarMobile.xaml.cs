@@ -1,4 +1,3 @@
-using SuperWingman.Security;
 using SuperWingman.Views.MetaDataBar;
 using SuperWingman.Views.TakeListView;
 using Xamarin.Forms;
@@ -6,6 +5,7 @@ using Xamarin.Forms.Xaml;
 using SuperWingman.Models;
 using System;
 using SuperWingman.ViewModels;
+using TransportModel = SuperWingman.Models.TransportModel;
 
 namespace SuperWingman.Views.TranportControls
 {

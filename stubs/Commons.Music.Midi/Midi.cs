@@ -1,0 +1,246 @@
+// Stand-in for the forked Commons.Music.Midi library: the MIDI access the app opens its ports on.
+// BLE units are opened through OblaNix's OblaNixDevice; USB ports are those of units the host attached.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using OblaNix;
+
+namespace Commons.Music.Midi
+{
+    public enum MidiInterfaceType { Unknown, USB, BluetoothLE, Bluetooth = BluetoothLE }
+
+    public interface IMidiPortDetails
+    {
+        string Id { get; }
+        string Name { get; }
+        int DeviceId { get; }
+        MidiInterfaceType MidiInterfaceType { get; }
+    }
+
+    public interface IMidiPort : IDisposable
+    {
+        IMidiPortDetails Details { get; }
+        Task CloseAsync();
+    }
+
+    public interface IMidiInput : IMidiPort
+    {
+        event EventHandler<MidiReceivedEventArgs> MessageReceived;
+    }
+
+    public interface IMidiOutput : IMidiPort
+    {
+        void Send(byte[] mevent, int offset, int length, long timestamp);
+    }
+
+    public interface IMidiAccess
+    {
+        IEnumerable<IMidiPortDetails> Inputs { get; }
+        IEnumerable<IMidiPortDetails> Outputs { get; }
+        Task<IMidiInput> OpenInputAsync(string portId);
+        Task<IMidiOutput> OpenOutputAsync(string portId);
+        event EventHandler<MidiConnectionEventArgs> StateChanged;
+        void CloseDevices();
+        void OpenBLEMidiDevice(BluetoothLE.Core.IAdapter adapter, BluetoothLE.Core.IDevice device);
+    }
+
+    public class MidiReceivedEventArgs : EventArgs
+    {
+        public byte[] Data { get; set; }
+        public int Start { get; set; }
+        public int Length { get; set; }
+        public long Timestamp { get; set; }
+    }
+
+    public class MidiConnectionEventArgs : EventArgs
+    {
+        public enum NotificationType { Add, Remove, Open }
+        public NotificationType Type { get; set; }
+        public IMidiPortDetails Port { get; set; }
+    }
+
+    /// <summary>
+    /// A MIDI device plugged in over USB (a unit whose cable the host plugged): it takes the bytes
+    /// the app sends and raises the bytes it sends back.
+    /// </summary>
+    public interface IUsbMidiDevice
+    {
+        string Name { get; }
+        void Receive(byte[] data, int offset, int length);
+        event Action<byte[]> Transmit;
+    }
+
+    public static class MidiAccessManager
+    {
+        public static IMidiAccess Default { get; } = new MidiAccess();
+    }
+
+    class PortDetails : IMidiPortDetails
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public int DeviceId { get; set; }
+        public MidiInterfaceType MidiInterfaceType { get; set; }
+    }
+
+    /// <summary>One connected device: its input and output port and how bytes reach it.</summary>
+    class MidiDevice
+    {
+        public PortDetails InDetails, OutDetails;
+        public Action<byte[], int, int> Send;
+        public Action Close;
+        public Port Input, Output;
+        public event Action<byte[], int, int> Received;
+        public void Raise(byte[] data, int offset, int length) => Received?.Invoke(data, offset, length);
+    }
+
+    class Port : IMidiInput, IMidiOutput
+    {
+        readonly MidiDevice _device;
+        public Port(MidiDevice device, IMidiPortDetails details)
+        {
+            _device = device;
+            Details = details;
+            if (details == device.InDetails)
+                device.Received += OnReceived;
+        }
+        public IMidiPortDetails Details { get; }
+        public event EventHandler<MidiReceivedEventArgs> MessageReceived;
+        void OnReceived(byte[] data, int offset, int length) =>
+            MessageReceived?.Invoke(this, new MidiReceivedEventArgs { Data = data, Start = offset, Length = length });
+        public void Send(byte[] mevent, int offset, int length, long timestamp) => _device.Send(mevent, offset, length);
+        public Task CloseAsync()
+        {
+            _device.Received -= OnReceived;
+            return Task.CompletedTask;
+        }
+        public void Dispose() => CloseAsync();
+    }
+
+    public class MidiAccess : IMidiAccess
+    {
+        readonly List<MidiDevice> _devices = new List<MidiDevice>();
+        int _nextDeviceId = 1;
+
+        public event EventHandler<MidiConnectionEventArgs> StateChanged;
+
+        public IEnumerable<IMidiPortDetails> Inputs { get { lock (_devices) return _devices.Select(d => d.InDetails).ToList(); } }
+        public IEnumerable<IMidiPortDetails> Outputs { get { lock (_devices) return _devices.Select(d => d.OutDetails).ToList(); } }
+
+        MidiDevice Find(string portId)
+        {
+            lock (_devices)
+                return _devices.FirstOrDefault(d => d.InDetails.Id == portId || d.OutDetails.Id == portId)
+                    ?? throw new InvalidOperationException($"No MIDI port {portId}");
+        }
+
+        public Task<IMidiInput> OpenInputAsync(string portId)
+        {
+            var device = Find(portId);
+            device.Input = new Port(device, device.InDetails);
+            NotifyIfOpen(device);
+            return Task.FromResult<IMidiInput>(device.Input);
+        }
+
+        public Task<IMidiOutput> OpenOutputAsync(string portId)
+        {
+            var device = Find(portId);
+            device.Output = new Port(device, device.OutDetails);
+            NotifyIfOpen(device);
+            return Task.FromResult<IMidiOutput>(device.Output);
+        }
+
+        void NotifyIfOpen(MidiDevice device)
+        {
+            if (device.Input != null && device.Output != null)
+                Raise(MidiConnectionEventArgs.NotificationType.Open, device.InDetails);
+        }
+
+        void Raise(MidiConnectionEventArgs.NotificationType type, IMidiPortDetails port) =>
+            StateChanged?.Invoke(this, new MidiConnectionEventArgs { Type = type, Port = port });
+
+        MidiDevice Add(string name, MidiInterfaceType type)
+        {
+            var id = _nextDeviceId++;
+            var device = new MidiDevice
+            {
+                InDetails = new PortDetails { Id = $"in-{id}", Name = name, DeviceId = id, MidiInterfaceType = type },
+                OutDetails = new PortDetails { Id = $"out-{id}", Name = name, DeviceId = id, MidiInterfaceType = type },
+            };
+            lock (_devices) _devices.Add(device);
+            return device;
+        }
+
+        void Announce(MidiDevice device)
+        {
+            Raise(MidiConnectionEventArgs.NotificationType.Add, device.InDetails);
+            Raise(MidiConnectionEventArgs.NotificationType.Add, device.OutDetails);
+        }
+
+        void Remove(MidiDevice device)
+        {
+            lock (_devices)
+                if (!_devices.Remove(device))
+                    return;
+            Raise(MidiConnectionEventArgs.NotificationType.Remove, device.InDetails);
+            Raise(MidiConnectionEventArgs.NotificationType.Remove, device.OutDetails);
+        }
+
+        public void OpenBLEMidiDevice(BluetoothLE.Core.IAdapter adapter, BluetoothLE.Core.IDevice bleDevice)
+        {
+            var ble = new OblaNixDevice(adapter, bleDevice);
+            MidiDevice device = null;
+            ble.ConnectionChanged += (s, status) =>
+            {
+                if (status == OblaNixDevice.ConnectionStatus.Opened && device == null)
+                {
+                    device = Add(bleDevice.Name, MidiInterfaceType.BluetoothLE);
+                    device.Send = (data, offset, length) => ble.Send(data, offset, length, 0);
+                    device.Close = ble.Close;
+                    ble.DataReceived += (_, e) => device.Raise(e.Data, 0, e.Length);
+                    Announce(device);
+                }
+                else if (status == OblaNixDevice.ConnectionStatus.Disconnected && device != null)
+                    Remove(device);
+            };
+        }
+
+        /// <summary>The host plugs a unit's USB cable: its ports appear.</summary>
+        public static void AttachUsb(IUsbMidiDevice usb)
+        {
+            var access = (MidiAccess)MidiAccessManager.Default;
+            var device = access.Add(usb.Name, MidiInterfaceType.USB);
+            device.Send = usb.Receive;
+            Action<byte[]> transmit = data => device.Raise(data, 0, data.Length);
+            usb.Transmit += transmit;
+            device.Close = () => { };
+            access._usb[usb] = (device, transmit);
+            access.Announce(device);
+        }
+
+        /// <summary>The host unplugs a unit's USB cable: its ports go away.</summary>
+        public static void DetachUsb(IUsbMidiDevice usb)
+        {
+            var access = (MidiAccess)MidiAccessManager.Default;
+            if (!access._usb.Remove(usb, out var entry))
+                return;
+            usb.Transmit -= entry.transmit;
+            access.Remove(entry.device);
+        }
+
+        readonly Dictionary<IUsbMidiDevice, (MidiDevice device, Action<byte[]> transmit)> _usb = new();
+
+        public void CloseDevices()
+        {
+            List<MidiDevice> open;
+            lock (_devices)
+                open = _devices.Where(d => d.InDetails.MidiInterfaceType == MidiInterfaceType.BluetoothLE).ToList();
+            foreach (var device in open)
+            {
+                device.Close();
+                Remove(device);
+            }
+        }
+    }
+}
