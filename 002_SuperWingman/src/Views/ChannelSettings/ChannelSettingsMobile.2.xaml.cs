@@ -9,6 +9,8 @@ using System.Runtime.CompilerServices;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
+using TakeListModel = SuperWingman.Models.TakeListModel;
 
 namespace SuperWingman.Views.ChannelSettings
 {

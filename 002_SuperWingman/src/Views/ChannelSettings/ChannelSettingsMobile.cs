@@ -42,6 +42,15 @@ namespace SuperWingman.Views.ChannelSettings
 
         private bool MuteToggledFromApp = false;
 
+        public static readonly BindableProperty TrackNameProperty =
+            BindableProperty.Create(
+                "TrackName",
+                typeof(string),
+                typeof(ChannelSettingsMobile),
+                "Track Name",
+                BindingMode.OneWay,
+                null);
+
         public EventHandler<ChannelEventArg> SoloStatusChangedFromApp;
         public EventHandler<ChannelEventArg> MuteStatusChangedFromApp;
         public EventHandler<ChannelEventArg> ArmStatusChangedFromApp;
