@@ -487,7 +487,7 @@ namespace SuperWingman.Views.ChannelSettings
         {
             // Both toggle helpers do nothing while the button is disabled or while this is the
             // even channel of a linked pair, so the pair is changed only through its odd channel.
-            if (!MuteToggle.IsEnabled || LinkedStateManager.Instance.IsLinkedAndEven(Channel))
+            if (!MuteToggle.IsEnabled || LinkedStateManager.Instance.IsLinkedAndEven_unknown(Channel))
             {
                 return;
             }
@@ -511,7 +511,7 @@ namespace SuperWingman.Views.ChannelSettings
 
         private void ToggleArmButton(bool toSpecific, bool isArmed)
         {
-            if (!ArmToggle.IsEnabled || LinkedStateManager.Instance.IsLinkedAndEven(Channel))
+            if (!ArmToggle.IsEnabled || LinkedStateManager.Instance.IsLinkedAndEven_unknown(Channel))
             {
                 return;
             }
@@ -662,10 +662,10 @@ namespace SuperWingman.Views.ChannelSettings
                     }
 
                     _viewModel.SourceDisplay = newSource;
-                    // Phantom controls are shown only for sources in the enum range AESL to HPL2,
+                    // Phantom controls are shown only for sources in the enum range Mic1 to Line16,
                     // so this depends on the order of InputSource.
-                    if (_viewModel.SourceDisplay.Source >= InputSource.AESL &&
-                        _viewModel.SourceDisplay.Source <= InputSource.HPL2)
+                    if (_viewModel.SourceDisplay.Source >= InputSource.Mic1 &&
+                        _viewModel.SourceDisplay.Source <= InputSource.Line16)
                     {
                         PhantomToggle.IsVisible = true;
                         PhantomVoltageLabel.IsVisible = true;
