@@ -559,10 +559,10 @@ namespace SuperWingman.Views.Buses
         {
             EightSeriesSignals src = _viewModel.CurrentChannel;
             //return early if we're trying to arm an x out
-            if (src >= EightSeriesSignals.XLROut1 && src <= EightSeriesSignals.D_GainOut12) return;
+            if (src >= EightSeriesSignals.X1 && src <= EightSeriesSignals.X10) return;
            
             //get the bus so we can test if it's stereo or not
-            if (_viewModel.CurrentBus == Bus.LBus) src = EightSeriesSignals.BusL;
+            if (_viewModel.CurrentBus == Bus.L) src = EightSeriesSignals.BusL;
             else if (_viewModel.CurrentBus == Bus.R) src = EightSeriesSignals.BusR;
             
             //check the target of arm switch; recordable start is stereo bus L

@@ -175,7 +175,7 @@ namespace SuperWingman.Views.Buses
             var viewingBus = _currentViewType == BusesViewType.Bus;
 
             var isBusOne = viewingBus && (_viewModel.CurrentBus == Bus._1 || _viewModel.CurrentBus == Bus._2);
-            var isBusTwo = viewingBus && _viewModel.CurrentBus >= Bus.B1 && _viewModel.CurrentBus <= Bus.B8;
+            var isBusTwo = viewingBus && _viewModel.CurrentBus >= Bus._3 && _viewModel.CurrentBus <= Bus._10;
 
             var viewingOutput = _currentViewType == BusesViewType.Output;
 
@@ -330,28 +330,28 @@ namespace SuperWingman.Views.Buses
                 var busRoute = busRouting[j];
                 var bus = (Bus) ((byte) j);
 
-                // Viewing bus 1 or 2 limits sources to buses up to R. Viewing B1–B8 limits them to
-                // buses up to 2.
+                // Viewing bus 1 or 2 limits sources to buses up to R. Viewing buses 3–10 limits
+                // them to buses up to 2.
                 if (isBusOne && bus > Bus.R)
                     continue;
 
                 if (isBusTwo && bus > Bus._2)
                     continue;
 
-                // The headphone buses are hidden when viewing the L/R outputs or a B bus.
+                // The headphone buses are hidden when viewing the L/R outputs or buses 3–10.
                 if (isPortOne || isBusTwo)
                     if (bus == Bus.HpL || bus == Bus.HpR)
                         continue;
 
-                // On an output, the non-headphone buses are capped by model: up to B8 on Scorpio,
-                // B6 on the 888 and B2 on the 833.
+                // On an output, the non-headphone buses are capped by model: up to bus 10 on
+                // Scorpio, bus 8 on the 888 and bus 4 on the 833.
                 if (viewingOutput && bus != Bus.HpL && bus != Bus.HpR)
                 {
                     switch (_viewModel.DeviceModel)
                     {
-                        case ModelID.Scorpio when bus > Bus.B8:
-                        case ModelID._888 when bus > Bus.B6:
-                        case ModelID._833 when bus > Bus.B2:
+                        case ModelID.Scorpio when bus > Bus._10:
+                        case ModelID._888 when bus > Bus._8:
+                        case ModelID._833 when bus > Bus._4:
                             continue;
                     }
                 }
