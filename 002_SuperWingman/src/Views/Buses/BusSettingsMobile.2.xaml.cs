@@ -161,7 +161,7 @@ namespace SuperWingman.Views.Buses
 
                 var isBusChannel = _currentViewType == BusesViewType.Bus;
                 var isStereoOrMonoBus = isBusChannel && (_viewModel.CurrentBus == Bus._1 || _viewModel.CurrentBus == Bus._2);
-                var isSend = isBusChannel && ((byte)_viewModel.CurrentBus >= (byte)Bus.Send1 && (byte)_viewModel.CurrentBus <= (byte)Bus.Send8);
+                var isSend = isBusChannel && ((byte)_viewModel.CurrentBus >= (byte)Bus._3 && (byte)_viewModel.CurrentBus <= (byte)Bus._10);
 
                 // Outputs
                 var isOutputChannel = _currentViewType == BusesViewType.Output;
@@ -181,28 +181,28 @@ namespace SuperWingman.Views.Buses
                         // On an 888 with the extra channels, channels above Ch20 are skipped.
                         // Without them, channels above Ch16 are skipped. On the 833 the limits are
                         // Ch12 and Ch8.
-                        if (isoChannel > EightSeriesSignals.Ch20)
+                        if (isoChannel > EightSeriesSignals._20)
                         {
                             continue;
                         }
                     }
                     else if (_viewModel.DeviceModel == ModelID._888)
                     {
-                        if (isoChannel > EightSeriesSignals.Ch16)
+                        if (isoChannel > EightSeriesSignals._16)
                         {
                             continue;
                         }
                     }
                     else if (_viewModel.Has4ExtraChannels() && _viewModel.DeviceModel == ModelID._833)
                     {
-                        if (isoChannel > EightSeriesSignals.Ch12)
+                        if (isoChannel > EightSeriesSignals._12)
                         {
                             continue;
                         }
                     }
                     else if (_viewModel.DeviceModel == ModelID._833)
                     {
-                        if (isoChannel > EightSeriesSignals.Ch8)
+                        if (isoChannel > EightSeriesSignals._8)
                         {
                             continue;
                         }
@@ -224,7 +224,7 @@ namespace SuperWingman.Views.Buses
                 {
                     var route = busToBus[i];
                     var bus = (Bus)i;
-                    // Buses 1 and 2 list only buses up to R. Sends list only buses up to _2.
+                    // Buses 1 and 2 list only buses up to R. Buses 3-10 list only buses up to _2.
                     if (isStereoOrMonoBus && bus > Bus.R)
                     {
                         continue;
@@ -252,19 +252,19 @@ namespace SuperWingman.Views.Buses
                             switch (_viewModel.DeviceModel)
                             {
                                 case ModelID.Scorpio:
-                                    if (bus > Bus.FX4R)
+                                    if (bus > Bus._10)
                                     {
                                         continue;
                                     }
                                     break;
                                 case ModelID._888:
-                                    if (bus > Bus.FX3R)
+                                    if (bus > Bus._8)
                                     {
                                         continue;
                                     }
                                     break;
                                 case ModelID._833:
-                                    if (bus > Bus.FX1R)
+                                    if (bus > Bus._4)
                                     {
                                         continue;
                                     }
@@ -326,9 +326,9 @@ namespace SuperWingman.Views.Buses
                     routingElement.ComReturnRoutingRequested += ComReturnRoutingRequested;
                     _comReturnElements[i] = routingElement;
 
-                    // Com1AndReturn and Com2 go in the Com row. Every other entry goes in the
+                    // Com1 and Com2 go in the Com row. Every other entry goes in the
                     // return row.
-                    if (comReturn == ComReturn.Com1AndReturn || comReturn == ComReturn.Com2)
+                    if (comReturn == ComReturn.Com1 || comReturn == ComReturn.Com2)
                     {
                         ComLayout.Children.Add(routingElement);
                     }
@@ -425,8 +425,8 @@ namespace SuperWingman.Views.Buses
         {
             // determine the channel based on what button is pressed, for buses only the 8th tracks can be armed
             var channel = _viewModel.CurrentChannel;
-            // ADAT channels from A1 to H1 cannot be armed from here.
-            if (channel >= EightSeriesSignals.AdatA1 && channel <= EightSeriesSignals.AdatH1)
+            // Analog outputs X1 to X10 cannot be armed from here.
+            if (channel >= EightSeriesSignals.X1 && channel <= EightSeriesSignals.X10)
             {
                 return;
             }
@@ -445,7 +445,7 @@ namespace SuperWingman.Views.Buses
             if (!_viewModel.GetRecordable(channel))
             {
                 // but it's one of the last 8 tracks show the popup
-                if (channel < EightSeriesSignals.Stereo2)
+                if (channel < EightSeriesSignals.BusL)
                 {
                     ShowCantArmAlert?.Invoke(this, new EventArgs());
                 }

@@ -72,7 +72,7 @@ namespace SuperWingman.Views.Buses
             {
                 // The out parameters supply the display names of the left and right outputs of the
                 // pair used in the link label.
-                _viewModel.CurrentAnalogOutput = AnalogOutputNameHelper.GetOutputMappingForMidiBankChannel(_viewModel.CurrentChannel.ToMidiBankChannel_busesAndOutputs(), _viewModel.DeviceModel, out string left,out string right);
+                _viewModel.CurrentAnalogOutput = AnalogOutputNameHelper.GetOutputMappingForMidiBankChannel(MidiBankHelper.ToMidiBankChannel_busesAndOutputs(_viewModel.CurrentChannel), _viewModel.DeviceModel, out string left,out string right);
                 _viewModel.CurrentChannel_isOutput = true;
                 LinkLabel.Text = $"Link {left}-{right}:";
 
