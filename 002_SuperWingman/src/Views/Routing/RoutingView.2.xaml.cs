@@ -73,7 +73,7 @@ namespace SuperWingman.Views.Routing
                     {
                         return RoutingValues.RouteNotSelectable;
                     }
-                    if (ViewModel.DeviceModel == ModelID._818)
+                    if (ViewModel.DeviceModel == ModelID.Scorpio)
                     {
                         var busRoutings = _busesViewModel.GetComReturnToBusRouting(x);
                         if (busRoutings != null && busRoutings.Length > y)
@@ -154,9 +154,9 @@ namespace SuperWingman.Views.Routing
                     {
                         return RoutingValues.RouteNotSelectable;
                     }
-                    if (ViewModel.DeviceModel == ModelID._818)
+                    if (ViewModel.DeviceModel == ModelID.Scorpio)
                     {
-                        var busRoutings = _busesViewModel.GetComReturnToBusRouting(x);
+                        var busRoutings = _busesViewModel.GetComReturnToAnalogOutputRouting(x);
                         if (busRoutings != null && busRoutings.Length > y)
                         {
                             if (!busRoutings[y])
@@ -171,7 +171,7 @@ namespace SuperWingman.Views.Routing
                     {
                         if (y == 0)
                         {
-                            var busRoutings = _busesViewModel.GetComReturnToBusRouting(x);
+                            var busRoutings = _busesViewModel.GetComReturnToAnalogOutputRouting(x);
                             if (busRoutings != null && busRoutings.Length > y)
                             {
                                 if (!busRoutings[y])
@@ -182,7 +182,7 @@ namespace SuperWingman.Views.Routing
                             }
                             return RoutingValues.Unrouted;
                         }
-                        var tbusRoutings = _busesViewModel.GetComReturnToBusRouting(x);
+                        var tbusRoutings = _busesViewModel.GetComReturnToAnalogOutputRouting(x);
                         // This uses the same one-element shift as the bus branch: on the 831, rows
                         // after the first read element y + 1, and a short or null array shows
                         // Unrouted.

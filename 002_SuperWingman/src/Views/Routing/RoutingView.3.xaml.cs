@@ -150,7 +150,7 @@ namespace SuperWingman.Views.Routing
         }
 
         /// <summary>
-        /// Bus, return and digital-output routes are on/off: true shows the square as Source, false
+        /// Bus, return and digital-output routes are on/off: true shows the square as Routed, false
         /// as Unrouted.
         /// </summary>
         private void BusToBusRoutingChanged(object sender, BusRoutingEventArgs<Bus, bool> e)
@@ -172,9 +172,9 @@ namespace SuperWingman.Views.Routing
                     return;
                 }
 
-                // Source is the single "on" state for boolean routes, unlike the pre/post fader
+                // Routed is the single "on" state for boolean routes, unlike the pre/post fader
                 // states used for channels.
-                square.ViewModel.RoutingValue = e.RouteValue ? RoutingValues.Source : RoutingValues.Unrouted;
+                square.ViewModel.RoutingValue = e.RouteValue ? RoutingValues.Routed : RoutingValues.Unrouted;
             }
         }
 
@@ -197,7 +197,7 @@ namespace SuperWingman.Views.Routing
                     return;
                 }
 
-                square.ViewModel.RoutingValue = e.RouteValue ? RoutingValues.Source : RoutingValues.Unrouted;
+                square.ViewModel.RoutingValue = e.RouteValue ? RoutingValues.Routed : RoutingValues.Unrouted;
             }
         }
 
@@ -220,7 +220,7 @@ namespace SuperWingman.Views.Routing
                     return;
                 }
 
-                square.ViewModel.RoutingValue = e.RouteValue ? RoutingValues.Source : RoutingValues.Unrouted;
+                square.ViewModel.RoutingValue = e.RouteValue ? RoutingValues.Routed : RoutingValues.Unrouted;
             }
         }
 
@@ -243,7 +243,7 @@ namespace SuperWingman.Views.Routing
                     return;
                 }
 
-                square.ViewModel.RoutingValue = e.RouteValue ? RoutingValues.Source : RoutingValues.Unrouted;
+                square.ViewModel.RoutingValue = e.RouteValue ? RoutingValues.Routed : RoutingValues.Unrouted;
             }
         }
 
@@ -278,7 +278,7 @@ namespace SuperWingman.Views.Routing
                                 return;
                             }
 
-                            square.ViewModel.RoutingValue = e.RouteValue ? RoutingValues.Source : RoutingValues.Unrouted;
+                            square.ViewModel.RoutingValue = e.RouteValue ? RoutingValues.Routed : RoutingValues.Unrouted;
                         }
 
                         break;
@@ -303,7 +303,7 @@ namespace SuperWingman.Views.Routing
                                 return;
                             }
 
-                            square.ViewModel.RoutingValue = e.RouteValue ? RoutingValues.Source : RoutingValues.Unrouted;
+                            square.ViewModel.RoutingValue = e.RouteValue ? RoutingValues.Routed : RoutingValues.Unrouted;
                         }
 
                         break;
@@ -328,7 +328,7 @@ namespace SuperWingman.Views.Routing
                                 return;
                             }
 
-                            square.ViewModel.RoutingValue = e.RouteValue ? RoutingValues.Source : RoutingValues.Unrouted;
+                            square.ViewModel.RoutingValue = e.RouteValue ? RoutingValues.Routed : RoutingValues.Unrouted;
                         }
 
                         break;

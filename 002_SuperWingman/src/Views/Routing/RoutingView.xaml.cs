@@ -136,7 +136,7 @@ namespace SuperWingman.Views.Routing
                                             g.ColumnDefinitions[x].Width = 41;
 
                                             ToggleSquare cb = toggles [x];
-                                            var groupPos = GetRoutingGroupInformation (x + groupX, y + groupY);
+                                            GetRoutingGroupInformation (x + groupX, y + groupY);
                                             
                                             // ToX and FromY are positions in the whole matrix,
                                             // while GroupToX and GroupFromY are positions inside
@@ -310,10 +310,10 @@ namespace SuperWingman.Views.Routing
             }
             DateTime startTime = DateTime.Now;
             switch (saveConfigureTo) {
-                // Only Memory1 and Memory2 are sized from the view model's counts. Every other
+                // Only the 888 and the 833 are sized from the view model's counts. Every other
                 // model gets the full layout.
-                case ModelID.Memory1:
-                case ModelID.Memory2:
+                case ModelID._888:
+                case ModelID._833:
                     ConfigureForNonScorpio();
                     break;
                 default:
