@@ -473,7 +473,7 @@ namespace SuperWingman
             {
                 // Analog inputs are handed to the channel-settings path, which first navigates to
                 // the matching meter bank.
-                if (e.DestinationGroup == Views.Routing.RoutingGroups.AnalogIn)
+                if (e.DestinationGroup == Views.Routing.RoutingGroups.Channel)
                 {
                     // we're in a precursor version and can operate on the analog signals
                     ShowChannelSettingsFromRouting(e.Signal);
@@ -519,9 +519,9 @@ namespace SuperWingman
             {
                 if(e.CanForce)
                 {
-                    _alerts.ShowConfirmationDlg(title:  "Invalid Routing", message: e.Message, onConfirm:() => {
+                    _alerts.ShowConfirmationDlg(title:  "Invalid Routing", message: e.Message, onOK:() => {
                             _ChannelsViewModel.SetSource((InputSource)e.Source, true);
-                    });
+                    }, onCancel: null);
                 }
                 else
                 {
@@ -1446,7 +1446,7 @@ namespace SuperWingman
         private void ShowConnectionDialog()
         {
             _MidiController.DisableAutoReconnect();
-            _MidiController.CloseMidiPorts(resetMeterGroup: true, ignoreMidiEventArgs: true);
+            _MidiController.CloseMidiPorts();
             if (!ShowingConnectionDialog)
             {
                 TabContent.RaiseChild(_pages[Tabs.Connection]);

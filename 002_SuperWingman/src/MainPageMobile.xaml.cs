@@ -507,9 +507,10 @@ namespace SuperWingman
                     _alerts.ShowConfirmationDlg(
                         "Invalid Routing",
                         e.Message,
-                        onOk: () => {
+                        onOK: () => {
                             _ChannelsViewModel.SetSource((InputSource)e.Source,true);
-                        }             
+                        },
+                        onCancel: null
                     );
                 else
                     DisplayAlertToUser(this, new AlertArgs("Invalid Routing",e.Message,"OK"));
@@ -696,7 +697,7 @@ namespace SuperWingman
                 {
                     _SettingsModel.SoloStatusChangeRequest(this, 
                         new ChannelEventArg(
-                            _ChannelsViewModel.Channel.ToMidiBankChannel_ch(),
+                            MidiBankHelper.ToMidiBankChannel_ch(_ChannelsViewModel.Channel),
                             SignalType.Channel_asMIDIBank,
                             true,
                             0,
@@ -1039,7 +1040,7 @@ namespace SuperWingman
                     SetBottomContent(Tabs._1_8, true);
                 }
             }
-            else if (args.Status == ConnectionStatus.Disconnected || 
+            else if (args.Status == ConnectionStatus.NotConnected || 
                 args.Status == ConnectionStatus.NoMidiConnections)
             {
                 // A disconnect during file transfer brings back the nav bar and transport bar and
@@ -1131,7 +1132,7 @@ namespace SuperWingman
 
             // When disconnected the 16-channel button is shown again, so the layout does not
             // depend on the last device; channel faders are turned off.
-            if (status == ConnectionStatus.Disconnected)
+            if (status == ConnectionStatus.NotConnected)
             {
                 CH1_16_Nav.IsEnabled = true;
                 CH1_16_Nav.IsVisible = true;
@@ -1246,7 +1247,7 @@ namespace SuperWingman
             }
 
             // Bank mode is only updated when a device model is known.
-            if(status != ConnectionStatus.Disconnected){
+            if(status != ConnectionStatus.NotConnected){
                 ModelID mid = _ConnectionViewModel.DeviceModel;
                 MidiBankHelper.UpdateState(_currentContentDisplayed, mid);
             }
@@ -1521,7 +1522,7 @@ namespace SuperWingman
                                 {
                                     _SettingsModel.SoloStatusChangeRequest(i,
                                         new ChannelEventArg(
-                                            currentCh.ToMidiBankChannel_busesAndOutputs(),
+                                            MidiBankHelper.ToMidiBankChannel_busesAndOutputs(currentCh),
                                             SignalType.BusOrOutput_asMIDIBank,
                                             true
                                         )
@@ -1534,7 +1535,7 @@ namespace SuperWingman
                                 {
                                     _SettingsModel.SoloStatusChangeRequest(i,
                                         new ChannelEventArg(
-                                            currentCh.ToMidiBankChannel_ch(),
+                                            MidiBankHelper.ToMidiBankChannel_ch(currentCh),
                                             SignalType.Channel_asMIDIBank,
                                             true
                                         )
@@ -1557,7 +1558,7 @@ namespace SuperWingman
                             {
                                 _SettingsModel.SoloStatusChangeRequest(i,
                                     new ChannelEventArg(
-                                        currentChannelStrip.Channel.ToMidiBankChannel_busesAndOutputs(),
+                                        MidiBankHelper.ToMidiBankChannel_busesAndOutputs(currentChannelStrip.Channel),
                                         SignalType.BusOrOutput_asMIDIBank,
                                         true
                                     )
@@ -1570,7 +1571,7 @@ namespace SuperWingman
                             {
                                 _SettingsModel.SoloStatusChangeRequest(i,
                                     new ChannelEventArg(
-                                        currentChannelStrip.Channel.ToMidiBankChannel_ch(),
+                                        MidiBankHelper.ToMidiBankChannel_ch(currentChannelStrip.Channel),
                                         SignalType.Channel_asMIDIBank,
                                         true
                                     )
@@ -1604,7 +1605,7 @@ namespace SuperWingman
                                 {
                                     _SettingsModel.SoloStatusChangeRequest(i,
                                         new ChannelEventArg(
-                                            currentCh.ToMidiBankChannel_busesAndOutputs(),
+                                            MidiBankHelper.ToMidiBankChannel_busesAndOutputs(currentCh),
                                             SignalType.BusOrOutput_asMIDIBank,
                                             true
                                         )
@@ -1617,7 +1618,7 @@ namespace SuperWingman
                                 {
                                     _SettingsModel.SoloStatusChangeRequest(i,
                                         new ChannelEventArg(
-                                            currentCh.ToMidiBankChannel_ch(),
+                                            MidiBankHelper.ToMidiBankChannel_ch(currentCh),
                                             SignalType.Channel_asMIDIBank,
                                             true
                                         )
@@ -1640,7 +1641,7 @@ namespace SuperWingman
                             {
                                 _SettingsModel.SoloStatusChangeRequest(i,
                                     new ChannelEventArg(
-                                        currentChannelStrip.Channel.ToMidiBankChannel_busesAndOutputs(),
+                                        MidiBankHelper.ToMidiBankChannel_busesAndOutputs(currentChannelStrip.Channel),
                                 SignalType.BusOrOutput_asMIDIBank,
                                         true
                                     )
@@ -1694,7 +1695,7 @@ namespace SuperWingman
                         {
                             _SettingsModel.SoloStatusChangeRequest(i,
                                 new ChannelEventArg(
-                                    current.Channel.ToMidiBankChannel_busesAndOutputs(),
+                                    MidiBankHelper.ToMidiBankChannel_busesAndOutputs(current.Channel),
                                     SignalType.BusOrOutput_asMIDIBank,
                                     true
                                 )
@@ -1708,7 +1709,7 @@ namespace SuperWingman
                         {
                             _SettingsModel.SoloStatusChangeRequest(i,
                                 new ChannelEventArg(
-                                    current.Channel.ToMidiBankChannel_ch(),
+                                    MidiBankHelper.ToMidiBankChannel_ch(current.Channel),
                                     SignalType.Channel_asMIDIBank,
                                     true
                                 )
@@ -1735,7 +1736,7 @@ namespace SuperWingman
                         {
                             _SettingsModel.SoloStatusChangeRequest(i,
                                 new ChannelEventArg(
-                                    current.Channel.ToMidiBankChannel_busesAndOutputs(),
+                                    MidiBankHelper.ToMidiBankChannel_busesAndOutputs(current.Channel),
                                     SignalType.BusOrOutput_asMIDIBank,
                                     true
                                 )
@@ -1748,7 +1749,7 @@ namespace SuperWingman
                         {
                             _SettingsModel.SoloStatusChangeRequest(i,
                                 new ChannelEventArg(
-                                    current.Channel.ToMidiBankChannel_ch(),
+                                    MidiBankHelper.ToMidiBankChannel_ch(current.Channel),
                                     SignalType.Channel_asMIDIBank,
                                     true
                                 )

@@ -9,6 +9,7 @@ using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using Microsoft.AppCenter.Crashes;
 using Xamarin.Forms;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
 
 namespace SuperWingman.CustomControls
 {

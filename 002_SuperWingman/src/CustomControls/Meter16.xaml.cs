@@ -17,6 +17,7 @@ using SuperWingman.Graphics;
 using System.Windows.Input;
 using Xamarin.Essentials;
 using SuperWingman.ViewModels;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
 
 namespace SuperWingman.CustomControls
 {

@@ -9,6 +9,7 @@ using SuperWingman.Models;
 using SuperWingman.ViewModels;
 using SuperWingman.Utilities;
 using System.Threading.Tasks;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
 
 namespace SuperWingman.CustomControls
 {

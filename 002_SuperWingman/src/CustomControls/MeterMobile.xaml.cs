@@ -14,6 +14,7 @@ using SuperWingman.Graphics;
 using SuperWingman.ViewModels;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
 
 namespace SuperWingman.CustomControls
 {

@@ -1776,7 +1776,7 @@ namespace SuperWingman.MidiCommunication
 				{
                     // When the firmware was accepted, the failure means the product or its fields
                     // were not recognised; otherwise it is a firmware failure.
-                    ConnectionFailureReason f = fw ? ConnectionFailureReason.NotSupportedProduct : ConnectionFailureReason.UnsupportedFirmware;
+                    ConnectionFailureReason f = fw ? ConnectionFailureReason.UnsupportedDevice : ConnectionFailureReason.UnsupportedFirmware;
 					SetConnectionFailureReason(f);
 					ConnectionFailed(this, new ConnectionFailedEventArgs(f));
 					CloseMidiPorts();
@@ -1925,7 +1925,7 @@ namespace SuperWingman.MidiCommunication
         private void ResetDefaultsOnDiscconnect()
         {
             // Arm State and Mute
-            for (var i = (byte)EightSeriesSignals._1; i <= (byte)EightSeriesSignals.COM; ++i)
+            for (var i = (byte)EightSeriesSignals._1; i <= (byte)EightSeriesSignals._32; ++i)
             {
                 OnArmChange((EightSeriesSignals)i, SignalType.Channel_asActual, false);
                 OnMuteChange((EightSeriesSignals)i, SignalType.Channel_asActual, false);
@@ -1933,13 +1933,13 @@ namespace SuperWingman.MidiCommunication
                 OnSourceChange((EightSeriesSignals)i, SignalType.Channel_asActual, 0);
             }
 
-            for (var i = (byte)EightSeriesSignals.BusL; i <= (byte)EightSeriesSignals.BusR8; ++i)
+            for (var i = (byte)EightSeriesSignals.BusL; i <= (byte)EightSeriesSignals.Bus10; ++i)
             {
                 OnArmChange((EightSeriesSignals)i, SignalType.BusOrOutput_asActual, false);
                 OnMuteChange((EightSeriesSignals)i, SignalType.BusOrOutput_asActual, false);
 
             }
-            for (var i = (byte)EightSeriesSignals.OutL; i <= (byte)EightSeriesSignals.OutDig8; ++i)
+            for (var i = (byte)EightSeriesSignals.OutL; i <= (byte)EightSeriesSignals.X10; ++i)
             {
                 OnMuteChange((EightSeriesSignals)i, SignalType.BusOrOutput_asActual, false);
             }
@@ -2061,7 +2061,7 @@ namespace SuperWingman.MidiCommunication
 
             // The password bytes are repacked into 7-bit groups so no data byte has its high bit
             // set inside the SysEx.
-            buffer.AddRange(password.ToList().SwizzleTo7Bits());
+            buffer.AddRange(MidiDataConverter.SwizzleTo7Bits(password.ToList()));
 
             buffer.Add(0xF7);
 
@@ -2150,7 +2150,7 @@ namespace SuperWingman.MidiCommunication
 		{
             chan = MidiBankHelper.EnsureChannel_isMIDIBank(chan, signalType);
 
-			var channel = (byte)((int)MidiMessageType.PitchBend | chan);
+			var channel = (byte)((int)MidiConstants.STATUS_PITCH_BEND | chan);
 
 			// The fader travels as a pitch-bend on the strip's MIDI channel. The 14-bit value is
 			// split into two 7-bit data bytes, with the low byte first on the wire.
@@ -2168,7 +2168,7 @@ namespace SuperWingman.MidiCommunication
             private set
             {
                 // Invalid is never stored as the previous group.
-                if(value != TelneMex.MeterGroup.Invalid)
+                if(value != TelneMex.MeterGroup.None)
                 {
                     _previousMeterGroup = value;
                 }
@@ -2331,7 +2331,7 @@ namespace SuperWingman.MidiCommunication
             midiChannel = (byte)(chan / 8);
             byte chan2 = (byte)(chan % 8);
             byte[] data = {
-                        (byte)((byte)MidiMessageType.NoteOn | midiChannel),
+                        (byte)((byte)MidiConstants.STATUS_NOTE_ON | midiChannel),
                         chan2,
                         (pressed == true) ? (byte)127 : (byte)0
                         };
@@ -2358,7 +2358,7 @@ namespace SuperWingman.MidiCommunication
             byte chan2 = (byte)(chan % 8);
             chan2 += 0x78;
             byte[] data = {
-                (byte)((byte)MidiMessageType.NoteOn | midiChannel),
+                (byte)((byte)MidiConstants.STATUS_NOTE_ON | midiChannel),
                 chan2,
                 (pressed == true) ? (byte)127 : (byte)0
             };
@@ -2373,7 +2373,7 @@ namespace SuperWingman.MidiCommunication
             byte chan2 = (byte)(chan % 8);
             chan2 += 0x10;
             byte[] data = {
-                        (byte)((byte)MidiMessageType.NoteOn | midiChannel),
+                        (byte)((byte)MidiConstants.STATUS_NOTE_ON | midiChannel),
                         chan2,
                         (pressed == true) ? (byte)127 : (byte)0
                         };
@@ -2470,7 +2470,7 @@ namespace SuperWingman.MidiCommunication
             byte chan2 = (byte)(chan % 8);
             chan2 += 0x08;
             byte[] data = {
-                        (byte)((byte)MidiMessageType.NoteOn | midiChannel),
+                        (byte)((byte)MidiConstants.STATUS_NOTE_ON | midiChannel),
                         chan2,
                         (pressed == true) ? (byte)127 : (byte)0
                         };
@@ -2481,7 +2481,7 @@ namespace SuperWingman.MidiCommunication
         public void ToggleBusLRSolo(bool busR)
         {
             byte[] data = {
-                        (byte)((byte)MidiMessageType.NoteOn),
+                        (byte)((byte)MidiConstants.STATUS_NOTE_ON),
                         (busR == true) ? (byte)125 : (byte)124,
                         (byte)127
                         };
@@ -2903,7 +2903,7 @@ namespace SuperWingman.MidiCommunication
 		{
 			byte[] data =
 			{
-				(byte)MidiMessageType.NoteOn, 
+				(byte)MidiConstants.STATUS_NOTE_ON, 
 				which, 
 				pressed ? (byte)127 : (byte)0
 			};
@@ -3345,7 +3345,7 @@ namespace SuperWingman.MidiCommunication
             // The session id arrives as 5 bytes of 7-bit data starting after the 6-byte SysEx
             // header; unswizzling them yields the 4 bytes that BitConverter reads as a
             // little-endian uint.
-            uint sessionID = BitConverter.ToUInt32(data.Skip(6).Take(5).ToList().SwizzleTo8Bits().ToArray(), 0);
+            uint sessionID = BitConverter.ToUInt32(MidiDataConverter.SwizzleTo8Bits(data.Skip(6).Take(5).ToList()).ToArray(), 0);
             // The JSON text starts after the 6 header bytes and the 5 session-id bytes. Its length
             // drops the trailing F7, plus the checksum when the protocol has one. For example, a
             // 40-byte packet with a checksum gives 40 - 6 - 5 - 2 = 27 characters.

@@ -80,12 +80,12 @@ namespace SuperWingman.MidiCommunication
 							// System messages cancel running status, so data bytes after them are
 							// dropped until a new channel status arrives.
 							RunningStatus = 0;
-							if ((byte)status == MidiConstants.SYSEX) // SysEx start?
+							if ((byte)status == MidiConstants.STATUS_SYSTEM_EXCLUSIVE) // SysEx start?
 							{
 								InSysEx = true;
 								SysExStart = offset;
 							}
-							else if ((byte)status == MidiConstants.SYSEX_END) // SysEx end?
+							else if ((byte)status == MidiConstants.STATUS_END_SYSEX) // SysEx end?
 							{
 								if (InSysEx)
 								{

@@ -30,7 +30,7 @@ namespace SuperWingman.MidiCommunication
 
 			// The Count check comes first so the indexing that follows can never go out of range.
 			if (message.Count >= 5 
-				&& message[0] == MidiConstants.SYSEX
+				&& message[0] == MidiConstants.STATUS_SYSTEM_EXCLUSIVE
 				&& message[1] == SysExId.ExtendedIdMarker
 				&& message[2] == SysExId.RenveVex[0]
 				&& message[3] == SysExId.RenveVex[1]

@@ -118,7 +118,7 @@ namespace SuperWingman.Utilities
          // Raw values above 15 report unlinked without reading LinkedChannels, although the
          // _unknown methods send every value below 32 here.
          if (chanInt > 15) return false;
-         return LinkedChannels[chanInt] != ChannelSettingsModel.LinkType.Linked_Off;
+         return LinkedChannels[chanInt] != ChannelSettingsModel.LinkType.None;
       }
 
       /// <summary>
@@ -193,7 +193,7 @@ namespace SuperWingman.Utilities
          int chanInt = (byte)chan;
          if (chanInt > 15) return false;
          // "Odd" means the first member of a pair, which has an even raw value (0, 2 and so on).
-         return (LinkedChannels[chanInt] != ChannelSettingsModel.LinkType.Linked_Off && chanInt % 2 == 0);
+         return (LinkedChannels[chanInt] != ChannelSettingsModel.LinkType.None && chanInt % 2 == 0);
       }
 
       /// <summary>
@@ -217,7 +217,7 @@ namespace SuperWingman.Utilities
          int chanInt = (byte)chan;
          if (chanInt > 15) return false;
          // "Even" means the second member of a pair, which has an odd raw value (1, 3 and so on).
-         return (LinkedChannels[chanInt] != ChannelSettingsModel.LinkType.Linked_Off && chanInt % 2 == 1);
+         return (LinkedChannels[chanInt] != ChannelSettingsModel.LinkType.None && chanInt % 2 == 1);
       }
 
       /// <summary>

@@ -272,7 +272,7 @@ namespace SuperWingman.ViewModels
             }
 
             // Default bus / channel Routings
-            for (var bus = TelneMex.Bus.L; bus <= TelneMex.Bus.Bus10; ++bus)
+            for (var bus = TelneMex.Bus.L; bus <= TelneMex.Bus._10; ++bus)
             {
                 // Covers every signal below BusL, treating each one as a channel source.
                 for (var sig= Models.EightSeriesSignals._1;sig< Models.EightSeriesSignals.BusL; ++sig)
@@ -281,7 +281,7 @@ namespace SuperWingman.ViewModels
                 }
             }
             // default bus and comreturn to bus routings
-            for (var destinationBus = TelneMex.Bus.L; destinationBus <= TelneMex.Bus.Bus10; ++destinationBus)
+            for (var destinationBus = TelneMex.Bus.L; destinationBus <= TelneMex.Bus._10; ++destinationBus)
             {
                 // Sources run up to HpR, but SetBusToBusRoute drops any source index at or past
                 // TotalBuses (14).
@@ -290,9 +290,9 @@ namespace SuperWingman.ViewModels
                     SetBusToBusRoute(sourceBus, destinationBus, false);
                 }
             }
-            for (var destinationBus = TelneMex.Bus.L; destinationBus <= TelneMex.Bus.Bus10; ++destinationBus)
+            for (var destinationBus = TelneMex.Bus.L; destinationBus <= TelneMex.Bus._10; ++destinationBus)
             {
-                for (var sourceCom = TelneMex.ComReturn.Com1; sourceCom <= TelneMex.ComReturn.Com8; ++sourceCom)
+                for (var sourceCom = TelneMex.ComReturn.Com1; sourceCom <= TelneMex.ComReturn.Ret6; ++sourceCom)
                 {
                     SetComReturnToBusRoute(sourceCom, destinationBus, false);
                 }
@@ -1286,7 +1286,7 @@ namespace SuperWingman.ViewModels
 
                 
 
-                if ((int)model == (int)ModelID._848)
+                if ((int)model == (int)ModelID.Scorpio)
                 {
                     _comReturnToAnalogRouting[i][1] = false;
                 }

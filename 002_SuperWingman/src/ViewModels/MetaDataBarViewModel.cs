@@ -352,9 +352,9 @@ namespace SuperWingman.ViewModels
             // list has no next take throws; the current take branch uses ?. instead.
             if (args.TakeHandle == _TakeList.Takes.NextTake.TakeHandle)
             {
-                // Only name, scene and region edits refresh the display; the same Take instance is
+                // Only name, scene and take number edits refresh the display; the same Take instance is
                 // kept, so PropertyChanged is raised by hand to make bindings re-read it.
-                if (args.TakeParameter == TakeParameters.Nam || args.TakeParameter == TakeParameters.Scene || args.TakeParameter == TakeParameters.Region)
+                if (args.TakeParameter == TakeParameters.FileName || args.TakeParameter == TakeParameters.SceneName || args.TakeParameter == TakeParameters.TakeNumber)
                 {
                     OnPropertyChanged(NextTakeProperty.PropertyName);
                 }
@@ -369,7 +369,7 @@ namespace SuperWingman.ViewModels
                     CurrentTake = _TakeList.Takes.CurrentTake;
                 }
 
-                if (args.TakeParameter == TakeParameters.Nam || args.TakeParameter == TakeParameters.Scene || args.TakeParameter == TakeParameters.Region)
+                if (args.TakeParameter == TakeParameters.FileName || args.TakeParameter == TakeParameters.SceneName || args.TakeParameter == TakeParameters.TakeNumber)
                 {
                     OnPropertyChanged(CurrentTakeProperty.PropertyName);
                 }

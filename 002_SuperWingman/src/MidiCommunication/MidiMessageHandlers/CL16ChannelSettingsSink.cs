@@ -29,7 +29,7 @@ namespace SuperWingman.MidiCommunication.MidiMessageHandlers
 		private void CheckComplete()
 		{
 			// Data collects across segments, so nothing is parsed until F7 arrives.
-			if (Data[Data.Count - 1] != MidiConstants.SYSEX_END)
+			if (Data[Data.Count - 1] != MidiConstants.STATUS_END_SYSEX)
 			{
 				// Not a complete message yet
 				return;

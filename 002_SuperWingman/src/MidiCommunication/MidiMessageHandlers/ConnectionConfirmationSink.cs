@@ -41,7 +41,7 @@ namespace SuperWingman.MidiCommunication.MidiMessageHandlers
 
 		private void CheckComplete()
 		{
-			if (Data[Data.Count - 1] != MidiConstants.SYSEX_END)
+			if (Data[Data.Count - 1] != MidiConstants.STATUS_END_SYSEX)
 			{
 				// Not a complete message yet
 				return;

@@ -14,7 +14,7 @@ namespace SuperWingman.MidiCommunication.MidiMessageHandlers
         protected override void OnDataAppended()
         {
            
-            if (Data[Data.Count - 1] != MidiConstants.SYSEX_END)
+            if (Data[Data.Count - 1] != MidiConstants.STATUS_END_SYSEX)
             {
                 // not done to parse
                 return;

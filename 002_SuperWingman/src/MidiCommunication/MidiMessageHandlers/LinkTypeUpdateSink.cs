@@ -1,5 +1,6 @@
 using System;
 using SuperWingman.Models;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
 
 namespace SuperWingman.MidiCommunication.MidiMessageHandlers
 {

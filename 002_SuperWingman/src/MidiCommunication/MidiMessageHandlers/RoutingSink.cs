@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using SuperWingman.Models;
 using SuperWingman.Models.DigitalOutputs;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
 
 namespace SuperWingman.MidiCommunication.MidiMessageHandlers
 {

@@ -192,11 +192,11 @@ namespace SuperWingman.Models.Buses
                 case ComReturn.Com2:
                     switch (model)
                     {
-                        case ModelID._820:
-                            // For example, Com1 on the _820 becomes "Rtn 1".
+                        case ModelID.Scorpio:
+                            // For example, Com1 on the Scorpio becomes "Rtn 1".
                             return comReturn.ToString().Replace("Com", "Rtn ");
-                        case ModelID._820_sx:
-                        case ModelID._821:
+                        case ModelID._888:
+                        case ModelID._833:
                             return "Rtn";
                         default:
                             break;
@@ -205,8 +205,8 @@ namespace SuperWingman.Models.Buses
                 case ComReturn.Ret1:
                     switch (model)
                     {
-                        case ModelID._820:
-                        case ModelID._820_sx:
+                        case ModelID.Scorpio:
+                        case ModelID._888:
                             return "A1";
                         case ModelID._833:
                             return "1";
@@ -217,8 +217,8 @@ namespace SuperWingman.Models.Buses
                 case ComReturn.Ret2:
                     switch (model)
                     {
-                        case ModelID._820:
-                        case ModelID._820_sx:
+                        case ModelID.Scorpio:
+                        case ModelID._888:
                             return "A2";
                         case ModelID._833:
                             return "2";

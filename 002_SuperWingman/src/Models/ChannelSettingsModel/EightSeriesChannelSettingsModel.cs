@@ -292,23 +292,23 @@ namespace SuperWingman.Models.ChannelSettingsModel
         {
             if (e.Command == MCUCommands.LeftArm)
             {
-                _armed[(int) EightSeriesSignals.LeftBus_asOutput_notUsedLive] = e.Pressed;
-                ArmStatusChange?.Invoke(this, new ChannelSettingsUpdateArg<bool>(EightSeriesSignals.LeftBus_asOutput_notUsedLive, SignalType.BusOrOutput_asActual, e.Pressed));
+                _armed[(int) EightSeriesSignals.BusL] = e.Pressed;
+                ArmStatusChange?.Invoke(this, new ChannelSettingsUpdateArg<bool>(EightSeriesSignals.BusL, SignalType.BusOrOutput_asActual, e.Pressed));
             }
             else if (e.Command == MCUCommands.RightArm)
             {
-                _armed[(int) EightSeriesSignals.RightBus_asOutput_notUsedLive] = e.Pressed;
-                ArmStatusChange?.Invoke(this, new ChannelSettingsUpdateArg<bool>(EightSeriesSignals.RightBus_asOutput_notUsedLive, SignalType.BusOrOutput_asActual, e.Pressed));
+                _armed[(int) EightSeriesSignals.BusR] = e.Pressed;
+                ArmStatusChange?.Invoke(this, new ChannelSettingsUpdateArg<bool>(EightSeriesSignals.BusR, SignalType.BusOrOutput_asActual, e.Pressed));
             }
             else if (e.Command == MCUCommands.BusOneArm)
             {
-                _armed[(int)EightSeriesSignals.BusOne_asBus_notUsedLive] = e.Pressed;
-                ArmStatusChange?.Invoke(this, new ChannelSettingsUpdateArg<bool>(EightSeriesSignals.BusOne_asBus_notUsedLive, SignalType.BusOrOutput_asActual, e.Pressed));
+                _armed[(int)EightSeriesSignals.Bus1] = e.Pressed;
+                ArmStatusChange?.Invoke(this, new ChannelSettingsUpdateArg<bool>(EightSeriesSignals.Bus1, SignalType.BusOrOutput_asActual, e.Pressed));
             }
             else if (e.Command == MCUCommands.BusTwoArm)
             {
-                _armed[(int)EightSeriesSignals.BusTwo_asBus_notUsedLive] = e.Pressed;
-                ArmStatusChange?.Invoke(this, new ChannelSettingsUpdateArg<bool>(EightSeriesSignals.BusTwo_asBus_notUsedLive, SignalType.BusOrOutput_asActual, e.Pressed));
+                _armed[(int)EightSeriesSignals.Bus2] = e.Pressed;
+                ArmStatusChange?.Invoke(this, new ChannelSettingsUpdateArg<bool>(EightSeriesSignals.Bus2, SignalType.BusOrOutput_asActual, e.Pressed));
             }
         }
 
@@ -429,7 +429,7 @@ namespace SuperWingman.Models.ChannelSettingsModel
         {
             // When the link drops, cached state is reset so the UI does not show values from a
             // device that is gone.
-            if (e.Status == ConnectionStatus.UnConnected || e.Status == ConnectionStatus.NoMidiConnections)
+            if (e.Status == ConnectionStatus.NotConnected || e.Status == ConnectionStatus.NoMidiConnections)
             {
                 SetToDefaults();
             }
@@ -493,7 +493,7 @@ namespace SuperWingman.Models.ChannelSettingsModel
             _mute[(byte)channel] = e.Pressed;
             // Direct device messages classify indexes below 32 as input strips and everything else
             // as buses.
-            var signalType = (byte)channel < 32 ? SignalType.InputStrip_asActual_notUsedLive : SignalType.Bus_NotOutput_NotReusable_asActual;
+            var signalType = (byte)channel < 32 ? SignalType.Channel_asActual : SignalType.BusOrOutput_asActual;
             MuteStatusChange(this, new ChannelSettingsUpdateArg<bool>(channel, signalType, e.Pressed));
         }
 
@@ -501,7 +501,7 @@ namespace SuperWingman.Models.ChannelSettingsModel
         {
             var channel = e.Channel;
             _onOff[(byte)channel] = e.Pressed;
-            var signalType = (byte)channel < 32 ? SignalType.InputStrip_asActual_notUsedLive : SignalType.Bus_NotOutput_NotReusable_asActual;
+            var signalType = (byte)channel < 32 ? SignalType.Channel_asActual : SignalType.BusOrOutput_asActual;
             OnOffStatusChange(this, new ChannelSettingsUpdateArg<bool>(channel, signalType, e.Pressed));
         }
 
@@ -509,7 +509,7 @@ namespace SuperWingman.Models.ChannelSettingsModel
         {
             var channel = e.Channel;
             _armed[(byte)channel] = e.Pressed;
-            var signalType = (byte)channel < 32 ? SignalType.InputStrip_asActual_notUsedLive : SignalType.Bus_NotOutput_NotReusable_asActual;
+            var signalType = (byte)channel < 32 ? SignalType.Channel_asActual : SignalType.BusOrOutput_asActual;
             ArmStatusChange(this, new ChannelSettingsUpdateArg<bool>(channel, signalType, e.Pressed));
         }
 
@@ -645,7 +645,7 @@ namespace SuperWingman.Models.ChannelSettingsModel
             {
                 var faderVal = chan.FaderValue;
                 var actualSlaveChannel = (EightSeriesSignals)((byte)chan.Channel + 1);
-                OnDeviceFaderUpdated(this, new ChannelEventArg(actualSlaveChannel, chan.SignalType, chan.Pressed, chan.MidiChannel, faderVal, chan.IsOutput, isLoopback: true));
+                OnDeviceFaderUpdated(this, new ChannelEventArg(actualSlaveChannel, chan.SignalType, chan.Pressed, chan.MidiChannel, faderVal, chan.IsOutput, isLocalUpdate: true));
             }
         }
 
@@ -666,7 +666,7 @@ namespace SuperWingman.Models.ChannelSettingsModel
             {
                 var faderVal = chan.FaderValue;
                 var actualSlaveChannel = (EightSeriesSignals)((byte)chan.Channel + 1);
-                TrimLevelChange?.Invoke(this, new ChannelEventArg(actualSlaveChannel, chan.SignalType, chan.Pressed, chan.MidiChannel, faderVal, false, isLoopback: true));
+                TrimLevelChange?.Invoke(this, new ChannelEventArg(actualSlaveChannel, chan.SignalType, chan.Pressed, chan.MidiChannel, faderVal, false, isLocalUpdate: true));
             }
         }
 

@@ -3,12 +3,12 @@ namespace SuperWingman.Models.Connection
     public static class ModelIDExtensions
     {
         /// <summary>
-        /// Relies on enum ordering: any ModelID at or below EIGHT_AND_TWENTY_EIGHT_SERIES_X counts
+        /// Relies on enum ordering: any ModelID at or below _833 counts
         /// as supported.
         /// </summary>
         public static bool IsSupported(this ModelID modelID)
         {
-            if (modelID <= ModelID.EIGHT_AND_TWENTY_EIGHT_SERIES_X)
+            if (modelID <= ModelID._833)
                 return true;
             return false;
         }

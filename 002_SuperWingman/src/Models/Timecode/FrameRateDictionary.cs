@@ -13,14 +13,14 @@ namespace SuperWingman.Models.Timecode
         static readonly Dictionary<SupportedFrameRates, FrameRateInfo> frDictionary =
             new Dictionary<SupportedFrameRates, FrameRateInfo>
         {
-            [SupportedFrameRates.FR_DF_NTSC] = new FrameRateInfo(false, 24, "23.98"),
-            [SupportedFrameRates.FR_DTOT2398] = new FrameRateInfo(false, 24, "24"),
-            [SupportedFrameRates.FR_FILM] = new FrameRateInfo(false, 25, "25"),
-            [SupportedFrameRates.FR_SDNTSC] = new FrameRateInfo(false, 30, "29.97ND"),
-            [SupportedFrameRates.FR_MVNTSC] = new FrameRateInfo(true, 30, "29.97DF"),
-            [SupportedFrameRates.FR_NTSCND] = new FrameRateInfo(false, 30, "30ND"),
-            [SupportedFrameRates.FR_NTSCDF] = new FrameRateInfo(true, 30, "30DF"),
-            [SupportedFrameRates.FR_INVALID] = new FrameRateInfo(false, 30, "----"), // Invalid is a catch-all, to be used by FrameRateDictionary in place of a missing non-INVALID entry.
+            [SupportedFrameRates._23976] = new FrameRateInfo(false, 24, "23.98"),
+            [SupportedFrameRates._24] = new FrameRateInfo(false, 24, "24"),
+            [SupportedFrameRates._25] = new FrameRateInfo(false, 25, "25"),
+            [SupportedFrameRates._2997] = new FrameRateInfo(false, 30, "29.97ND"),
+            [SupportedFrameRates._2997Df] = new FrameRateInfo(true, 30, "29.97DF"),
+            [SupportedFrameRates._30] = new FrameRateInfo(false, 30, "30ND"),
+            [SupportedFrameRates._30Df] = new FrameRateInfo(true, 30, "30DF"),
+            [SupportedFrameRates.Invalid] = new FrameRateInfo(false, 30, "----"), // Invalid is a catch-all, to be used by FrameRateDictionary in place of a missing non-INVALID entry.
         };
 
         /// <summary>
@@ -35,7 +35,7 @@ namespace SuperWingman.Models.Timecode
             }
             catch (KeyNotFoundException)
             {
-                return frDictionary[SupportedFrameRates.FR_INVALID];
+                return frDictionary[SupportedFrameRates.Invalid];
             }
         }
     }

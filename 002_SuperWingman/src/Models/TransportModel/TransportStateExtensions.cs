@@ -21,9 +21,9 @@ namespace SuperWingman.Models.TransportModel
 
         public static bool IsPlayingOrPaused(this TransportState state)
         {
-            // Relies on enum ordering: every state from PlayPending through ClipPlaying counts, so
+            // Relies on enum ordering: every state from PlayPending through ShuttleF16x counts, so
             // reordering TransportState changes this result.
-            return (state >= TransportState.PlayPending && state <= TransportState.ClipPlaying);
+            return (state >= TransportState.PlayPending && state <= TransportState.ShuttleF16x);
         }
 
         public static bool IsRecording(this TransportState state)
@@ -33,9 +33,9 @@ namespace SuperWingman.Models.TransportModel
 
         public static bool IsFastForwardOrRewind(this TransportState state)
         {
-            // Range check over the enum order from PlayFR to PlayFF, so it depends on those values
+            // Range check over the enum order from PlayFor to PlayFR, so it depends on those values
             // staying contiguous.
-            return (state >= TransportState.PlayFR && state <= TransportState.PlayFF);
+            return (state >= TransportState.PlayFor && state <= TransportState.PlayFR);
         }
 
         public static bool IsFastForward(this TransportState state)
@@ -50,14 +50,14 @@ namespace SuperWingman.Models.TransportModel
 
         public static bool IsShuttleRewindState(this TransportState state)
         {
-            // Includes ShuttleX at the top of the rewind shuttle range; both range tests depend on
+            // Includes ShuttleR1x8 at the top of the rewind shuttle range; both range tests depend on
             // the enum order.
-            return (state >= TransportState.Shuttle5r && state <= TransportState.ShuttleX);
+            return (state >= TransportState.ShuttleR16x && state <= TransportState.ShuttleR1x8);
         }
 
         public static bool IsShuttleFFState(this TransportState state)
         {
-            return (state >= TransportState.Shuttle1 && state <= TransportState.Shuttle5);
+            return (state >= TransportState.ShuttleF1x8 && state <= TransportState.ShuttleF16x);
         }
 
         /// <summary>

@@ -159,7 +159,7 @@ namespace SuperWingman.ViewModels.Routing
                 // GroupFromY must be set before FromGroup. Otherwise the cast uses the old or
                 // default value. For example, with GroupFromY = 3 and the group Bus, FromBus
                 // becomes (Bus)3.
-                if (value == RoutingGroups.Input)
+                if (value == RoutingGroups.Channel)
                 {
                     FromChannel = (EightSeriesSignals)GroupFromY;
                 }

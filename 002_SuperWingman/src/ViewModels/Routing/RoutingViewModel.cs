@@ -247,7 +247,7 @@ namespace SuperWingman.ViewModels.Routing
                     if( index < ToBuses?.RoutingElements?.Count )
                         ToBuses.RoutingElements[index].BackgroundColor = GetBackgroundColorForState(e.Channel);
                 }
-                else if( (int)e.Channel >= (int)EightSeriesSignals.OutL && (int)e.Channel <= (int)EightSeriesSignals.Out12 )
+                else if( (int)e.Channel >= (int)EightSeriesSignals.OutL && (int)e.Channel <= (int)EightSeriesSignals.X10 )
                 {
                     // analog out channels
                     int index = (int)e.Channel - (int)EightSeriesSignals.OutL;
@@ -447,7 +447,7 @@ namespace SuperWingman.ViewModels.Routing
                     });
             }
 
-            for( var analog = EightSeriesSignals.OutL; analog <= EightSeriesSignals.Out12; analog++ )
+            for( var analog = EightSeriesSignals.OutL; analog <= EightSeriesSignals.X10; analog++ )
             {
                 toAnalogOutGroup.RoutingElements.Add(
                     new RoutingElementViewModel(null)

@@ -79,9 +79,9 @@ namespace SuperWingman.Views.MetaDataBar
 
                 // TwoWay bindings write typed text into the take as the user edits. The unfocus
                 // handlers are what raise TakeParameterUpdated for the change.
-                CurrentTakeDisplay.SceneFieldProp.SetBinding(Entry.TextProperty, $"{nameof(MetaDataBarViewModel.CurrentTake)}.{nameof (TakeInfo.SceneName)}", BindingMode.TwoWay);
-                CurrentTakeDisplay.TakeFieldProp.SetBinding(Entry.TextProperty, $"{nameof(MetaDataBarViewModel.CurrentTake)}.{nameof (TakeInfo.TakeNumber)}", BindingMode.TwoWay);
-                CurrentTakeDisplay.NotesFieldProp.SetBinding(Entry.TextProperty, $"{nameof(MetaDataBarViewModel.CurrentTake)}.{nameof (TakeInfo.Notes)}", BindingMode.TwoWay);
+                CurrentTakeDisplay.SceneFieldProp.SetBinding(Entry.TextProperty, $"{nameof(MetaDataBarViewModel.CurrentTake)}.{nameof (Take.SceneName)}", BindingMode.TwoWay);
+                CurrentTakeDisplay.TakeFieldProp.SetBinding(Entry.TextProperty, $"{nameof(MetaDataBarViewModel.CurrentTake)}.{nameof (Take.TakeNumber)}", BindingMode.TwoWay);
+                CurrentTakeDisplay.NotesFieldProp.SetBinding(Entry.TextProperty, $"{nameof(MetaDataBarViewModel.CurrentTake)}.{nameof (Take.Notes)}", BindingMode.TwoWay);
 
                 // IsEnabled uses the default mode and only follows the view model's editable
                 // flags.
@@ -89,9 +89,9 @@ namespace SuperWingman.Views.MetaDataBar
                 CurrentTakeDisplay.TakeFieldProp.SetBinding(Entry.IsEnabledProperty, $"{nameof(MetaDataBarViewModel.CurrentTakeEditable)}");
                 CurrentTakeDisplay.NotesFieldProp.SetBinding(Entry.IsEnabledProperty, $"{nameof(MetaDataBarViewModel.CurrentTakeEditable)}");
 
-                NextTakeDisplay.SceneFieldProp.SetBinding(Entry.TextProperty, $"{nameof(MetaDataBarViewModel.NextTake)}.{nameof (TakeInfo.SceneName)}", BindingMode.TwoWay);
-                NextTakeDisplay.TakeFieldProp.SetBinding(Entry.TextProperty, $"{nameof(MetaDataBarViewModel.NextTake)}.{nameof (TakeInfo.TakeNumber)}", BindingMode.TwoWay);
-                NextTakeDisplay.NotesFieldProp.SetBinding(Entry.TextProperty, $"{nameof(MetaDataBarViewModel.NextTake)}.{nameof (TakeInfo.Notes)}", BindingMode.TwoWay);
+                NextTakeDisplay.SceneFieldProp.SetBinding(Entry.TextProperty, $"{nameof(MetaDataBarViewModel.NextTake)}.{nameof (Take.SceneName)}", BindingMode.TwoWay);
+                NextTakeDisplay.TakeFieldProp.SetBinding(Entry.TextProperty, $"{nameof(MetaDataBarViewModel.NextTake)}.{nameof (Take.TakeNumber)}", BindingMode.TwoWay);
+                NextTakeDisplay.NotesFieldProp.SetBinding(Entry.TextProperty, $"{nameof(MetaDataBarViewModel.NextTake)}.{nameof (Take.Notes)}", BindingMode.TwoWay);
 
                 NextTakeDisplay.SceneFieldProp.SetBinding(Entry.IsEnabledProperty, $"{nameof(MetaDataBarViewModel.NextTakeEditable)}");
                 NextTakeDisplay.TakeFieldProp.SetBinding(Entry.IsEnabledProperty, $"{nameof(MetaDataBarViewModel.NextTakeEditable)}");

@@ -164,12 +164,12 @@ namespace SuperWingman.Views.Meters
             {
                 // If it's a pressed state, emit mute = true event
                 if (ChannelOn)
-                    MuteStatusChangedFromApp.Invoke(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, btnStatus: true));
+                    MuteStatusChangedFromApp.Invoke(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, pressed: true));
             }
             else
             {
                 // Throws if no handler is attached to ChannelEditRequested.
-                ChannelEditRequested.Invoke(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, btnStatus: true));
+                ChannelEditRequested.Invoke(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, pressed: true));
             }
         }
 
@@ -180,15 +180,15 @@ namespace SuperWingman.Views.Meters
             // Release mirrors the press condition, so mute is only cleared for channels that are
             // on.
             if (MuteEnabled && ChannelOn)
-                MuteStatusChangedFromApp.Invoke(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, btnStatus: false));
+                MuteStatusChangedFromApp.Invoke(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, pressed: false));
         }
 
         public void ArmReleased(object sender, EventArgs args)
         {
-            // Release sends btnStatus false so a momentary arm press is undone; it fires even when
+            // Release sends pressed false so a momentary arm press is undone; it fires even when
             // the press was refused as unrecordable.
             if (ArmEnabled && ChannelOn)
-                ArmStatusChangedFromApp.Invoke(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, btnStatus: false));
+                ArmStatusChangedFromApp.Invoke(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, pressed: false));
         }
 
         public void ArmPressed(object sender, EventArgs args)
@@ -202,7 +202,7 @@ namespace SuperWingman.Views.Meters
                     ShowCantArmAlert?.Invoke(this, new EventArgs());
                     return;
                 }
-                ArmStatusChangedFromApp.Invoke(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, btnStatus: true));
+                ArmStatusChangedFromApp.Invoke(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, pressed: true));
             }
         }
 
@@ -221,7 +221,7 @@ namespace SuperWingman.Views.Meters
         {
             // Passes the raw fader value from the meter as the level; a subscriber to
             // FaderLevelChangedFromApp must exist or this throws.
-            FaderLevelChangedFromApp.Invoke(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, level: value));
+            FaderLevelChangedFromApp.Invoke(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, false, faderValue: value));
         }
 
         public void ChangeFaderReadout(object sender, string value)

@@ -318,12 +318,12 @@ namespace SuperWingman.Views.Meters
             {
                 if (ChannelOn == true)
                 {
-                    MuteStatusChangedFromApp(this, new ChannelSettingsModel.ChannelEventArg(Channel));
+                    MuteStatusChangedFromApp(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, true));
                 }
             }
             else
             {
-                ChannelEditRequested(this, new ChannelSettingsModel.ChannelEventArg(Channel));
+                ChannelEditRequested(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, true));
             }
         }
 

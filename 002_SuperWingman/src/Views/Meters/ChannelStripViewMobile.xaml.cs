@@ -87,12 +87,12 @@ namespace SuperWingman.Views.Meters
 
         private void Meter_SwipedDown(object sender, SwipedEventArgs e)
         {
-            SwipedDown?.Invoke(this, new SwipedEventArgs(gestureId: null, swipeDirection: SwipeDirection.Down));
+            SwipedDown?.Invoke(this, new SwipedEventArgs(null, SwipeDirection.Down));
         }
 
         private void Meter_SwipedUp(object sender, SwipedEventArgs e)
         {
-            SwipedUp?.Invoke(this, new SwipedEventArgs(gestureId: null, swipeDirection: SwipeDirection.Up));
+            SwipedUp?.Invoke(this, new SwipedEventArgs(null, SwipeDirection.Up));
         }
 
         public bool ArmEnabled { get; set; } = true;

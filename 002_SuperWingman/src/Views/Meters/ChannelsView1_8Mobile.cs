@@ -442,7 +442,7 @@ namespace SuperWingman.Views.Meters
                         foreach (ChannelStripViewMobile view in ChannelsGrid.Children)
                         {
                             view.FaderUpdated(0, false);
-                            view.RevertFaderReadout();
+                            view.RevertFaderReadout(null, EventArgs.Empty);
                             view.TrackName = view.ChannelName;
                         }
                     });
@@ -461,7 +461,7 @@ namespace SuperWingman.Views.Meters
                     {
                         foreach (ChannelStripViewMobile strip in ChannelsGrid.Children)
                         {
-                            strip.FaderUpdated(0);
+                            strip.FaderUpdated(0, false);
                             strip.ChangeFaderReadout(null, "Track Name");
                         }
                     });

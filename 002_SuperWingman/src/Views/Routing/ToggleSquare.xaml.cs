@@ -73,7 +73,7 @@ namespace SuperWingman.Views.Routing
             // runs.
             MainThread.BeginInvokeOnMainThread(() =>
             {
-                if (_viewModel.RoutingValue == RoutingValues.NotRouted)
+                if (_viewModel.RoutingValue == RoutingValues.Unrouted)
                 {
                     ToggleSquareFrame.BackgroundColor = Art.NotRoutedColor;
                 }

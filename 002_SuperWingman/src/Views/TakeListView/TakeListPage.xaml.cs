@@ -9,6 +9,7 @@ using SuperWingman.Utilities;
 using SuperWingman.Models;
 using SuperWingman.Models.TakeListModel;
 using static SuperWingman.Models.TransportModel.TransportStateExtensions;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
 
 namespace SuperWingman.Views.TakeListView
 {
@@ -57,7 +58,7 @@ namespace SuperWingman.Views.TakeListView
 			TakeListStatus state = _TakeVM.TakeListState;
 			switch (state)
 			{
-				case TakeListStatus.Connecting:
+				case TakeListStatus.Loading:
 					Device.BeginInvokeOnMainThread(() => { 
 						TakeListLoadingInd.IsRunning = true;
 					});

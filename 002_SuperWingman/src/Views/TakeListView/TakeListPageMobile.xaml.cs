@@ -9,6 +9,8 @@ using SuperWingman.Utilities;
 using SuperWingman.Graphics;
 using SuperWingman.CustomControls;
 using SuperWingman.Models.TakeListModel;
+using ChannelSettingsModel = SuperWingman.Models.ChannelSettingsModel;
+using TakeListModel = SuperWingman.Models.TakeListModel;
 
 namespace SuperWingman.Views.TakeListView
 {
