@@ -120,16 +120,14 @@ namespace SuperWingman.Utilities
                     Bank = Bank.Plugin888;
                     MeterGroup = MeterGroup.Chan13_20;
                     break;
-                // The 17-24 tab uses the same bank and meter group as the 1-8 tab, so bank
-                // channels map to 1-8 here.
                 case _17_24:
                     BusesOrOuts = Views.Buses.BusesViewType.None;
-                    Bank = Bank._1;
-                    MeterGroup = MeterGroup.Chan1_8;
+                    Bank = Bank._3;
+                    MeterGroup = MeterGroup.Chan17_24;
                     break;
                 case _25_32:
                     BusesOrOuts = Views.Buses.BusesViewType.None;
-                    Bank = Bank._3;
+                    Bank = Bank._4;
                     MeterGroup = MeterGroup.Chan25_32;
                     break;
                 case _1_16:
