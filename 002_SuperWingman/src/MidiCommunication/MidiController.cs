@@ -510,6 +510,9 @@ namespace SuperWingman.MidiCommunication
 
 		internal void BeginIdentifyBLEDevice(EightSeriesMidiDeviceInfo dev)
 		{
+			dev.AttemptingConnection = true;
+            DoOnConnect = HandleConnectionState.Identify;
+            access.OpenBLEMidiDevice(BTMidi.BTAdapter, dev.BLEDevice);
         }
 
         private void DoIdentifyMidi()

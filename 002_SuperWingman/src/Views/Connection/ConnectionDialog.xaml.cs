@@ -38,6 +38,7 @@ namespace SuperWingman.Views.Connection
 
             MidiDeviceSelected += _ViewModel.OnMidiDeviceSelected; //user selecting device to connect
             IdentifyDevice += _ViewModel.OnIdentifyDevice;
+            USBPressed += _ViewModel.OnConnectUSB;
 
             // Pull-to-refresh re-enables the list, so it also releases a list locked by an earlier
             // connect or identify press.
