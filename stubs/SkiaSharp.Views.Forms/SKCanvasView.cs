@@ -1,5 +1,6 @@
 // Stand-in for the renderer side of SkiaSharp.Views.Forms: an SKCanvasView whose InvalidateSurface
-// paints through a real SkiaSharp raster surface of the view's size, and whose Touch the host raises.
+// paints, on the main thread's next pass, through a real SkiaSharp raster surface of the view's size in
+// pixels, and whose Touch the host raises (locations in pixels, as on a device).
 using System;
 using SkiaSharp;
 using Xamarin.Forms;
@@ -52,12 +53,27 @@ namespace SkiaSharp.Views.Forms
             SizeChanged += (s, e) => InvalidateSurface();
         }
 
-        /// <summary>Paints the view now on a raster surface of its current size.</summary>
+        bool _paintPending;
+
+        /// <summary>
+        /// Asks for a repaint: as on a device, the view paints on the main thread's next pass, once,
+        /// at its size then in pixels (the screen's scaling factor).
+        /// </summary>
         public void InvalidateSurface()
         {
-            var width = (int)Math.Ceiling(Width);
-            var height = (int)Math.Ceiling(Height);
-            if (width <= 0 || height <= 0 || PaintSurface == null)
+            if (_paintPending)
+                return;
+            _paintPending = true;
+            Device.BeginInvokeOnMainThread(Paint);
+        }
+
+        void Paint()
+        {
+            _paintPending = false;
+            var scale = Device.Info?.ScalingFactor ?? 1;
+            var width = (int)Math.Ceiling(Width * scale);
+            var height = (int)Math.Ceiling(Height * scale);
+            if (width <= 0 || height <= 0 || !IsVisible || PaintSurface == null)
                 return;
             var info = new SKImageInfo(width, height);
             using (var surface = SKSurface.Create(info))
