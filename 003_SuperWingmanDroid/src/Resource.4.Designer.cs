@@ -3,12 +3,27 @@
 namespace SuperWingman.Droid {
     
     
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.2.120")]
     public partial class Resource {
         
         public partial class Styleable {
             
             private Styleable() {
+            }
+        }
+        
+        public partial class Layout {
+            
+            // aapt resource value: 0x7F0C0000
+            public const int Tabbar = 2131492864;
+            
+            // aapt resource value: 0x7F0C0001
+            public const int Toolbar = 2131492865;
+            
+            static Layout() {
+                global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+            }
+            
+            private Layout() {
             }
         }
         

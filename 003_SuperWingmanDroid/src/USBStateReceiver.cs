@@ -27,36 +27,36 @@ namespace SuperWingman.Droid
             bool isAudioSourceEnabled = intent.GetBooleanExtra("audio_source", false);
             String accessory = intent.GetStringExtra("accessory");
 
-            USBState usbState = USBState.Disconnected;
+            USBState usbState = USBState.NoConnection;
 
             // When the "connected" extra is false the state becomes PowerOnly and is sent even if
             // it is already PowerOnly, because this path skips the duplicate check.
             if (!adb)
             {
-                this.CurrentState = USBState.PowerOnly;
+                this.CurrentState = USBState.charge;
                 return;
             }
             // The order sets the priority when several functions are on at once: MIDI, then MTP,
             // PTP, audio source. Connected with none of them falls through to USBaccessPoint.
             if (isUsbMidiEnabled)
             {
-                usbState = USBState.Ready;
+                usbState = USBState.midi;
             }
             else if (isMtpEnabled)
             {
-                usbState = USBState.MTP;
+                usbState = USBState.mtp;
             }
             else if (isPtpEnabled)
             {
-                usbState = USBState.PTP;
+                usbState = USBState.ptp;
             }
             else if (isAudioSourceEnabled)
             {
-                usbState = USBState.AudioSource;
+                usbState = USBState.Audio;
             }
             else
             {
-                usbState = USBState.USBaccessPoint;
+                usbState = USBState.other;
             }
 
             // Repeated broadcasts with the same state send no new message.
@@ -69,7 +69,7 @@ namespace SuperWingman.Droid
             this.CurrentState = usbState;
         }
 
-        private USBState _CurrentState = USBState.Disconnected;
+        private USBState _CurrentState = USBState.NoConnection;
         /// <summary>
         /// Every assignment sends the state name as a string, so the setter should run only on a
         /// real change.

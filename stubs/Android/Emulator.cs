@@ -61,7 +61,13 @@ namespace Android
         public static HashSet<string> GrantedPermissions { get; } = new HashSet<string>();
         static readonly HashSet<string> DeniedOnce = new HashSet<string>();
         static readonly List<Activity> Stack = new List<Activity>();
-        static readonly List<(Context context, BroadcastReceiver receiver, IntentFilter filter)> Receivers = new List<(Context, BroadcastReceiver, IntentFilter)>();
+        sealed class Registration
+        {
+            public Context Context;
+            public BroadcastReceiver Receiver;
+            public IntentFilter Filter;
+        }
+        static readonly List<Registration> Receivers = new List<Registration>();
         static readonly Dictionary<string, Intent> Sticky = new Dictionary<string, Intent>();
         static readonly List<AlertDialog> ShowingDialogs = new List<AlertDialog>();
         static readonly List<string> PrintedDialogLines = new List<string>();
@@ -113,10 +119,10 @@ namespace Android
             Looper.Invoke(() => ApplicationContext = new Android.App.Application());
         }
 
-        /// <summary>The user opens the app from the launcher: the MainLauncher activity starts.</summary>
-        public static void Launch()
+        /// <summary>The user opens the app from the launcher: the app's MainLauncher activity starts.</summary>
+        public static void Launch(Assembly app)
         {
-            var type = AppDomain.CurrentDomain.GetAssemblies().SelectMany(SafeTypes)
+            var type = SafeTypes(app)
                 .FirstOrDefault(t => typeof(Activity).IsAssignableFrom(t) && t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
             if (type == null)
                 throw new InvalidOperationException("No activity has MainLauncher = true");
@@ -289,15 +295,16 @@ namespace Android
         internal static Intent RegisterReceiver(Context context, BroadcastReceiver receiver, IntentFilter filter)
         {
             Intent sticky = null;
+            var registration = new Registration { Context = context, Receiver = receiver, Filter = filter };
             lock (Receivers)
             {
-                Receivers.Add((context, receiver, filter));
+                Receivers.Add(registration);
                 foreach (var action in filter.Actions)
                     if (Sticky.TryGetValue(action, out var intent))
                         sticky = intent;
             }
             if (sticky != null && receiver != null)
-                Looper.Post(() => Deliver(context, receiver, sticky));
+                Looper.Post(() => Deliver(registration, sticky));
             return sticky;
         }
 
@@ -305,7 +312,7 @@ namespace Android
         {
             lock (Receivers)
             {
-                if (Receivers.RemoveAll(r => r.receiver == receiver) == 0)
+                if (Receivers.RemoveAll(r => r.Receiver == receiver) == 0)
                     throw new ArgumentException("Receiver not registered: " + receiver);
             }
         }
@@ -314,23 +321,24 @@ namespace Android
         /// also kept for receivers registered later.</summary>
         public static void SendBroadcast(Intent intent, bool sticky = false)
         {
-            List<(Context context, BroadcastReceiver receiver, IntentFilter filter)> targets;
+            List<Registration> targets;
             lock (Receivers)
             {
                 if (sticky)
                     Sticky[intent.Action] = intent;
-                targets = Receivers.Where(r => r.filter.Actions.Contains(intent.Action)).ToList();
+                targets = Receivers.Where(r => r.Filter.Actions.Contains(intent.Action)).ToList();
             }
             foreach (var r in targets)
-                Looper.Post(() => Deliver(r.context, r.receiver, intent));
+                Looper.Post(() => Deliver(r, intent));
         }
 
-        static void Deliver(Context context, BroadcastReceiver receiver, Intent intent)
+        /// <summary>A receiver unregistered before its turn comes gets nothing.</summary>
+        static void Deliver(Registration registration, Intent intent)
         {
             lock (Receivers)
-                if (!Receivers.Any(r => r.receiver == receiver))
+                if (!Receivers.Contains(registration))
                     return;
-            receiver.OnReceive(context, intent);
+            registration.Receiver.OnReceive(registration.Context, intent);
         }
 
         // ---- Dialogs ----

@@ -3,6 +3,7 @@ using Android.Graphics.Drawables;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(DatePicker), typeof(SuperWingman.Droid.CustomRenderers.DatePickerRender_Droid))]
 namespace SuperWingman.Droid.CustomRenderers
 {
     public class DatePickerRender_Droid : DatePickerRenderer

@@ -8,6 +8,7 @@ using SuperWingman.CustomControls;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(Editor), typeof(SuperWingman.Droid.CustomRenderers.EditorExtRenderer_Droid))]
 namespace SuperWingman.Droid.CustomRenderers
 {
     public class EditorExtRenderer_Droid : EditorRenderer

@@ -5,6 +5,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using View = Android.Views.View;
 
+[assembly: ExportRenderer(typeof(Entry), typeof(SuperWingman.Droid.CustomRenderers.EntryExtRenderer_Droid))]
 namespace SuperWingman.Droid.CustomRenderers
 {
     public class EntryExtRenderer_Droid : EntryRenderer

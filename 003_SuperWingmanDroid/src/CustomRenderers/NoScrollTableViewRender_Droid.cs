@@ -4,6 +4,7 @@ using SuperWingman.CustomControls;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(NoScrollTableView), typeof(SuperWingman.Droid.CustomRenderers.NoScrollTableViewRender_Droid))]
 namespace SuperWingman.Droid.CustomRenderers
 {
     /// <summary>

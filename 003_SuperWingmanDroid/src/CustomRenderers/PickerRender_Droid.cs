@@ -4,6 +4,7 @@ using SuperWingman.CustomControls;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(Picker), typeof(SuperWingman.Droid.CustomRenderers.PickerRender_Droid))]
 namespace SuperWingman.Droid.CustomRenderers
 {
     public class PickerRender_Droid : PickerRenderer

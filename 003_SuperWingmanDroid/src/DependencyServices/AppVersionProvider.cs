@@ -2,6 +2,7 @@ using SuperWingman.Utilities;
 using Android.Content;
 using Android.Content.PM;
 
+[assembly: Xamarin.Forms.Dependency(typeof(SuperWingman.Droid.DependencyServices.AppVersionProvider))]
 namespace SuperWingman.Droid.DependencyServices
 {
     public class AppVersionProvider : IAppVersionProvider

@@ -1,6 +1,7 @@
 using SuperWingman.Bluetooth;
 using BluetoothLE.Core;
 
+[assembly: Xamarin.Forms.Dependency(typeof(SuperWingman.Droid.DependencyServices.BLEAdapter))]
 namespace SuperWingman.Droid.DependencyServices
 {
     public class BLEAdapter : IBLEAdapter

@@ -4,6 +4,7 @@ using Android.Content;
 using Android.Views.InputMethods;
 using Xamarin.Forms;
 
+[assembly: Dependency(typeof(SuperWingman.Droid.DependencyServices.DroidKeyboardHelper))]
 namespace SuperWingman.Droid.DependencyServices
 {
     public class DroidKeyboardHelper : IKeyboardHelper

@@ -5,6 +5,7 @@ using Android.App;
 using Android.Content;
 using Android.Views;
 
+[assembly: Dependency(typeof(SuperWingman.Droid.DependencyServices.UIAlertProvider))]
 namespace SuperWingman.Droid.DependencyServices
 {
     /// <summary>

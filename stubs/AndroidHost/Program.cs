@@ -1,0 +1,37 @@
+// The start: `dotnet run --project stubs/AndroidHost [-- --phone]`, then type commands (see Host).
+using System;
+using System.Linq;
+
+namespace AndroidHost
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var options = new HostOptions { Phone = args.Contains("--phone"), Echo = true };
+            for (int i = 0; i + 1 < args.Length; i++)
+            {
+                if (args[i] == "--sdk")
+                    options.SdkInt = int.Parse(args[i + 1]);
+                else if (args[i] == "--data")
+                    options.DataDirectory = args[i + 1];
+            }
+            if (args.Contains("--deny-permissions"))
+                options.GrantPermissions = false;
+            // TODO(EightSeriesUnit): add the unit stand-in here once stubs/EightSeriesUnit lands, e.g.
+            // options.Units.Add(new EightSeriesUnit(...)); it is switched on (BluetoothLE.Core.Radio.SwitchOn)
+            // as an IPeripheral and plugged by "usb on" as a Commons.Music.Midi.IUsbMidiDevice.
+
+            using var host = Host.Start(options);
+            Console.WriteLine("ready: tap NAME | set NAME VALUE | drag NAME Y1 Y2 | show [NAME] | dialog BUTTON | pause | resume | usb on|off | wait [S] | quit");
+            string line;
+            while (host.IsRunning && (line = Console.ReadLine()) != null)
+            {
+                if (line.Trim() == "quit")
+                    break;
+                host.Run(line);
+            }
+            return host.IsRunning ? 0 : 1;
+        }
+    }
+}
