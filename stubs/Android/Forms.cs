@@ -68,7 +68,7 @@ namespace Xamarin.Forms
                 if (name.Name.StartsWith("System") || name.Name.StartsWith("Microsoft") || name.Name == "netstandard")
                     continue;
                 try { LoadReferences(Assembly.Load(name), seen); }
-                catch (FileNotFoundException) { }
+                catch (Exception) { }
             }
         }
 

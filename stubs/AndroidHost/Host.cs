@@ -57,6 +57,8 @@ namespace AndroidHost
         /// <summary>Everything printed since the start.</summary>
         public string Output { get { lock (_output) return _output.ToString(); } }
         public bool IsRunning => Emulator.Looper?.IsAlive == true;
+        /// <summary>The exception that ended the app ("FATAL EXCEPTION: main"), if one did.</summary>
+        public Exception Crash => Emulator.Looper?.Crash;
 
         /// <summary>Boots the stand-in device, switches on the units and launches the app; returns when its main page shows.</summary>
         public static Host Start(HostOptions options = null)
@@ -227,6 +229,8 @@ namespace AndroidHost
                 ?? Ancestors(target).FirstOrDefault(a => Tappable(a) || IsListRow(a));
             if (tappable == null)
                 throw new InvalidOperationException("nothing to tap at " + Describe(target));
+            if (tappable is VisualElement visual && !visual.IsEnabled)
+                throw new InvalidOperationException(Describe(tappable) + " is disabled");
             Print("tap: " + Describe(tappable) + (tappable == target ? "" : " (at " + Describe(target) + ")"));
             switch (tappable)
             {
@@ -499,18 +503,15 @@ namespace AndroidHost
         /// <summary>Waits until something printed since the start contains the text.</summary>
         public bool WaitForOutput(string text, TimeSpan timeout) => WaitFor(() => Output.Contains(text), timeout);
 
-        /// <summary>Waits until the UI thread has had nothing to do for a moment (at most two seconds).</summary>
-        public void Settle(int quietMs = 100)
+        /// <summary>Lets what a command set off on the UI thread run: everything posted meanwhile, a few rounds over.
+        /// (Answers that come back later from other threads, such as a unit's, are for WaitFor.)</summary>
+        public void Settle()
         {
-            var until = DateTime.UtcNow.AddSeconds(2);
-            var quietSince = DateTime.UtcNow;
-            while (IsRunning && DateTime.UtcNow < until)
+            for (int round = 0; round < 3 && IsRunning; round++)
             {
-                if (!Emulator.Looper.IsIdle)
-                    quietSince = DateTime.UtcNow;
-                else if ((DateTime.UtcNow - quietSince).TotalMilliseconds >= quietMs)
-                    return;
-                Thread.Sleep(5);
+                try { OnUi(() => { }); }
+                catch (InvalidOperationException) { return; }
+                Thread.Sleep(30);
             }
         }
 

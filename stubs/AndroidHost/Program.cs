@@ -29,6 +29,7 @@ namespace AndroidHost
             {
                 if (line.Trim() == "quit")
                     break;
+                host.Print("> " + line);
                 host.Run(line);
             }
             return host.IsRunning ? 0 : 1;
