@@ -18,9 +18,9 @@ namespace AndroidHost
             }
             if (args.Contains("--deny-permissions"))
                 options.GrantPermissions = false;
-            // TODO(EightSeriesUnit): add the unit stand-in here once stubs/EightSeriesUnit lands, e.g.
-            // options.Units.Add(new EightSeriesUnit(...)); it is switched on (BluetoothLE.Core.Radio.SwitchOn)
-            // as an IPeripheral and plugged by "usb on" as a Commons.Music.Midi.IUsbMidiDevice.
+            // One unit stand-in, switched on (in BLE range) from the start and plugged by "usb on".
+            if (!args.Contains("--no-unit"))
+                options.Units.Add(new EightSeries.Unit.EightSeriesUnit());
 
             using var host = Host.Start(options);
             Console.WriteLine("ready: tap NAME | set NAME VALUE | drag NAME Y1 Y2 | show [NAME] | dialog BUTTON | pause | resume | usb on|off | wait [S] | quit");
