@@ -32,6 +32,8 @@ namespace AndroidHost
         public string DataDirectory { get; set; }
         /// <summary>Copy everything printed to the console as it is printed.</summary>
         public bool Echo { get; set; }
+        /// <summary>Screen density (px per dp); Android's are about 2 on tablets and 2.6 or more on phones.</summary>
+        public double? Density { get; set; }
         /// <summary>The unit stand-ins: each IPeripheral is switched on, each IUsbMidiDevice is plugged by "usb on".</summary>
         public List<object> Units { get; } = new List<object>();
         public TimeSpan StartTimeout { get; set; } = TimeSpan.FromSeconds(30);
@@ -77,6 +79,7 @@ namespace AndroidHost
             Emulator.IsTablet = !Options.Phone;
             (Emulator.ScreenWidth, Emulator.ScreenHeight) = Options.Phone ? (412, 892) : (1280, 800);
             Emulator.DeviceName = Options.Phone ? "Android phone" : "Android tablet";
+            Emulator.Density = Options.Density ?? (Options.Phone ? 2.625 : 2.0);
             Emulator.SdkInt = Options.SdkInt;
             Emulator.GrantPermissions = Options.GrantPermissions;
             Emulator.DataDirectory = Options.DataDirectory;
@@ -113,6 +116,7 @@ namespace AndroidHost
             if (words.Count == 0)
                 return;
             string rest = string.Join(" ", words.Skip(1));
+            OnUi(NameElements);
             switch (words[0].ToLowerInvariant())
             {
                 case "tap":
@@ -171,6 +175,61 @@ namespace AndroidHost
                     yield return e;
         }
 
+        /// <summary>The elements under root that the user sees: visible, and not under an opaque view drawn
+        /// after them (the app stacks its tabs in one layout and raises the one it shows).</summary>
+        public List<Element> Seen(Element root)
+        {
+            var order = Visible(CurrentPage).ToList();
+            var index = new Dictionary<Element, int>();
+            for (int i = 0; i < order.Count; i++)
+                index[order[i]] = i;
+            var covers = order.Where(e => e is VisualElement v && Opaque(v)).Select(e => (element: e, at: index[e], rect: Absolute(e))).ToList();
+            var seen = new List<Element>();
+            foreach (var e in Visible(root))
+            {
+                if (!index.TryGetValue(e, out int at))
+                    continue;
+                var r = Absolute(e);
+                if (r.Width <= 0 || r.Height <= 0)
+                    continue;
+                if (!covers.Any(c => c.at > at && !IsUnder(c.element, e) && Covers(c.rect, r)))
+                    seen.Add(e);
+            }
+            return seen;
+        }
+
+        static bool Opaque(VisualElement v)
+        {
+            static bool Solid(Color c) => !c.IsDefault && c.A >= 0.99;
+            return v.Opacity >= 0.99 && (Solid(v.BackgroundColor) || (v.Background is SolidColorBrush b && Solid(b.Color)) || (v is BoxView box && Solid(box.Color)));
+        }
+
+        static bool Covers(Rectangle cover, Rectangle r) =>
+            cover.X <= r.X + 0.5 && cover.Y <= r.Y + 0.5 && cover.Right >= r.Right - 0.5 && cover.Bottom >= r.Bottom - 0.5;
+
+        static bool IsUnder(Element element, Element ancestor) => Ancestors(element).Contains(ancestor);
+
+        /// <summary>The part of the screen an element shows in: its bounds on the screen, cut to its ancestors'.</summary>
+        public static Rectangle Absolute(Element e)
+        {
+            if (e is ViewCell cell && cell.View != null)
+                return Absolute(cell.View);
+            if (!(e is VisualElement v))
+                return e.Parent == null ? Rectangle.Zero : Absolute(e.Parent);
+            return Place(v).clip;
+        }
+
+        static (Point origin, Rectangle clip) Place(VisualElement v)
+        {
+            var parent = Ancestors(v).OfType<VisualElement>().FirstOrDefault();
+            if (parent == null)
+                return (new Point(v.X, v.Y), v.Bounds);
+            var (origin, clip) = Place(parent);
+            var scroll = parent as ScrollView;
+            var rect = new Rectangle(origin.X + v.X - (scroll?.ScrollX ?? 0), origin.Y + v.Y - (scroll?.ScrollY ?? 0), v.Width, v.Height);
+            return (rect.Location, rect.Intersect(clip));
+        }
+
         static IEnumerable<Cell> Cells(View list)
         {
             if (list is ListView listView)
@@ -201,7 +260,7 @@ namespace AndroidHost
             return OnUi(() =>
             {
                 var page = CurrentPage ?? throw new InvalidOperationException("no page is shown");
-                var all = Visible(page).ToList();
+                var all = Seen(page);
                 var matches = all.Where(e => e.StyleId == name).ToList();
                 if (matches.Count == 0)
                     matches = all.Where(e => TextOf(e) == name).ToList();
@@ -213,10 +272,29 @@ namespace AndroidHost
             });
         }
 
-        static string Describe(Element e)
+        /// <summary>Each shown element's name as Find takes it: NAME, or NAME#N when several elements have it.</summary>
+        Dictionary<Element, string> _names = new Dictionary<Element, string>();
+
+        void NameElements()
+        {
+            var page = CurrentPage;
+            _names = new Dictionary<Element, string>();
+            if (page == null)
+                return;
+            foreach (var group in Seen(page).Where(e => !string.IsNullOrEmpty(e.StyleId)).GroupBy(e => e.StyleId))
+            {
+                int n = 0;
+                foreach (var e in group)
+                    _names[e] = group.Count() == 1 ? e.StyleId : $"{e.StyleId}#{++n}";
+            }
+        }
+
+        string NameOf(Element e) => _names.TryGetValue(e, out var name) ? name : e.StyleId;
+
+        string Describe(Element e)
         {
             var text = TextOf(e);
-            var name = string.IsNullOrEmpty(e.StyleId) ? "" : " #" + e.StyleId;
+            var name = string.IsNullOrEmpty(e.StyleId) ? "" : " #" + NameOf(e);
             return e.GetType().Name + name + (string.IsNullOrEmpty(text) ? "" : $" \"{text}\"");
         }
 
@@ -225,7 +303,7 @@ namespace AndroidHost
         void Tap(Element target)
         {
             var tappable = Tappable(target) || IsListRow(target) ? target
-                : Visible(target).Skip(1).FirstOrDefault(Tappable)
+                : Seen(target).Skip(1).FirstOrDefault(Tappable)
                 ?? Ancestors(target).FirstOrDefault(a => Tappable(a) || IsListRow(a));
             if (tappable == null)
                 throw new InvalidOperationException("nothing to tap at " + Describe(target));
@@ -367,27 +445,28 @@ namespace AndroidHost
                 throw new InvalidOperationException("no page is shown");
             if (root is Page page)
                 Print($"{page.GetType().Name} ({(Emulator.IsTablet ? "tablet" : "phone")} {Emulator.Screen.Width}x{Emulator.Screen.Height})");
-            foreach (var line in ShowLines(root, ""))
+            var seen = new HashSet<Element>(Seen(root));
+            foreach (var line in ShowLines(root, seen))
                 Print(line);
             foreach (var dialog in Emulator.Dialogs)
                 Print($"dialog showing: {dialog.Title} {string.Join(" ", dialog.Buttons.Select(b => "[" + b.Text + "]"))}");
         }
 
-        static IEnumerable<string> ShowLines(Element root, string indent)
+        IEnumerable<string> ShowLines(Element root, HashSet<Element> seen)
         {
-            foreach (var e in VisibleExceptCells(root))
+            foreach (var e in VisibleExceptCells(root).Where(seen.Contains))
             {
                 if (e is ListView || e is TableView)
                 {
                     var cells = Cells((View)e);
-                    yield return $"{indent}{Describe(e)}: {cells.Count()} rows";
+                    yield return $"{Describe(e)}: {cells.Count()} rows";
                     foreach (var cell in cells)
-                        yield return $"{indent}  - " + string.Join(" ", Visible(cell).Select(State).Where(s => s != null));
+                        yield return "  - " + string.Join(" ", Visible(cell).Select(State).Where(s => s != null));
                     continue;
                 }
                 var state = State(e);
                 if (state != null)
-                    yield return indent + state + Owner(e);
+                    yield return state + Owner(e);
             }
         }
 
@@ -405,7 +484,7 @@ namespace AndroidHost
         }
 
         /// <summary>One element's text or state as the user sees it, or null for elements that show none.</summary>
-        static string State(Element e)
+        string State(Element e)
         {
             string disabled = e is VisualElement v && !v.IsEnabled ? " (disabled)" : "";
             switch (e)
@@ -438,12 +517,12 @@ namespace AndroidHost
         }
 
         /// <summary>For an element without a name of its own: the named control of the app it belongs to.</summary>
-        static string Owner(Element e)
+        string Owner(Element e)
         {
             if (!string.IsNullOrEmpty(e.StyleId) && !string.IsNullOrEmpty(TextOf(e)))
                 return "";
             var owner = Ancestors(e).FirstOrDefault(a => !string.IsNullOrEmpty(a.StyleId) && a.GetType().Namespace?.StartsWith("Xamarin.Forms") == false && !(a is Page));
-            return owner == null ? "" : $" (in {owner.GetType().Name} #{owner.StyleId})";
+            return owner == null ? "" : $" (in {owner.GetType().Name} #{NameOf(owner)})";
         }
 
         // ---- USB ----
