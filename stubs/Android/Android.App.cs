@@ -125,6 +125,8 @@ namespace Android.App
 
         public virtual void Show()
         {
+            if (!Emulator.Looper.IsCurrentThread)
+                throw new InvalidOperationException("Can't create handler inside thread that has not called Looper.prepare()");
             IsShowing = true;
             OnShown();
         }

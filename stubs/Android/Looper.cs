@@ -13,7 +13,6 @@ namespace Android.OS
         readonly List<(DateTime due, long seq, Action action)> _queue = new List<(DateTime, long, Action)>();
         long _seq;
         bool _quit;
-        bool _running;
 
         public static Looper MainLooper { get; private set; }
 
@@ -54,16 +53,6 @@ namespace Android.OS
                     i--;
                 _queue.Insert(i, item);
                 Monitor.PulseAll(_queue);
-            }
-        }
-
-        /// <summary>True when nothing is due to run now and no action is running.</summary>
-        public bool IsIdle
-        {
-            get
-            {
-                lock (_queue)
-                    return !_running && (_queue.Count == 0 || _queue[0].due > DateTime.UtcNow);
             }
         }
 
@@ -127,7 +116,6 @@ namespace Android.OS
                     }
                     action = _queue[0].action;
                     _queue.RemoveAt(0);
-                    _running = true;
                 }
                 try
                 {
@@ -143,10 +131,6 @@ namespace Android.OS
                         Emulator.Print("FATAL EXCEPTION: main\n" + e);
                         Quit();
                     }
-                }
-                finally
-                {
-                    lock (_queue) _running = false;
                 }
             }
         }
