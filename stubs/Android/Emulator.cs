@@ -238,19 +238,6 @@ namespace Android
             top.PerformResume();
         }
 
-        /// <summary>The user presses Back on the top activity.</summary>
-        public static void PressBack()
-        {
-            var dialog = Dialogs.LastOrDefault();
-            if (dialog != null)
-            {
-                if (dialog.Cancelable)
-                    dialog.Cancel();
-                return;
-            }
-            TopActivity?.OnBackPressed();
-        }
-
         // ---- Permissions ----
         static bool IsDangerous(string permission) => DangerousPermissions.Contains(permission);
 
