@@ -39,7 +39,9 @@ namespace Android
         /// <summary>Raised on the main thread when the screen turns.</summary>
         public static event Action ScreenChanged;
 
-        internal static void TurnScreen(bool landscape)
+        /// <summary>An activity asked for an orientation: the window manager turns the screen after
+        /// the current message (the activity, handling the change itself, is laid out again).</summary>
+        internal static void TurnScreen(bool landscape) => Looper.Post(() =>
         {
             var (w, h) = Screen;
             if ((w > h) == landscape || w == h)
@@ -47,7 +49,7 @@ namespace Android
             Screen = (h, w);
             Print($"WindowManager: screen turned to {(landscape ? "landscape" : "portrait")} {h}x{w}");
             ScreenChanged?.Invoke();
-        }
+        });
 
         // ---- State ----
         public static Looper Looper => Looper.MainLooper;

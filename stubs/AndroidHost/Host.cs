@@ -90,7 +90,12 @@ namespace AndroidHost
             Emulator.SendBroadcast(UsbState(false, null), sticky: true);
             Emulator.Launch(typeof(SuperWingman.Droid.SplashActivity).Assembly);
             if (!WaitFor(() => Emulator.TopActivity is SuperWingman.Droid.MainActivity main && main.Platform?.Page != null, Options.StartTimeout))
-                throw new TimeoutException("The app did not show its main page:\n" + Output);
+            {
+                Stop();
+                throw Crash != null
+                    ? new InvalidOperationException("The app died while starting: " + Crash.Message, Crash)
+                    : new TimeoutException("The app did not show its main page");
+            }
             Settle();
         }
 
@@ -570,8 +575,15 @@ namespace AndroidHost
             var until = DateTime.UtcNow + timeout;
             while (IsRunning)
             {
-                if (OnUi(condition))
-                    return true;
+                try
+                {
+                    if (OnUi(condition))
+                        return true;
+                }
+                catch (InvalidOperationException) when (!IsRunning)
+                {
+                    return false;
+                }
                 if (DateTime.UtcNow > until)
                     return false;
                 Thread.Sleep(20);

@@ -22,7 +22,17 @@ namespace AndroidHost
             if (!args.Contains("--no-unit"))
                 options.Units.Add(new EightSeries.Unit.EightSeriesUnit());
 
-            using var host = Host.Start(options);
+            Host host;
+            try
+            {
+                host = Host.Start(options);
+            }
+            catch (Exception e) when (e is InvalidOperationException || e is TimeoutException)
+            {
+                Console.Error.WriteLine(e.Message);
+                Environment.Exit(1);
+                return 1;
+            }
             Console.WriteLine("ready: tap NAME | set NAME VALUE | drag NAME Y1 Y2 | show [NAME] | dialog BUTTON | pause | resume | usb on|off | wait [S] | quit");
             string line;
             while (host.IsRunning && (line = Console.ReadLine()) != null)
@@ -32,7 +42,11 @@ namespace AndroidHost
                 host.Print("> " + line);
                 host.Run(line);
             }
-            return host.IsRunning ? 0 : 1;
+            int code = host.IsRunning ? 0 : 1;
+            host.Stop();
+            // The process ends as Android ends an app's: the app's own threads go with it.
+            Environment.Exit(code);
+            return code;
         }
     }
 }
