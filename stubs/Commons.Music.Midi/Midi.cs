@@ -151,10 +151,14 @@ namespace Commons.Music.Midi
             return Task.FromResult<IMidiOutput>(device.Output);
         }
 
+        /// <summary>
+        /// Once both ports of a device are open, the device reports Open a moment later from its
+        /// own thread, as the link's open callback does.
+        /// </summary>
         void NotifyIfOpen(MidiDevice device)
         {
             if (device.Input != null && device.Output != null)
-                Raise(MidiConnectionEventArgs.NotificationType.Open, device.InDetails);
+                Task.Delay(20).ContinueWith(_ => Raise(MidiConnectionEventArgs.NotificationType.Open, device.InDetails));
         }
 
         void Raise(MidiConnectionEventArgs.NotificationType type, IMidiPortDetails port) =>
