@@ -84,6 +84,7 @@ namespace AndroidHost
             Emulator.GrantPermissions = Options.GrantPermissions;
             Emulator.DataDirectory = Options.DataDirectory;
             Emulator.Boot();
+            Radio.ScanCallbackDispatcher = action => Emulator.Looper.Post(action);
             foreach (var unit in Options.Units.OfType<IPeripheral>())
                 Radio.SwitchOn(unit);
             // Android keeps the last USB_STATE broadcast from boot on: no cable.

@@ -46,6 +46,12 @@ namespace BluetoothLE.Core
             SwitchedOff?.Invoke(peripheral);
         }
 
+        /// <summary>
+        /// Where scan results are delivered: Android calls a scan callback on the app's main
+        /// thread, so the host points this at its main thread.
+        /// </summary>
+        public static Action<Action> ScanCallbackDispatcher { get; set; } = action => action();
+
         internal static IPeripheral[] InRange
         {
             get { lock (_peripherals) return _peripherals.ToArray(); }
@@ -117,11 +123,12 @@ namespace BluetoothLE.Platform
                 if (_serviceUuids != null && _serviceUuids.Length > 0 &&
                     !_serviceUuids.Any(u => string.Equals(u, peripheral.ServiceUuid, StringComparison.OrdinalIgnoreCase)))
                     continue;
-                DeviceDiscovered?.Invoke(this, new DeviceDiscoveredEventArgs
+                var args = new DeviceDiscoveredEventArgs
                 {
                     Device = DeviceFor(peripheral),
                     AdvertisementData = new AdvertisementData { DeviceName = peripheral.AdvertisementName },
-                });
+                };
+                Radio.ScanCallbackDispatcher(() => DeviceDiscovered?.Invoke(this, args));
             }
         }
 

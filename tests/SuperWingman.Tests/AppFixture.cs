@@ -1,0 +1,108 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using AndroidHost;
+using EightSeries.Unit;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SuperWingman.Tests
+{
+    /// <summary>
+    /// The app started once for the tests as a device starts it (SplashActivity, MainActivity, App) on a
+    /// tablet, with one unit stand-in switched on; tests drive it with the host's own commands.
+    /// </summary>
+    public sealed class AppFixture : IDisposable
+    {
+        public Host Host { get; }
+        public EightSeriesUnit Unit { get; } = new EightSeriesUnit();
+
+        public AppFixture()
+        {
+            var options = new HostOptions { DataDirectory = Path.Combine(Path.GetTempPath(), "swtests-" + Guid.NewGuid().ToString("N")) };
+            options.Units.Add(Unit);
+            Host = Host.Start(options);
+        }
+
+        public string Run(string command)
+        {
+            var output = Host.Run(command);
+            Assert.DoesNotContain("error:", output);
+            return output;
+        }
+
+        /// <summary>How many lines the unit has printed; pass it to WaitForUnit to look only at later lines.</summary>
+        public int UnitMark() { lock (Unit.Log) return Unit.Log.Count; }
+
+        public bool WaitForUnit(string line, int from, int seconds = 5)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            do
+            {
+                lock (Unit.Log)
+                    if (Unit.Log.Skip(from).Any(l => l.Contains(line)))
+                        return true;
+                Thread.Sleep(20);
+            } while (DateTime.UtcNow < until);
+            return false;
+        }
+
+        public bool WaitFor(Func<bool> condition, int seconds = 5) => Host.WaitFor(condition, TimeSpan.FromSeconds(seconds));
+
+        public bool Shows(string name) => Host.Run("show").Contains(name);
+
+        /// <summary>Connects to the unit over Bluetooth as the user does, unless it already is connected.</summary>
+        public void Connect()
+        {
+            if (Unit.IsConnected && !Shows("MidiDeviceList"))
+                return;
+            Host.Run("dialog OK");
+            Run("tap PrefsNav");
+            Run("tap BLEButton");
+            Run("tap EightChannelNav1");
+            if (!Shows("MidiDeviceList"))
+                Run("tap ConnectButton");
+            Assert.True(WaitFor(() => Host.Run("show MidiDeviceList").Contains(Unit.Serial), 10));
+            Run("tap BLEButton");
+            Assert.True(WaitFor(() => Unit.IsConnected && !Shows("MidiDeviceList"), 15));
+        }
+
+        public void Dispose() => Host.Dispose();
+    }
+
+    [CollectionDefinition("app")]
+    public class AppCollection : ICollectionFixture<AppFixture> { }
+
+    /// <summary>The same start on a phone, in a process of its own (the app keeps static state): the
+    /// script's commands are typed into the host one by one and everything printed comes back.</summary>
+    public static class Phone
+    {
+        public static string Run(params string[] commands)
+        {
+            var dir = Path.GetDirectoryName(typeof(Host).Assembly.Location);
+            var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(dir, "AndroidHost.dll")}\" --phone --data \"{Path.Combine(Path.GetTempPath(), "swphone-" + Guid.NewGuid().ToString("N"))}\"")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            using var process = Process.Start(start);
+            var output = new StringBuilder();
+            process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            foreach (var command in commands.Append("quit"))
+                process.StandardInput.WriteLine(command);
+            if (!process.WaitForExit(120000))
+                process.Kill(true);
+            process.WaitForExit();
+            lock (output) return output.ToString();
+        }
+    }
+}
