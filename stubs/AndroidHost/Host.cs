@@ -638,6 +638,7 @@ namespace AndroidHost
             _plugged.Clear();
             foreach (var unit in Options.Units.OfType<IPeripheral>())
                 Radio.SwitchOff(unit);
+            Radio.ScanCallbackDispatcher = action => action();
             if (_console != null)
                 Console.SetOut(_console);
             _console = null;
