@@ -29,15 +29,15 @@ namespace SuperWingman.Droid
 
             USBState usbState = USBState.NoConnection;
 
-            // When the "connected" extra is false the state becomes PowerOnly and is sent even if
-            // it is already PowerOnly, because this path skips the duplicate check.
+            // When the "connected" extra is false the state becomes charge and is sent even if
+            // it is already charge, because this path skips the duplicate check.
             if (!adb)
             {
                 this.CurrentState = USBState.charge;
                 return;
             }
             // The order sets the priority when several functions are on at once: MIDI, then MTP,
-            // PTP, audio source. Connected with none of them falls through to USBaccessPoint.
+            // PTP, audio source. Connected with none of them falls through to other.
             if (isUsbMidiEnabled)
             {
                 usbState = USBState.midi;

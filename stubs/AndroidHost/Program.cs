@@ -19,8 +19,12 @@ namespace AndroidHost
             if (args.Contains("--deny-permissions"))
                 options.GrantPermissions = false;
             // One unit stand-in, switched on (in BLE range) from the start and plugged by "usb on".
+            // "--password PWD" sets a password on the unit, which it then asks for when the app connects.
             if (!args.Contains("--no-unit"))
-                options.Units.Add(new EightSeries.Unit.EightSeriesUnit());
+            {
+                int password = Array.IndexOf(args, "--password");
+                options.Units.Add(new EightSeries.Unit.EightSeriesUnit { Password = password >= 0 && password + 1 < args.Length ? args[password + 1] : null });
+            }
 
             Host host;
             try

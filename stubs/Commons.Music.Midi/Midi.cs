@@ -113,6 +113,10 @@ namespace Commons.Music.Midi
         public Task CloseAsync()
         {
             _device.Received -= OnReceived;
+            if (_device.Input == this)
+                _device.Input = null;
+            if (_device.Output == this)
+                _device.Output = null;
             return Task.CompletedTask;
         }
         public void Dispose() => CloseAsync();
@@ -176,11 +180,8 @@ namespace Commons.Music.Midi
             return device;
         }
 
-        void Announce(MidiDevice device)
-        {
-            Raise(MidiConnectionEventArgs.NotificationType.Add, device.InDetails);
-            Raise(MidiConnectionEventArgs.NotificationType.Add, device.OutDetails);
-        }
+        /// <summary>A device's port pair appears with one notification, as it goes with one.</summary>
+        void Announce(MidiDevice device) => Raise(MidiConnectionEventArgs.NotificationType.Add, device.InDetails);
 
         void Remove(MidiDevice device)
         {
@@ -188,7 +189,6 @@ namespace Commons.Music.Midi
                 if (!_devices.Remove(device))
                     return;
             Raise(MidiConnectionEventArgs.NotificationType.Remove, device.InDetails);
-            Raise(MidiConnectionEventArgs.NotificationType.Remove, device.OutDetails);
         }
 
         public void OpenBLEMidiDevice(BluetoothLE.Core.IAdapter adapter, BluetoothLE.Core.IDevice bleDevice)

@@ -55,19 +55,30 @@ namespace SuperWingman.Tests
 
         public bool Shows(string name) => Host.Run("show").Contains(name);
 
+        /// <summary>Where the app's printed output ends now; pass it to Printed to look only at what comes later.</summary>
+        public int OutputMark() => Host.Output.Length;
+
+        public bool Printed(string text, int from, int seconds = 10) => WaitFor(() => Host.Output.IndexOf(text, from) >= 0, seconds);
+
         /// <summary>Connects to the unit over Bluetooth as the user does, unless it already is connected.</summary>
         public void Connect()
         {
-            if (Unit.IsConnected && !Shows("MidiDeviceList"))
+            if (Unit.IsConnected && !Shows("MidiDeviceList") && !Shows("PasswordEntry"))
                 return;
             Host.Run("dialog OK");
-            Run("tap PrefsNav");
-            Run("tap BLEButton");
-            Run("tap EightChannelNav1");
+            Host.Run("dialog Cancel");
+            if (Shows("PasswordEntry"))
+                Run("tap Cancel");
             if (!Shows("MidiDeviceList"))
-                Run("tap ConnectButton");
+            {
+                Run("tap PrefsNav");
+                Run("tap BLEButton");
+                Run("tap EightChannelNav1");
+                if (!Shows("MidiDeviceList"))
+                    Run("tap ConnectButton");
+            }
             Assert.True(WaitFor(() => Host.Run("show MidiDeviceList").Contains(Unit.Serial), 10));
-            Run("tap BLEButton");
+            Run("tap BLUETOOTH");
             Assert.True(WaitFor(() => Unit.IsConnected && !Shows("MidiDeviceList"), 15));
         }
 

@@ -1,0 +1,157 @@
+using BluetoothLE.Core;
+using Xunit;
+
+namespace SuperWingman.Tests
+{
+    /// <summary>Connecting to a unit: password, disconnect, identify, reconnect, sleep, USB, refusal.</summary>
+    [Collection("app")]
+    public class ConnectionTests
+    {
+        readonly AppFixture _app;
+        public ConnectionTests(AppFixture app) { _app = app; }
+
+        /// <summary>Breaks the connection as the user does (ConnectButton, then OK), which leaves the device list showing.</summary>
+        void Disconnect()
+        {
+            _app.Connect();
+            var mark = _app.UnitMark();
+            _app.Run("tap EightChannelNav1");
+            Assert.Contains("Break Connection", _app.Run("tap ConnectButton"));
+            _app.Run("dialog OK");
+            Assert.True(_app.WaitForUnit("unit: bluetooth disconnected", mark));
+            Assert.True(_app.WaitFor(() => _app.Host.Run("show MidiDeviceList").Contains(_app.Unit.Serial), 10));
+        }
+
+        [Fact]
+        public void DisconnectShowsTheListAndPickingTheUnitConnectsAgain()
+        {
+            Disconnect();
+            var mark = _app.UnitMark();
+            _app.Run("tap BLUETOOTH");
+            Assert.True(_app.WaitForUnit("unit: meter group 01", mark, 15));
+            Assert.True(_app.WaitFor(() => !_app.Shows("MidiDeviceList"), 10));
+        }
+
+        [Fact]
+        public void PasswordIsCheckedThenRememberedForTheNextConnect()
+        {
+            Disconnect();
+            _app.Unit.Password = "1234";
+            try
+            {
+                var p0 = _app.OutputMark();
+                _app.Run("tap BLUETOOTH");
+                if (!_app.WaitFor(() => _app.Shows("PasswordEntry"), 10)) System.IO.File.WriteAllText("/tmp/pw.txt", _app.Host.Output.Substring(p0 - 2000));
+                var mark = _app.UnitMark();
+                _app.Run("set PasswordEntry 9999");
+                Assert.True(_app.WaitForUnit("unit: password wrong", mark));
+                Assert.True(_app.WaitFor(() => _app.Host.Run("show InfoLabel").Contains("Incorrect Password."), 10));
+
+                _app.Run("tap PasswordSwitch");
+                _app.Run("set PasswordEntry 1234");
+                Assert.True(_app.WaitForUnit("unit: password ok", mark));
+                Assert.True(_app.WaitFor(() => _app.Unit.IsConnected && !_app.Shows("PasswordEntry"), 10));
+
+                // The stored hash answers the unit's next request without the prompt.
+                Disconnect();
+                mark = _app.UnitMark();
+                _app.Run("tap BLUETOOTH");
+                Assert.True(_app.WaitForUnit("unit: password ok", mark, 15));
+                Assert.False(_app.Shows("PasswordEntry"));
+
+                // Cancel goes back to the list.
+                Disconnect();
+                _app.Unit.Password = "5678";
+                var p1 = _app.OutputMark();
+                _app.Run("tap BLUETOOTH");
+                if (!_app.WaitFor(() => _app.Shows("PasswordEntry"), 15)) System.IO.File.WriteAllText("/tmp/pw2.txt", _app.Host.Output.Substring(p1 - 1000));
+                Assert.True(_app.WaitFor(() => _app.Shows("PasswordEntry"), 1));
+                _app.Run("tap Cancel");
+                Assert.True(_app.WaitFor(() => _app.Host.Run("show MidiDeviceList").Contains(_app.Unit.Serial), 10));
+            }
+            finally
+            {
+                _app.Unit.Password = null;
+            }
+        }
+
+        [Fact]
+        public void IdentifySendsThePhonesNameToTheUnit()
+        {
+            Disconnect();
+            var mark = _app.UnitMark();
+            _app.Run("tap IDENTIFY");
+            Assert.True(_app.WaitForUnit("unit: identify Android tablet", mark, 15));
+            Assert.True(_app.WaitForUnit("unit: bluetooth disconnected", mark, 15));
+        }
+
+        [Fact]
+        public void ADroppedLinkReconnectsToTheSameUnit()
+        {
+            _app.Connect();
+            var mark = _app.UnitMark();
+            var printed = _app.OutputMark();
+            Radio.SwitchOff(_app.Unit);
+            Assert.True(_app.Printed("Attempting to reconnect...", printed));
+            Radio.SwitchOn(_app.Unit);
+            if (!_app.WaitForUnit("unit: connect", mark, 20)) System.IO.File.WriteAllText("/tmp/dropped.txt", _app.Host.Output.Substring(printed - 3000));
+            Assert.True(_app.WaitForUnit("unit: connect", mark, 1));
+            Assert.True(_app.WaitFor(() => _app.Unit.IsConnected && !_app.Shows("dialog showing"), 10));
+        }
+
+        [Fact]
+        public void LeavingTheAppDisconnectsAndComingBackReconnects()
+        {
+            _app.Connect();
+            var mark = _app.UnitMark();
+            _app.Run("pause");
+            Assert.True(_app.WaitForUnit("unit: bluetooth disconnected", mark));
+            _app.Run("resume");
+            Assert.True(_app.WaitForUnit("unit: connect", mark, 20));
+            Assert.True(_app.WaitFor(() => _app.Unit.IsConnected && !_app.Shows("dialog showing"), 10));
+        }
+
+        [Fact]
+        public void UsbConnectsOnceTheCableIsInMidiMode()
+        {
+            _app.Connect();
+            _app.Run("tap PrefsNav");
+            _app.Run("tap USBButton");
+            try
+            {
+                // The USB_STATE broadcast reaches the app: a cable in file-transfer mode gets its message.
+                Assert.Contains("USB needs to be set to MIDI", _app.Run("usb on mtp"));
+                _app.Run("dialog OK");
+                var mark = _app.UnitMark();
+                _app.Run("usb on");
+                Assert.True(_app.WaitForUnit("unit: meter group", mark, 15));
+                Assert.True(_app.WaitForUnit("unit: usb attached", mark));
+            }
+            finally
+            {
+                _app.Host.Run("usb off");
+                _app.Host.Run("dialog OK");
+                _app.Run("tap PrefsNav");
+                _app.Run("tap BLEButton");
+            }
+        }
+
+        [Fact]
+        public void AUnitOfAnotherProductFamilyIsRefused()
+        {
+            Disconnect();
+            _app.Unit.ProductFamily = 1;
+            try
+            {
+                _app.Run("tap BLUETOOTH");
+                Assert.True(_app.WaitFor(() => _app.Shows("dialog showing: Unsupported Device"), 15));
+                Assert.False(_app.Unit.IsConnected);
+                _app.Run("dialog OK");
+            }
+            finally
+            {
+                _app.Unit.ProductFamily = 0;
+            }
+        }
+    }
+}
