@@ -29,7 +29,9 @@ namespace Xamarin.Forms.Platform.Android
                     var text = label.FormattedText?.ToString() ?? label.Text;
                     bool wrap = label.LineBreakMode == LineBreakMode.WordWrap || label.LineBreakMode == LineBreakMode.CharacterWrap;
                     var size = Text(text, label.FontSize, width - label.Padding.HorizontalThickness, wrap, label.MaxLines);
-                    return Request(size.Width + label.Padding.HorizontalThickness, size.Height + label.Padding.VerticalThickness, width, height);
+                    var request = Request(size.Width + label.Padding.HorizontalThickness, size.Height + label.Padding.VerticalThickness, width, height);
+                    // Android's label renderer lets a layout squeeze a label down to 10 dp wide.
+                    return new SizeRequest(request.Request, new Size(Math.Min(10, request.Request.Width), request.Request.Height));
                 }
                 case Button button:
                 {
@@ -95,8 +97,9 @@ namespace Xamarin.Forms.Platform.Android
 
         static double Fill(double constraint, double otherwise) => double.IsInfinity(constraint) ? otherwise : constraint;
 
+        /// <summary>The measured size; as Android's renderers, no minimum, so a crowded layout may squeeze the view.</summary>
         static SizeRequest Request(double w, double h, double maxW, double maxH) =>
-            new SizeRequest(new Size(Math.Ceiling(Math.Min(w, maxW)), Math.Ceiling(Math.Min(h, maxH))));
+            new SizeRequest(new Size(Math.Ceiling(Math.Min(w, maxW)), Math.Ceiling(Math.Min(h, maxH))), Size.Zero);
 
         /// <summary>The size of a text: lines broken at words to fit the width when it wraps.</summary>
         public static Size Text(string text, double fontSize, double maxWidth, bool wrap, int maxLines)

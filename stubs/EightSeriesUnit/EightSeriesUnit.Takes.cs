@@ -310,8 +310,11 @@ namespace EightSeries.Unit
                     var fields = ParseJson(p);
                     Say($"unit: report field {(fields == null ? "?" : Compact(fields))}");
                     if (fields != null)
+                    {
                         foreach (var field in fields.Properties())
                             _reportFields[field.Name] = field.Value.DeepClone();
+                        Send(H(0x04, 0x00, Json(fields)));  // echoed as kept
+                    }
                     break;
                 }
                 case 0x02:
@@ -338,7 +341,7 @@ namespace EightSeries.Unit
         }
 
         /// <summary>
-        /// H(04,03) status drive for each drive asked for (0 ok, 2 no takes, 4 failed: drive offline).
+        /// H(04,03) status drive for each drive asked for (0 ok, 2 no takes, 3 write-protected, 4 failed: drive offline).
         /// With flags bit 1 the reports are sent back: header, then data chunks, then status 5, each
         /// after the app's ACK.
         /// </summary>
@@ -351,7 +354,7 @@ namespace EightSeries.Unit
                 if ((drives >> drive & 1) == 0)
                     continue;
                 var takes = _takes.Where(t => ((int)t.Fields["drives"] >> drive & 1) != 0).Reverse().ToList();
-                byte status = (byte)(_driveStatus[drive] != 1 ? 4 : takes.Count == 0 ? 2 : 0);
+                byte status = (byte)(_driveStatus[drive] != 1 ? 4 : _writeProtected[drive] ? 3 : takes.Count == 0 ? 2 : 0);
                 Send(H(0x04, 0x03, status, (byte)drive));
                 if (status != 0 || (flags & 2) == 0)
                     continue;

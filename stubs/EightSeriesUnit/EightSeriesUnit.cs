@@ -354,14 +354,40 @@ namespace EightSeries.Unit
 
         // ---- info (category 01): status and timecode ----
         readonly int[] _driveStatus = { 1, 0, 0 };          // ssd online, sd1/sd2 offline
+        readonly bool[] _writeProtected = new bool[3];
         int _ssdSeconds = 36000;
+        int _phantomVoltage = 48;
+        bool _faderDisplay = true;
+        (bool sl2, bool sl6, bool xlAes, int nexus) _inputExpander;
+
+        /// <summary>Set on the unit's own menu (or by plugging an expander); the unit pushes its status at once.</summary>
+        public int PhantomVoltage { get { lock (_lock) return _phantomVoltage; } set => ChangeSetting(() => _phantomVoltage = value); }
+        public bool FaderDisplay { get { lock (_lock) return _faderDisplay; } set => ChangeSetting(() => _faderDisplay = value); }
+        public (bool sl2, bool sl6, bool xlAes, int nexus) InputExpander { get { lock (_lock) return _inputExpander; } set => ChangeSetting(() => _inputExpander = value); }
+
+        /// <summary>Puts an empty card into SD1 (drive 1) or SD2 (drive 2), its lock switch on or off, or takes it out.</summary>
+        public void SetCard(int drive, bool inserted, bool writeProtected = false) => ChangeSetting(() =>
+        {
+            _driveStatus[drive] = inserted ? 1 : 0;
+            _writeProtected[drive] = inserted && writeProtected;
+        });
+
+        void ChangeSetting(Action change)
+        {
+            lock (_lock)
+            {
+                change();
+                if (_session == Session.Connected)
+                    PushStatus();
+            }
+        }
 
         void PushStatus()
         {
             JObject Drive(int i) => new JObject
             {
                 ["status"] = _driveStatus[i],
-                ["time"] = i == 0 ? (int)Remaining.TotalSeconds : 0,
+                ["time"] = (int)Remaining.TotalSeconds,
                 ["drv_recordable"] = true,
             };
             var status = new JObject
@@ -380,9 +406,12 @@ namespace EightSeries.Unit
                     ["charging"] = false, ["smart"] = true, ["percent"] = 87, ["remain"] = 312,
                     ["qual"] = 4, ["voltage"] = 15.4, ["name"] = "Battery",
                 },
-                ["phantom_v"] = 48,
-                ["input_exp"] = new JObject { ["sl2"] = false, ["sl6"] = false, ["xl_aes"] = false, ["nexus"] = 0 },
-                ["fader_display"] = true,
+                ["phantom_v"] = _phantomVoltage,
+                ["input_exp"] = new JObject
+                {
+                    ["sl2"] = _inputExpander.sl2, ["sl6"] = _inputExpander.sl6, ["xl_aes"] = _inputExpander.xlAes, ["nexus"] = _inputExpander.nexus,
+                },
+                ["fader_display"] = _faderDisplay,
             };
             Send(H(0x01, 0x02, Json(status)));
         }

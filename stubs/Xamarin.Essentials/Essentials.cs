@@ -1,6 +1,7 @@
 // Stand-in for Xamarin.Essentials (the served net10.0 build throws for every platform member):
 // just the members the app calls, served by this host. The host sets MainThread.Dispatcher, DeviceInfo
-// and AppDataDirectory when it starts; Email writes each message into an outbox folder instead of a mail app.
+// and AppDataDirectory when it starts; Email writes each message into an outbox folder instead of a mail app
+// and prints a line for it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -98,7 +99,7 @@ namespace Xamarin.Essentials
         public FeatureNotSupportedException(string message) : base(message) { }
     }
 
-    /// <summary>Stands in for the mail app: each composed message goes to a folder of the outbox.</summary>
+    /// <summary>Stands in for the mail app: each composed message goes to a folder of the outbox, and one line is printed.</summary>
     public static class Email
     {
         public static string Outbox => Path.Combine(FileSystem.AppDataDirectory, "outbox");
@@ -111,6 +112,7 @@ namespace Xamarin.Essentials
                 $"Subject: {message.Subject}\nFormat: {message.BodyFormat}\n");
             foreach (var attachment in message.Attachments)
                 File.Copy(attachment.FullPath, Path.Combine(folder, Path.GetFileName(attachment.FullPath)), true);
+            Console.WriteLine($"email: \"{message.Subject}\" with {string.Join(", ", message.Attachments.ConvertAll(a => Path.GetFileName(a.FullPath)))} in {folder}");
             return Task.CompletedTask;
         }
     }

@@ -61,11 +61,14 @@ namespace SuperWingman.Tests
             if (Unit.IsConnected && !Shows("MidiDeviceList"))
                 return;
             Host.Run("dialog OK");
-            Run("tap PrefsNav");
-            Run("tap BLEButton");
-            Run("tap EightChannelNav1");
-            if (!Shows("MidiDeviceList"))
-                Run("tap ConnectButton");
+            if (!Shows("MidiDeviceList"))       // while it shows, the nav is locked and BLEButton is the list's
+            {
+                Run("tap PrefsNav");
+                Run("tap BLEButton");
+                Run("tap EightChannelNav1");
+                if (!Shows("MidiDeviceList"))
+                    Run("tap ConnectButton");
+            }
             Assert.True(WaitFor(() => Host.Run("show MidiDeviceList").Contains(Unit.Serial), 10));
             Run("tap BLEButton");
             Assert.True(WaitFor(() => Unit.IsConnected && !Shows("MidiDeviceList"), 15));
