@@ -135,8 +135,13 @@ namespace BluetoothLE.Platform
         public void ConnectToDevice(IDevice device)
         {
             var dev = (Device)device;
-            Task.Run(() =>
+            dev.Connecting = true;
+            Gatt(() =>
             {
+                // A disconnect before the link is up cancels the connection attempt.
+                if (!dev.Connecting)
+                    return;
+                dev.Connecting = false;
                 if (!Radio.InRange.Contains(dev.Peripheral))
                 {
                     DeviceFailedToConnect?.Invoke(this, new DeviceConnectionEventArgs { Device = dev, ErrorMessage = "out of range" });
@@ -148,6 +153,11 @@ namespace BluetoothLE.Platform
             });
         }
 
+        static readonly object _gatt = new object();
+
+        /// <summary>Link callbacks come one at a time from the stack's own thread, as Android's do.</summary>
+        internal static void Gatt(Action callback) => Task.Run(() => { lock (_gatt) callback(); });
+
         internal void OnDisconnected(Device device) =>
             DeviceDisconnected?.Invoke(this, new DeviceConnectionEventArgs { Device = device });
     }
@@ -156,6 +166,7 @@ namespace BluetoothLE.Platform
     {
         readonly Adapter _adapter;
         Characteristic _characteristic;
+        Service _service;
 
         public Device(Adapter adapter, IPeripheral peripheral)
         {
@@ -165,6 +176,7 @@ namespace BluetoothLE.Platform
 
         public IPeripheral Peripheral { get; }
         public bool IsConnected { get; set; }
+        public bool Connecting { get; set; }
         public Guid Id { get; } = Guid.NewGuid();
         public string Name => Peripheral.Name;
         public event EventHandler<ServiceDiscoveredEventArgs> ServiceDiscovered;
@@ -173,19 +185,21 @@ namespace BluetoothLE.Platform
         {
             if (!IsConnected)
                 return;
-            _characteristic?.Detach();
-            _characteristic = new Characteristic(this);
-            var service = new Service(Peripheral.ServiceUuid.ToLowerInvariant(), _characteristic);
-            Task.Run(() => ServiceDiscovered?.Invoke(this, new ServiceDiscoveredEventArgs { Service = service }));
+            // A connected device reports the same service and characteristic each time.
+            _characteristic ??= new Characteristic(this);
+            var service = _service ??= new Service(Peripheral.ServiceUuid.ToLowerInvariant(), _characteristic);
+            Adapter.Gatt(() => ServiceDiscovered?.Invoke(this, new ServiceDiscoveredEventArgs { Service = service }));
         }
 
         public void Disconnect()
         {
+            Connecting = false;
             if (!IsConnected)
                 return;
             IsConnected = false;
             _characteristic?.Detach();
             _characteristic = null;
+            _service = null;
             Peripheral.Disconnected();
             _adapter.OnDisconnected(this);
         }
@@ -204,7 +218,7 @@ namespace BluetoothLE.Platform
         public string Uuid { get; }
         public event EventHandler<CharacteristicDiscoveredEventArgs> CharacteristicDiscovered;
         public void DiscoverCharacteristics() =>
-            Task.Run(() => CharacteristicDiscovered?.Invoke(this, new CharacteristicDiscoveredEventArgs { Characteristic = _characteristic }));
+            Adapter.Gatt(() => CharacteristicDiscovered?.Invoke(this, new CharacteristicDiscoveredEventArgs { Characteristic = _characteristic }));
     }
 
     class Characteristic : ICharacteristic

@@ -89,7 +89,6 @@ namespace Commons.Music.Midi
     {
         public PortDetails InDetails, OutDetails;
         public Action<byte[], int, int> Send;
-        public Action Close;
         public Port Input, Output;
         public event Action<byte[], int, int> Received;
         public void Raise(byte[] data, int offset, int length) => Received?.Invoke(data, offset, length);
@@ -191,9 +190,13 @@ namespace Commons.Music.Midi
             Raise(MidiConnectionEventArgs.NotificationType.Remove, device.InDetails);
         }
 
+        /// <summary>The BLE devices opened and not yet closed, connected or still connecting.</summary>
+        readonly List<OblaNixDevice> _ble = new List<OblaNixDevice>();
+
         public void OpenBLEMidiDevice(BluetoothLE.Core.IAdapter adapter, BluetoothLE.Core.IDevice bleDevice)
         {
             var ble = new OblaNixDevice(adapter, bleDevice);
+            lock (_ble) _ble.Add(ble);
             MidiDevice device = null;
             ble.ConnectionChanged += (s, status) =>
             {
@@ -201,12 +204,17 @@ namespace Commons.Music.Midi
                 {
                     device = Add(bleDevice.Name, MidiInterfaceType.BluetoothLE);
                     device.Send = (data, offset, length) => ble.Send(data, offset, length, 0);
-                    device.Close = ble.Close;
                     ble.DataReceived += (_, e) => device.Raise(e.Data, 0, e.Length);
                     Announce(device);
                 }
-                else if (status == OblaNixDevice.ConnectionStatus.Disconnected && device != null)
-                    Remove(device);
+                else if (status == OblaNixDevice.ConnectionStatus.Disconnected || status == OblaNixDevice.ConnectionStatus.FailedToConnect)
+                {
+                    // A lost link's device is done with: it is closed and its ports go away.
+                    lock (_ble) _ble.Remove(ble);
+                    ble.Close();
+                    if (device != null)
+                        Remove(device);
+                }
             };
         }
 
@@ -218,7 +226,6 @@ namespace Commons.Music.Midi
             device.Send = usb.Receive;
             Action<byte[]> transmit = data => device.Raise(data, 0, data.Length);
             usb.Transmit += transmit;
-            device.Close = () => { };
             access._usb[usb] = (device, transmit);
             access.Announce(device);
         }
@@ -235,16 +242,22 @@ namespace Commons.Music.Midi
 
         readonly Dictionary<IUsbMidiDevice, (MidiDevice device, Action<byte[]> transmit)> _usb = new();
 
+        /// <summary>Closes every BLE device opened, connected or still connecting; their ports go away.</summary>
         public void CloseDevices()
         {
+            List<OblaNixDevice> ble;
+            lock (_ble)
+            {
+                ble = _ble.ToList();
+                _ble.Clear();
+            }
+            foreach (var device in ble)
+                device.Close();
             List<MidiDevice> open;
             lock (_devices)
                 open = _devices.Where(d => d.InDetails.MidiInterfaceType == MidiInterfaceType.BluetoothLE).ToList();
             foreach (var device in open)
-            {
-                device.Close();
                 Remove(device);
-            }
         }
     }
 }

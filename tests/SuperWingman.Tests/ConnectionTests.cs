@@ -39,9 +39,8 @@ namespace SuperWingman.Tests
             _app.Unit.Password = "1234";
             try
             {
-                var p0 = _app.OutputMark();
                 _app.Run("tap BLUETOOTH");
-                if (!_app.WaitFor(() => _app.Shows("PasswordEntry"), 10)) System.IO.File.WriteAllText("/tmp/pw.txt", _app.Host.Output.Substring(p0 - 2000));
+                Assert.True(_app.WaitFor(() => _app.Shows("PasswordEntry"), 10));
                 var mark = _app.UnitMark();
                 _app.Run("set PasswordEntry 9999");
                 Assert.True(_app.WaitForUnit("unit: password wrong", mark));
@@ -62,10 +61,8 @@ namespace SuperWingman.Tests
                 // Cancel goes back to the list.
                 Disconnect();
                 _app.Unit.Password = "5678";
-                var p1 = _app.OutputMark();
                 _app.Run("tap BLUETOOTH");
-                if (!_app.WaitFor(() => _app.Shows("PasswordEntry"), 15)) System.IO.File.WriteAllText("/tmp/pw2.txt", _app.Host.Output.Substring(p1 - 1000));
-                Assert.True(_app.WaitFor(() => _app.Shows("PasswordEntry"), 1));
+                Assert.True(_app.WaitFor(() => _app.Shows("PasswordEntry"), 15));
                 _app.Run("tap Cancel");
                 Assert.True(_app.WaitFor(() => _app.Host.Run("show MidiDeviceList").Contains(_app.Unit.Serial), 10));
             }
@@ -94,8 +91,7 @@ namespace SuperWingman.Tests
             Radio.SwitchOff(_app.Unit);
             Assert.True(_app.Printed("Attempting to reconnect...", printed));
             Radio.SwitchOn(_app.Unit);
-            if (!_app.WaitForUnit("unit: connect", mark, 20)) System.IO.File.WriteAllText("/tmp/dropped.txt", _app.Host.Output.Substring(printed - 3000));
-            Assert.True(_app.WaitForUnit("unit: connect", mark, 1));
+            Assert.True(_app.WaitForUnit("unit: connect", mark, 20));
             Assert.True(_app.WaitFor(() => _app.Unit.IsConnected && !_app.Shows("dialog showing"), 10));
         }
 
