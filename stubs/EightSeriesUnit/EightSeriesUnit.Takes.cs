@@ -29,6 +29,7 @@ namespace EightSeries.Unit
         byte _transport;
         TimeSpan _timecode = TimeSpan.FromHours(1), _fileStart = TimeSpan.FromHours(1);
         DateTime _runningSince;
+        Take _playing;                                      // the take being played or paused
 
         bool Recording => _transport == Record;
         bool Running => _transport == Record || _transport == Play;
@@ -41,6 +42,10 @@ namespace EightSeries.Unit
                 return left > TimeSpan.Zero ? left : TimeSpan.Zero;
             }
         }
+
+        /// <summary>The third timecode block: while playing, what is left of the take; otherwise the record time left.</summary>
+        TimeSpan TimeLeft => (_transport == Play || _transport == Paused) && _playing != null
+            ? TcTime((int)_playing.Fields["duration"]) - (Timecode - _fileStart) : Remaining;
 
         static int TcValue(TimeSpan t) =>
             Math.Min((int)t.TotalHours, 23) << 24 | t.Minutes << 16 | t.Seconds << 8 | t.Milliseconds * 30 / 1000;
@@ -130,7 +135,10 @@ namespace EightSeries.Unit
                     else
                     {
                         if (_transport != Paused)
+                        {
                             _fileStart = Timecode;
+                            _playing = _takes.FirstOrDefault();
+                        }
                         SetTransport(Play);
                     }
                     break;
@@ -266,6 +274,7 @@ namespace EightSeries.Unit
                         break;
                     _transport = Stopped;
                     _timecode = _fileStart = TcTime((int)take.Fields["tc_start"]);
+                    _playing = take;
                     SetTransport(Play);
                     break;
                 }

@@ -387,7 +387,7 @@ namespace EightSeries.Unit
             Send(H(0x01, 0x02, Json(status)));
         }
 
-        /// <summary>H(01,00): mode 1 (rec run), 30 fps, then timecode, file time and time remaining.</summary>
+        /// <summary>H(01,00): mode 1 (rec run), 30 fps, then timecode, file time and time left (of the take played, or to record).</summary>
         void SendTimecode()
         {
             static IEnumerable<byte> Hmsf(TimeSpan t)
@@ -399,7 +399,7 @@ namespace EightSeries.Unit
             var data = new List<byte> { 0x01, 0x05, 0x00 };
             data.AddRange(Hmsf(Timecode));
             data.AddRange(Hmsf(Timecode - _fileStart));
-            data.AddRange(Hmsf(Remaining));
+            data.AddRange(Hmsf(TimeLeft));
             Send(H(0x01, 0x00, data));
         }
 

@@ -118,6 +118,8 @@ namespace SuperWingman.Models.Timecode
             if (this.GeneratorTimecode.Mode != e.TimecodeMode)
             {
                 this.GeneratorTimecode.Mode = e.TimecodeMode;
+                this.FileTimeCounter.Mode = e.TimecodeMode;
+                this.RemainingTimeCounter.Mode = e.TimecodeMode;
                 forceUpdate = true;
             }
 

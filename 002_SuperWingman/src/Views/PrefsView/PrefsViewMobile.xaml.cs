@@ -428,7 +428,7 @@ namespace SuperWingman.Views.PrefsView
         }
 
         private bool _ArmEnabled = false;
-        private bool _TranEnabled = false;
+        private bool _TranEnabled = true;
 
         /// <summary>
         /// Event for Meter Arm lock changes.
