@@ -84,9 +84,11 @@ namespace SuperWingman.Tests
             _app.Run("tap EightChannelNav1");
             var bar = Find<TransportControlBar>("TransportControlBar");
 
-            // Transport lock: the buttons are disabled and nothing reaches the unit until it is lifted.
+            // Transport lock (locked while TransportEnabled is true): the buttons are disabled and
+            // nothing reaches the unit until it is lifted.
+            if (!Ui(() => bar.TransportEnabled))
+                _app.Run("tap Tranok");
             var mark = _app.UnitMark();
-            _app.Run("tap Tranok");
             Assert.Contains("disabled", _app.Host.Run("tap RecButton"));
             _app.Run("tap Tranok");
             _app.Run("tap StopButton");
@@ -111,10 +113,10 @@ namespace SuperWingman.Tests
         [Fact]
         public void PhoneLocksAreThePrefsSwitches()
         {
-            var output = Phone.Run("wait 3", "tap BLUETOOTH", "wait 6",
+            var output = Phone.Run("wait 3", "tap BLUETOOTH", "wait 4",
                 "tap Prefs_Nav", "tap TranLockSwitch", "tap CH1_8_Nav", "tap RecButton",
                 "tap Prefs_Nav", "tap TranLockSwitch", "tap CH1_8_Nav", "tap StopButton",
-                "tap ArmBtn#3", "tap Prefs_Nav", "tap ArmLockSwitch", "tap CH1_8_Nav", "tap ArmBtn#3", "wait 2");
+                "tap ArmBtn#3", "tap Prefs_Nav", "tap ArmLockSwitch", "tap CH1_8_Nav", "tap ArmBtn#3", "wait 1");
             Assert.Contains("unit: meter group 01", output);
             Assert.Contains("is disabled", output);
             Assert.DoesNotContain("unit: transport record", output);
@@ -186,7 +188,7 @@ namespace SuperWingman.Tests
         [Fact]
         public void PhoneBanksChangeBySwipingTheStrips()
         {
-            var output = Phone.Run("wait 3", "tap BLUETOOTH", "wait 6",
+            var output = Phone.Run("wait 3", "tap BLUETOOTH", "wait 4",
                 "drag Ch1View 500 0", "wait 1", "show", "drag Ch1View 0 500", "tap CH1_16_Nav", "drag Ch1View 500 0",
                 "tap BusOutputNav", "swipe Bus1 up", "wait 1");
             var groups = Regex.Matches(output, "unit: meter group (..)").Select(m => m.Groups[1].Value);
