@@ -143,25 +143,23 @@ namespace SuperWingman.Tests
         public void EachBankButtonSendsItsMeterGroupAndItsStripsShowThatBank()
         {
             _app.Connect();
-            var tabs = new (string nav, string group, string firstStrip, int meters)[]
+            // nav button, meter group, first strip's label, the first signal of the bank (34 bus 1, 44 out L)
+            var tabs = new (string nav, string group, string firstStrip, int signal)[]
             {
                 ("EightChannelNav2", "02", "Ch 9", 8), ("EightChannelNav3", "03", "Ch 17", 16), ("EightChannelNav4", "04", "Ch 25", 24),
                 ("SixteenChannelNav1", "05", "Ch 1", 0), ("SixteenChannelNav2", "06", "Ch 17", 16),
-                ("BusesNav", "09", "Bus L", -1), ("OutputsNav", "0A", "L Out", -1), ("EightChannelNav1", "01", "Ch 1", 0),
+                ("BusesNav", "09", "Bus L", 34), ("OutputsNav", "0A", "L Out", 44), ("EightChannelNav1", "01", "Ch 1", 0),
             };
-            var model = LinkedStateManager.Instance.ChannelsViewModel;
-            foreach (var (nav, group, firstStrip, first) in tabs)
+            foreach (var (nav, group, firstStrip, signal) in tabs)
             {
                 var mark = _app.UnitMark();
                 _app.Run("tap " + nav);
                 Assert.True(_app.WaitForUnit("unit: meter group " + group, mark, 10), nav);
                 Assert.True(_app.WaitFor(() => _app.Shows($"\"{firstStrip}\""), 10), nav);
-                // The unit's meters for that group arrive: the bank's first input moves.
-                if (first >= 0)
-                {
-                    Ui(() => model.ChannelMeters[first] = default);
-                    Assert.True(_app.WaitFor(() => model.ChannelMeters[first].Peak > 0, 10), nav);
-                }
+                // The unit's meters for that group arrive (a report of another size is dropped): the bank's first signal moves.
+                var meters = signal < 32 ? LinkedStateManager.Instance.ChannelsViewModel.ChannelMeters : LinkedStateManager.Instance.BusesViewModel.ChannelMeters;
+                Ui(() => meters[signal] = default);
+                Assert.True(_app.WaitFor(() => meters[signal].Peak > 0, 10), nav);
             }
 
             // Strip 1 of 9-16 is input 9: its mute reaches the unit as input 9, the strip follows the
