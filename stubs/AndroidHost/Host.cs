@@ -138,6 +138,9 @@ namespace AndroidHost
                 case "swipe" when words.Count >= 3:
                     OnUi(() => Swipe(Find(string.Join(" ", words.Skip(1).Take(words.Count - 2))), words[words.Count - 1]));
                     break;
+                case "pull":
+                    OnUi(() => Pull(Find(rest)));
+                    break;
                 case "show":
                     OnUi(() => Show(words.Count > 1 ? Find(rest) : CurrentPage));
                     break;
@@ -305,6 +308,17 @@ namespace AndroidHost
             var text = TextOf(e);
             var name = string.IsNullOrEmpty(e.StyleId) ? "" : " #" + NameOf(e);
             return e.GetType().Name + name + (string.IsNullOrEmpty(text) ? "" : $" \"{text}\"");
+        }
+
+        /// <summary>Pull to refresh: the list shows its refreshing state and runs its refresh command.</summary>
+        void Pull(Element target)
+        {
+            if (!(target is ListView list) || !list.IsPullToRefreshEnabled)
+                throw new InvalidOperationException(Describe(target) + " can't be pulled to refresh");
+            Print("pull: " + Describe(list));
+            list.IsRefreshing = true;
+            if (list.RefreshCommand?.CanExecute(null) == true)
+                list.RefreshCommand.Execute(null);
         }
 
         // ---- tap ----

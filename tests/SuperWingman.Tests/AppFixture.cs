@@ -66,7 +66,6 @@ namespace SuperWingman.Tests
             if (Unit.IsConnected && !Shows("MidiDeviceList") && !Shows("PasswordEntry"))
                 return;
             Host.Run("dialog OK");
-            Host.Run("dialog Cancel");
             if (Shows("PasswordEntry"))
                 Run("tap Cancel");
             if (!Shows("MidiDeviceList"))
@@ -77,6 +76,9 @@ namespace SuperWingman.Tests
                 if (!Shows("MidiDeviceList"))
                     Run("tap ConnectButton");
             }
+            // A list left empty by a stopped scan is refreshed as the user does, by pulling it.
+            if (!WaitFor(() => Host.Run("show MidiDeviceList").Contains(Unit.Serial), 5))
+                Run("pull MidiDeviceList");
             Assert.True(WaitFor(() => Host.Run("show MidiDeviceList").Contains(Unit.Serial), 10));
             Run("tap BLUETOOTH");
             Assert.True(WaitFor(() => Unit.IsConnected && !Shows("MidiDeviceList"), 15));
