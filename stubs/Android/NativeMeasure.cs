@@ -29,7 +29,9 @@ namespace Xamarin.Forms.Platform.Android
                     var text = label.FormattedText?.ToString() ?? label.Text;
                     bool wrap = label.LineBreakMode == LineBreakMode.WordWrap || label.LineBreakMode == LineBreakMode.CharacterWrap;
                     var size = Text(text, label.FontSize, width - label.Padding.HorizontalThickness, wrap, label.MaxLines);
-                    return Request(size.Width + label.Padding.HorizontalThickness, size.Height + label.Padding.VerticalThickness, width, height);
+                    var request = Request(size.Width + label.Padding.HorizontalThickness, size.Height + label.Padding.VerticalThickness, width, height).Request;
+                    // As Android's label renderer: a label may be squeezed down to 10 dp wide.
+                    return new SizeRequest(request, new Size(Math.Min(10, request.Width), request.Height));
                 }
                 case Button button:
                 {
