@@ -46,6 +46,7 @@ namespace Xamarin.Forms
             Device.SetFlowDirection(FlowDirection.LeftToRight);
 
             Essentials.MainThread.Dispatcher = action => Emulator.Looper.Post(action);
+            Essentials.MainThread.IsMainThreadCheck = () => Emulator.Looper.IsCurrentThread;
             Essentials.DeviceInfo.Platform = Essentials.DevicePlatform.Android;
             Essentials.DeviceInfo.Name = Emulator.DeviceName;
             Essentials.DeviceInfo.Version = AndroidVersion(Emulator.SdkInt);

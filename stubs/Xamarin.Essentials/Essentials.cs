@@ -14,8 +14,19 @@ namespace Xamarin.Essentials
     {
         /// <summary>Set by the host to its main-thread dispatcher.</summary>
         public static Action<Action> Dispatcher { get; set; } = action => action();
+        /// <summary>Set by the host: whether the calling thread is its main thread.</summary>
+        public static Func<bool> IsMainThreadCheck { get; set; } = () => false;
 
-        public static void BeginInvokeOnMainThread(Action action) => Dispatcher(action);
+        public static bool IsMainThread => IsMainThreadCheck();
+
+        /// <summary>As Essentials does: runs the action at once on the main thread, else posts it there.</summary>
+        public static void BeginInvokeOnMainThread(Action action)
+        {
+            if (IsMainThread)
+                action();
+            else
+                Dispatcher(action);
+        }
     }
 
     public readonly struct DevicePlatform : IEquatable<DevicePlatform>
