@@ -2,7 +2,8 @@
 // registered for its type (an Android view), whose OnElementChanged and OnElementPropertyChanged run
 // as on a device. The base renderers the app extends (Entry, Editor, Picker, DatePicker, TableView)
 // create their native views and keep them in step with the element both ways: text, focus, the
-// keyboard's action key (Entry: Completed) and losing focus (Editor: Completed).
+// keyboard's action key (Entry: Completed) and losing focus (Editor: Completed). A ScrollView
+// scrolls where the app asks and reports the scroll finished.
 using System;
 using System.ComponentModel;
 using Android.Content;
@@ -18,6 +19,7 @@ using AView = Android.Views.View;
 [assembly: ExportRenderer(typeof(Picker), typeof(PickerRenderer))]
 [assembly: ExportRenderer(typeof(DatePicker), typeof(DatePickerRenderer))]
 [assembly: ExportRenderer(typeof(TableView), typeof(TableViewRenderer))]
+[assembly: ExportRenderer(typeof(ScrollView), typeof(ScrollViewRenderer))]
 
 namespace Xamarin.Forms.Platform.Android
 {
@@ -342,6 +344,34 @@ namespace Xamarin.Forms.Platform.Android
             base.OnElementChanged(e);
             if (e.NewElement != null && Control == null)
                 SetNativeControl(CreateNativeControl());
+        }
+    }
+
+    /// <summary>As Android's scroll view: a scroll the app asks for moves the content, within its range,
+    /// and then reports the scroll finished (ScrollToAsync completes).</summary>
+    public class ScrollViewRenderer : VisualElementRenderer<ScrollView>
+    {
+        public ScrollViewRenderer(Context context) : base(context) { }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<ScrollView> e)
+        {
+            if (e.OldElement != null)
+                e.OldElement.ScrollToRequested -= OnScrollToRequested;
+            if (e.NewElement != null)
+                e.NewElement.ScrollToRequested += OnScrollToRequested;
+            base.OnElementChanged(e);
+        }
+
+        void OnScrollToRequested(object sender, ScrollToRequestedEventArgs e)
+        {
+            var controller = (IScrollViewController)Element;
+            var point = e.Mode == ScrollToMode.Position
+                ? new Point(e.ScrollX, e.ScrollY)
+                : controller.GetScrollPositionForElement((VisualElement)e.Element, e.Position);
+            double x = Math.Max(0, Math.Min(point.X, Element.ContentSize.Width - Element.Width));
+            double y = Math.Max(0, Math.Min(point.Y, Element.ContentSize.Height - Element.Height));
+            controller.SetScrolledPosition(x, y);
+            controller.SendScrollFinished();
         }
     }
 }
