@@ -232,9 +232,11 @@ namespace EightSeries.Unit
                     var update = ParseJson(p.Skip(2).ToArray());
                     var take = FindTake(handle);
                     Say($"unit: take update {handle} {(update == null ? "?" : Compact(update))}");
-                    if (take != null && update != null)
-                        foreach (var field in update.Properties())
-                            take.Fields[field.Name] = field.Value.DeepClone();
+                    if (take == null || update == null)
+                        break;
+                    foreach (var field in update.Properties())
+                        take.Fields[field.Name] = field.Value.DeepClone();
+                    Send(H(0x03, 0x06, p));                  // echoed as kept: the take's row and circle follow it
                     break;
                 }
                 case 0x07:
