@@ -119,11 +119,11 @@ namespace SuperWingman.Views.TakeListView
 			{
 				focusElement?.Focus();
 			}
-			// Commit any track name edits still open on the rows of the outgoing take before the
-			// rows are rebuilt for the new one.
+			// Commit any track name edits still open (the row still has focus) on the rows of the
+			// outgoing take before the rows are rebuilt for the new one.
 			foreach (var cell in TakeTracks)
 			{
-				if (cell is TakeInfoRow row)
+				if (cell is TakeInfoRow row && row.TrackEditor.IsFocused)
 				{
 					row.CommitEdit();
 				}
