@@ -14,10 +14,10 @@ namespace SuperWingman.Tests
         public void TabletStartShowsMainPageAndConnectsOverBluetooth()
         {
             Assert.IsType<MainPage>(_app.Host.CurrentPage);
-            var mark = _app.UnitMark();
             _app.Connect();
-            Assert.True(_app.WaitForUnit("unit: device info request", mark));
-            Assert.True(_app.WaitForUnit("unit: meter group 01", mark));
+            // Since the start: another test class may have connected the shared app first.
+            Assert.True(_app.WaitForUnit("unit: device info request", 0));
+            Assert.True(_app.WaitForUnit("unit: meter group 01", 0));
             // The 1-8 strips show once connected.
             Assert.True(_app.WaitFor(() => _app.Shows("Input 8"), 10));
         }

@@ -10,12 +10,15 @@ namespace SuperWingman.Tests
 {
     /// <summary>The take list, take metadata, next-take fields and track names, against the unit's own take list.</summary>
     [Collection("app")]
-    public class TakeListTests
+    public class TakeListTests : IDisposable
     {
         readonly AppFixture _app;
         readonly string _tag = (DateTime.UtcNow.Ticks / 10000 % 100000).ToString();
 
         public TakeListTests(AppFixture app) { _app = app; }
+
+        /// <summary>Each test leaves the app on the 1-8 tab, where it shows after connecting.</summary>
+        public void Dispose() => _app.Host.Run("tap EightChannelNav1");
 
         string Show(string name) => _app.Host.Run("show " + name);
 
