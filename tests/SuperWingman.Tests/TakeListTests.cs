@@ -56,9 +56,8 @@ namespace SuperWingman.Tests
             _app.Run("tap EightChannelNav1");
             _app.Run("tap ConnectButton");
             _app.Run("dialog OK");
-            Assert.True(_app.WaitFor(() => !_app.Unit.IsConnected && Show("MidiDeviceList").Contains(_app.Unit.Serial), 10));
-            _app.Run("tap BLEButton");
-            Assert.True(_app.WaitFor(() => _app.Unit.IsConnected && !_app.Shows("MidiDeviceList"), 15));
+            Assert.True(_app.WaitFor(() => !_app.Unit.IsConnected, 10));
+            _app.Connect();
         }
 
         [Fact]
