@@ -80,6 +80,10 @@ namespace SuperWingman.Tests
             if (!WaitFor(() => Host.Run("show MidiDeviceList").Contains(Unit.Serial), 5))
                 Run("pull MidiDeviceList");
             Assert.True(WaitFor(() => Host.Run("show MidiDeviceList").Contains(Unit.Serial), 10));
+            // A list locked by a connection attempt in flight is released when that attempt ends.
+            Assert.True(WaitFor(() => ((Xamarin.Forms.ListView)Host.Find("MidiDeviceList")).IsEnabled || Unit.IsConnected, 20));
+            if (Unit.IsConnected && !Shows("MidiDeviceList"))
+                return;
             Run("tap BLUETOOTH");
             Assert.True(WaitFor(() => Unit.IsConnected && !Shows("MidiDeviceList"), 15));
         }

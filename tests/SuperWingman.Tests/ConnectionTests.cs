@@ -69,6 +69,7 @@ namespace SuperWingman.Tests
             finally
             {
                 _app.Unit.Password = null;
+                _app.Connect();
             }
         }
 
@@ -80,6 +81,7 @@ namespace SuperWingman.Tests
             _app.Run("tap IDENTIFY");
             Assert.True(_app.WaitForUnit("unit: identify Android tablet", mark, 15));
             Assert.True(_app.WaitForUnit("unit: bluetooth disconnected", mark, 15));
+            _app.Connect();
         }
 
         [Fact]
@@ -129,6 +131,7 @@ namespace SuperWingman.Tests
                 _app.Host.Run("dialog OK");
                 _app.Run("tap PrefsNav");
                 _app.Run("tap BLEButton");
+                _app.Connect();
             }
         }
 
@@ -147,6 +150,7 @@ namespace SuperWingman.Tests
             finally
             {
                 _app.Unit.ProductFamily = 0;
+                _app.Connect();
             }
         }
     }
