@@ -458,9 +458,9 @@ namespace SuperWingman.CustomControls
 			{
 				// Rebuilding the stack is done only on an orientation change or the first pass,
 				// because clearing Children re-lays out the whole control.
-				if (MeterStack.Orientation != StackOrientation.Vertical || _doInitialSize)
+				if (MeterStack.Orientation != StackOrientation.Horizontal || _doInitialSize)
 				{
-					MeterStack.Orientation = StackOrientation.Vertical;
+					MeterStack.Orientation = StackOrientation.Horizontal;
 					MeterStack.Children.Clear();
 
 					PreFadeLimiterIndicator.HeightRequest = 20;
@@ -484,9 +484,9 @@ namespace SuperWingman.CustomControls
 			}
 			else
 			{
-				if (MeterStack.Orientation != StackOrientation.Horizontal || _doInitialSize)
+				if (MeterStack.Orientation != StackOrientation.Vertical || _doInitialSize)
 				{
-					MeterStack.Orientation = StackOrientation.Horizontal;
+					MeterStack.Orientation = StackOrientation.Vertical;
 					MeterStack.Children.Clear();
 					// 35 is taken off the width before it is used as the indicator column width,
 					// unless the control is 35 or narrower.
@@ -500,7 +500,7 @@ namespace SuperWingman.CustomControls
 					MeterStack.Children.Add(MeterView);
 				}
 
-				if (MeterStack.Orientation == StackOrientation.Horizontal || _doInitialSize)
+				if (MeterStack.Orientation == StackOrientation.Vertical || _doInitialSize)
 				{
 					if (IsBusOrOut)
 					{
