@@ -137,7 +137,10 @@ namespace Android.App
                 return;
             IsShowing = false;
             Emulator.DialogDismissed(this as AlertDialog);
+            DismissEvent?.Invoke(this, EventArgs.Empty);
         }
+
+        public event EventHandler DismissEvent;
 
         /// <summary>Back or a touch outside a cancelable dialog: it goes away, no button runs.</summary>
         public void Cancel() => Dismiss();
@@ -195,6 +198,14 @@ namespace Android.App
             public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) => Add(text, handler, -1);
             public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler) => Add(text, handler, -2);
             public Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler) => Add(text, handler, -3);
+
+            /// <summary>A list to pick from; each item is pressed like a button, its handler gets the item's index.</summary>
+            public Builder SetItems(string[] items, EventHandler<DialogClickEventArgs> handler)
+            {
+                for (int i = 0; i < items.Length; i++)
+                    Add(items[i], handler, i);
+                return this;
+            }
 
             Builder Add(string text, EventHandler<DialogClickEventArgs> handler, int which)
             {

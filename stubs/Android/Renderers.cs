@@ -5,6 +5,7 @@
 // keyboard's action key (Entry: Completed) and losing focus (Editor: Completed).
 using System;
 using System.ComponentModel;
+using System.Linq;
 using Android.Content;
 using Android.Views;
 using Android.Views.InputMethods;
@@ -302,6 +303,35 @@ namespace Xamarin.Forms.Platform.Android
             int index = Element.SelectedIndex;
             Control.Hint = Element.Title;
             Control.Text = index >= 0 && index < Element.Items.Count ? Element.Items[index] : "";
+        }
+
+        global::Android.App.AlertDialog _dialog;
+
+        /// <summary>As Android's picker: focusing it opens a list dialog; picking an item selects it, and the
+        /// dialog going away (item or Cancel) takes the focus off the picker.</summary>
+        protected override void OnFocusChangeRequested(object sender, VisualElement.FocusRequestArgs e)
+        {
+            e.Result = true;
+            if (!e.Focus)
+            {
+                _dialog?.Dismiss();
+                return;
+            }
+            if (_dialog != null)
+                return;
+            var controller = (IElementController)Element;
+            _dialog = new global::Android.App.AlertDialog.Builder(Context)
+                .SetTitle(Element.Title ?? "")
+                .SetItems(Element.Items.ToArray(), (s, a) => controller.SetValueFromRenderer(Picker.SelectedIndexProperty, a.Which))
+                .SetNegativeButton("Cancel", (s, a) => { })
+                .Create();
+            _dialog.DismissEvent += (s, a) =>
+            {
+                _dialog = null;
+                controller.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
+            };
+            controller.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
+            _dialog.Show();
         }
     }
 
