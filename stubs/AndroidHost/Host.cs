@@ -131,6 +131,11 @@ namespace AndroidHost
                 case "set" when words.Count >= 3:
                     OnUi(() => Set(Find(words[1]), string.Join(" ", words.Skip(2))));
                     break;
+                case "drag" when words.Count >= 6 && words.Skip(words.Count - 4).All(IsNumber):
+                    var named = string.Join(" ", words.Skip(1).Take(words.Count - 5));
+                    var at = words.Skip(words.Count - 4).Select(Number).ToArray();
+                    OnUi(() => Drag(Find(named), at[1], at[3], at[0], at[2]));
+                    break;
                 case "drag" when words.Count >= 4:
                     var name = string.Join(" ", words.Skip(1).Take(words.Count - 3));
                     OnUi(() => Drag(Find(name), Number(words[words.Count - 2]), Number(words[words.Count - 1])));
@@ -160,7 +165,7 @@ namespace AndroidHost
                     Thread.Sleep(TimeSpan.FromSeconds(words.Count > 1 ? Number(words[1]) : 1));
                     break;
                 default:
-                    Print("commands: tap NAME | set NAME VALUE | drag NAME Y1 Y2 | show [NAME] | dialog BUTTON | pause | resume | usb on [midi|mtp|ptp|audio_source] | usb off | wait [SECONDS] | quit");
+                    Print("commands: tap NAME | set NAME VALUE | drag NAME [X1] Y1 [X2] Y2 | show [NAME] | dialog BUTTON | pause | resume | usb on [midi|mtp|ptp|audio_source] | usb off | wait [SECONDS] | quit");
                     break;
             }
         }
@@ -266,16 +271,36 @@ namespace AndroidHost
             return OnUi(() =>
             {
                 var page = CurrentPage ?? throw new InvalidOperationException("no page is shown");
-                var all = Seen(page);
-                var matches = all.Where(e => e.StyleId == name).ToList();
-                if (matches.Count == 0)
-                    matches = all.Where(e => TextOf(e) == name).ToList();
-                if (matches.Count == 0)
-                    matches = all.Where(e => string.Equals(TextOf(e)?.Trim(), name, StringComparison.OrdinalIgnoreCase)).ToList();
-                if (matches.Count < index)
-                    throw new ArgumentException($"nothing named or showing \"{name}\"" + (index > 1 ? $" (#{index})" : ""));
-                return matches[index - 1];
+                for (bool scrolled = false; ; scrolled = true)
+                {
+                    var all = Seen(page);
+                    var matches = all.Where(e => e.StyleId == name).ToList();
+                    if (matches.Count == 0)
+                        matches = all.Where(e => TextOf(e) == name).ToList();
+                    if (matches.Count == 0)
+                        matches = all.Where(e => string.Equals(TextOf(e)?.Trim(), name, StringComparison.OrdinalIgnoreCase)).ToList();
+                    if (matches.Count >= index)
+                        return matches[index - 1];
+                    // Not in sight: the user scrolls the scroll view that holds it until it is.
+                    var hidden = Visible(page).FirstOrDefault(e => (e.StyleId == name || TextOf(e) == name) && !all.Contains(e) && Ancestors(e).OfType<ScrollView>().FirstOrDefault() is ScrollView sv && all.Contains(sv));
+                    if (scrolled || hidden == null)
+                        throw new ArgumentException($"nothing named or showing \"{name}\"" + (index > 1 ? $" (#{index})" : ""));
+                    ScrollTo((VisualElement)hidden);
+                }
             });
+        }
+
+        void ScrollTo(VisualElement element)
+        {
+            var scroll = Ancestors(element).OfType<ScrollView>().First();
+            double y = 0;
+            for (Element e = element; e != scroll; e = e.Parent)
+                if (e is VisualElement v)
+                    y += v.Y;
+            double top = y < scroll.ScrollY ? y : Math.Max(scroll.ScrollY, y + element.Height - scroll.Height);
+            top = Math.Max(0, Math.Min(top, scroll.ContentSize.Height - scroll.Height));
+            Print($"scroll: {Describe(scroll)} to y={top}");
+            ((IScrollViewController)scroll).SetScrolledPosition(scroll.ScrollX, top);
         }
 
         /// <summary>Each shown element's name as Find takes it: NAME, or NAME#N when several elements have it.</summary>
@@ -382,7 +407,12 @@ namespace AndroidHost
                     ((IEditorController)editor).SendCompleted();
                     break;
                 case Slider slider:
-                    slider.SetValueFromRenderer(Slider.ValueProperty, Number(value));
+                    // The user drags the thumb there: drag start, the values on the way, drag end.
+                    double from = slider.Value, to = Number(value);
+                    ((ISliderController)slider).SendDragStarted();
+                    for (int step = 1; step <= 4; step++)
+                        slider.SetValueFromRenderer(Slider.ValueProperty, from + (to - from) * step / 4);
+                    ((ISliderController)slider).SendDragCompleted();
                     break;
                 case Stepper stepper:
                     stepper.SetValueFromRenderer(Stepper.ValueProperty, Number(value));
@@ -427,20 +457,24 @@ namespace AndroidHost
         };
 
         static double Number(string value) => double.Parse(value, CultureInfo.InvariantCulture);
+        static bool IsNumber(string value) => double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out _);
 
         // ---- drag ----
 
-        void Drag(Element target, double y1, double y2)
+        /// <summary>A finger down at (x1, y1), moved to (x2, y2) and lifted, in dp on the canvas (x: its middle unless given).</summary>
+        void Drag(Element target, double y1, double y2, double? x1 = null, double? x2 = null)
         {
             var canvas = target as SKCanvasView ?? Visible(target).OfType<SKCanvasView>().FirstOrDefault()
                 ?? throw new InvalidOperationException("no canvas at " + Describe(target));
-            Print($"drag: {Describe(canvas)} from y={y1} to y={y2}");
-            float scale = (float)Emulator.Density, x = (float)(canvas.Width / 2) * scale;
-            int steps = Math.Max(1, (int)(Math.Abs(y2 - y1) / 10));
-            canvas.SendTouch(new SKTouchEventArgs(1, SKTouchAction.Pressed, new SKPoint(x, (float)y1 * scale)));
+            double xa = x1 ?? canvas.Width / 2, xb = x2 ?? xa;
+            Print($"drag: {Describe(canvas)} from " + (x1 == null ? $"y={y1} to y={y2}" : $"({xa},{y1}) to ({xb},{y2})"));
+            float scale = (float)Emulator.Density;
+            SKPoint At(double f) => new SKPoint((float)(xa + (xb - xa) * f) * scale, (float)(y1 + (y2 - y1) * f) * scale);
+            int steps = Math.Max(1, (int)(Math.Max(Math.Abs(y2 - y1), Math.Abs(xb - xa)) / 10));
+            canvas.SendTouch(new SKTouchEventArgs(1, SKTouchAction.Pressed, At(0)));
             for (int i = 1; i <= steps; i++)
-                canvas.SendTouch(new SKTouchEventArgs(1, SKTouchAction.Moved, new SKPoint(x, (float)(y1 + (y2 - y1) * i / steps) * scale)));
-            canvas.SendTouch(new SKTouchEventArgs(1, SKTouchAction.Released, new SKPoint(x, (float)y2 * scale)));
+                canvas.SendTouch(new SKTouchEventArgs(1, SKTouchAction.Moved, At((double)i / steps)));
+            canvas.SendTouch(new SKTouchEventArgs(1, SKTouchAction.Released, At(1)));
         }
 
         // ---- show ----

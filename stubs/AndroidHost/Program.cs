@@ -33,7 +33,7 @@ namespace AndroidHost
                 Environment.Exit(1);
                 return 1;
             }
-            Console.WriteLine("ready: tap NAME | set NAME VALUE | drag NAME Y1 Y2 | show [NAME] | dialog BUTTON | pause | resume | usb on|off | wait [S] | quit");
+            Console.WriteLine("ready: tap NAME | set NAME VALUE | drag NAME [X1] Y1 [X2] Y2 | show [NAME] | dialog BUTTON | pause | resume | usb on|off | wait [S] | quit");
             string line;
             while (host.IsRunning && (line = Console.ReadLine()) != null)
             {
