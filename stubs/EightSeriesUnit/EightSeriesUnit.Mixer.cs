@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using Newtonsoft.Json.Linq;
 
 namespace EightSeries.Unit
 {
@@ -89,6 +90,9 @@ namespace EightSeries.Unit
 
         int BankIndex(int signal) => GroupMap(_group) is int[] map ? Array.IndexOf(map, signal) : -1;
 
+        /// <summary>The other input of a linked pair (its fader, trim, mute and arm follow), or -1.</summary>
+        int Partner(int signal) => signal < 32 && _linkType[signal] != 0 ? signal ^ 1 : -1;
+
         static byte[] Note(int index, int baseKey, bool on) =>
             new[] { (byte)(0x90 | index / 8), (byte)(baseKey + index % 8), (byte)(on ? 0x7F : 0x00) };
 
@@ -117,8 +121,16 @@ namespace EightSeries.Unit
                 Say($"unit: fader bank index {index} not in group {_group:X2}");
                 return;
             }
-            _fader[s] = value;
-            Say($"unit: fader {SignalName(s)} = {value}");
+            foreach (int t in new[] { s, Partner(s) })
+            {
+                if (t < 0)
+                    continue;
+                int i = t == s ? index : BankIndex(t);
+                _fader[t] = value;
+                Say($"unit: fader {SignalName(t)} = {value}");
+                if (i >= 0 && i < 16)
+                    Send(new[] { (byte)(0xE0 | i), (byte)(value & 0x7F), (byte)(value >> 7 & 0x7F) });
+            }
         }
 
         void OnControl(int n, int controller, int value)
@@ -135,13 +147,26 @@ namespace EightSeries.Unit
                 _fineTrim[s] = value;                       // the coarse half that follows completes it
             else if (offset == 0x18)
             {
-                _trim[s] = value << 7 | _fineTrim[s];
-                Say($"unit: trim {SignalName(s)} = {_trim[s]}");
+                int trim = value << 7 | _fineTrim[s];
+                foreach (int t in new[] { s, Partner(s) })
+                {
+                    if (t < 0)
+                        continue;
+                    int i = t == s ? index : BankIndex(t);
+                    _trim[t] = trim;
+                    Say($"unit: trim {SignalName(t)} = {trim}");
+                    if (i >= 0)
+                    {
+                        Send(Control(i, 0x38, trim));
+                        Send(Control(i, 0x18, trim >> 7));
+                    }
+                }
             }
             else
             {
                 _pan[s] = value;
                 Say($"unit: pan {SignalName(s)} = {value}");
+                Send(Control(index, 0x10, value));
             }
         }
 
@@ -195,10 +220,27 @@ namespace EightSeries.Unit
             var state = kind == 0x00 ? _arm : kind == 0x08 ? _solo : kind == 0x10 ? _mute : _off;
             state[s] = !state[s];
             Say($"unit: {what} {SignalName(s)} = {OnOff(state[s])}");
+            // An input's solo (PFL) is one at a time: the input soloed before lets go.
+            if (kind == 0x08 && s < 32 && _solo[s])
+                for (int other = 0; other < 32; other++)
+                    if (other != s && _solo[other])
+                    {
+                        _solo[other] = false;
+                        Say($"unit: solo {SignalName(other)} = off");
+                        if (BankIndex(other) >= 0)
+                            Send(Note(BankIndex(other), 0x08, false));
+                    }
             if (kind == 0x00 && s >= BusL)
                 EchoBusArm(s);
             else
                 Send(Note(index, key - index % 8, state[s]));
+            if ((kind == 0x00 || kind == 0x10) && Partner(s) is int partner && partner >= 0)
+            {
+                state[partner] = state[s];
+                Say($"unit: {what} {SignalName(partner)} = {OnOff(state[partner])}");
+                if (BankIndex(partner) >= 0)
+                    Send(Note(BankIndex(partner), kind, state[partner]));
+            }
         }
 
         /// <summary>
@@ -330,6 +372,7 @@ namespace EightSeries.Unit
         // ---- routing (category 07); channels are 1-based here ----
         static int BusSignal(int bus) => bus < 2 ? BusL + bus : bus < 12 ? Bus1 + bus - 2 : 56 + bus - 12;
         static string BusName(int bus) => SignalName(BusSignal(bus));
+        static string SourceName(int source) => source >= 1 && source <= 16 ? $"Mic {source}" : source >= 17 && source <= 32 ? $"Line {source - 16}" : $"Source {source}";
         static string ComReturnName(int r) => r < 2 ? $"com {r + 1}" : $"return {r - 1}";
         static readonly string[] OutputKinds = { "analog", "AES", "Dante", "USB" };
 
@@ -342,9 +385,22 @@ namespace EightSeries.Unit
                 case 0x00:                                  // source: ch+1 lsb msb force
                 {
                     int ch = p[0] - 1, source = p.Length > 2 ? p[1] | p[2] << 7 : p[1];
+                    bool force = p.Length > 3 && p[3] != 0;
+                    // A source another input already takes is refused unless forced; the user may force it.
+                    int user = Array.FindIndex(_source, 0, 32, s => s == source);
+                    if (source != 0 && user >= 0 && user != ch && !force)
+                    {
+                        Say($"unit: source {SignalName(ch)} = {source} refused, {SignalName(user)} has it");
+                        Send(H(0x07, 0x02, Json(new JObject
+                        {
+                            ["chan"] = p[0], ["src"] = source, ["code"] = 1, ["can_force"] = true,
+                            ["msg"] = $"{SourceName(source)} is already the source of {SignalName(user)}. Use it for {SignalName(ch)} too?",
+                        })));
+                        break;
+                    }
                     if (ch >= 0 && ch < Signals)
                         _source[ch] = source;
-                    Say($"unit: source {SignalName(ch)} = {source}");
+                    Say($"unit: source {SignalName(ch)} = {source}{(force ? " (forced)" : "")}");
                     Send(H(0x07, 0x00, p[0], (byte)(source & 0x7F), (byte)(source >> 7 & 0x7F)));
                     break;
                 }

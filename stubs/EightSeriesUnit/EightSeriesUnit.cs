@@ -37,6 +37,23 @@ namespace EightSeries.Unit
         public int ProtocolMinor { get; set; } = 2;
         public int ProductFamily { get; set; }
 
+        /// <summary>The signals that can record now (bit per signal; by default inputs 1-32, bus L/R and buses 1-10).
+        /// Changing it, as routing tracks to media on the unit does, pushes the status.</summary>
+        public long Recordable
+        {
+            get { lock (_lock) return _recordable; }
+            set
+            {
+                lock (_lock)
+                {
+                    _recordable = value;
+                    if (_session == Session.Connected)
+                        PushStatus();
+                }
+            }
+        }
+        long _recordable = (1L << 44) - 1;
+
         public string AdvertisementName => $"{ModelId}-{Serial}";
         public string ServiceUuid => "03B80E5A-EDE8-4B33-A751-6CE34EC4C700";
         public string CharacteristicUuid => "7772E5DB-3868-4112-A1A9-F2669D106BF3";
@@ -366,7 +383,7 @@ namespace EightSeries.Unit
             };
             var status = new JObject
             {
-                ["recordable"] = (1L << 44) - 1,            // inputs 1-32, bus L/R, buses 1-10
+                ["recordable"] = _recordable,
                 ["ssd"] = Drive(0),
                 ["sd1"] = Drive(1),
                 ["sd2"] = Drive(2),
@@ -410,6 +427,8 @@ namespace EightSeries.Unit
                 int ch = p[0];
                 if (ch < Signals)
                     _linkType[ch] = p[1];
+                if (ch < 32)
+                    _linkType[ch ^ 1] = p[1];               // inputs link in pairs: 1-2, 3-4, …
                 Say($"unit: link type {SignalName(ch)} = {p[1]}");
                 Send(H(0x01, 0x04, p[0], p[1]));
             }
