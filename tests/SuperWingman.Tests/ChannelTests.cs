@@ -42,16 +42,6 @@ namespace SuperWingman.Tests
         static bool On(string line) => line.EndsWith("= on") || line.EndsWith("(forced)");
         static int Value(string line) => int.Parse(line.Substring(line.LastIndexOf('=') + 1));
 
-        /// <summary>Drags a strip's fader (right of the bar's middle) or trim (left) handle up from where it is drawn: at
-        /// (1 - value/16383) of the travel, a handle 2/18 of the canvas high.</summary>
-        void DragHandle(int strip, bool fader, double value, double up)
-        {
-            var canvas = _app.Host.OnUi(() => Host.Visible(_app.Host.Find("_meter#" + strip)).OfType<SKCanvasView>().First());
-            double height = canvas.Height, handle = 2 * height / 18, x = canvas.Width / 2 + (fader ? 25 : -20);
-            double y = (1 - value / 16383) * (height - handle) + handle / 2;
-            _app.Run($"drag _meter#{strip} {x} {y} {x} {y - up}");
-        }
-
         /// <summary>Opens the settings of a 1-8 strip as the user does (its "Ch n" button).</summary>
         void OpenSettings(int strip)
         {
@@ -70,12 +60,22 @@ namespace SuperWingman.Tests
         [Fact]
         public void StripFaderAndTrimDragsReachTheUnitAndTheStripFollowsItsEcho()
         {
+            // The user drags a fader (right of the bar's middle) or trim (left) handle up from where it is
+            // drawn: at (1 - value/16383) of the travel, a handle 2/18 of the canvas high.
+            void DragHandle(int strip, bool fader, double value, double up)
+            {
+                var canvas = _app.Host.OnUi(() => Host.Visible(_app.Host.Find("_meter#" + strip)).OfType<SKCanvasView>().First());
+                double height = canvas.Height, handle = 2 * height / 18, x = canvas.Width / 2 + (fader ? 25 : -20);
+                double y = (1 - value / 16383) * (height - handle) + handle / 2;
+                _app.Run($"drag _meter#{strip} {x} {y} {x} {y - up}");
+            }
+
             Strips();
             var mark = _app.UnitMark();
             DragHandle(1, true, Model.GetFader(EightSeriesSignals._1), 40);
-            int fader = Value(UnitSaid("fader input 1 = ", mark));
-            Assert.True(_app.WaitFor(() => Model.GetFader(EightSeriesSignals._1) == fader, 10));
-            Assert.Equal(fader / 16383.0 * 56.5 - 40.5, Find<CustomControls.Meter>("_meter#1").faderValue, 0);
+            Assert.True(_app.WaitFor(() => Model.GetFader(EightSeriesSignals._1) == Value(UnitSaid("fader input 1 = ", mark)), 10));
+            double dB = Model.GetFader(EightSeriesSignals._1) / 16383.0 * 56.5 - 40.5;
+            Assert.True(Math.Abs(dB - Find<CustomControls.Meter>("_meter#1").faderValue) < 0.3);
 
             mark = _app.UnitMark();
             DragHandle(2, false, Model.GetTrim(EightSeriesSignals._2), 60);
