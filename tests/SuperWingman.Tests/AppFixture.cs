@@ -84,7 +84,7 @@ namespace SuperWingman.Tests
             Assert.True(WaitFor(() => ((Xamarin.Forms.ListView)Host.Find("MidiDeviceList")).IsEnabled || Unit.IsConnected, 20));
             if (Unit.IsConnected && !Shows("MidiDeviceList"))
                 return;
-            Run("tap BLUETOOTH");
+            Run("tap BLEButton");
             Assert.True(WaitFor(() => Unit.IsConnected && !Shows("MidiDeviceList"), 15));
         }
 

@@ -27,7 +27,7 @@ namespace SuperWingman.Tests
         {
             Disconnect();
             var mark = _app.UnitMark();
-            _app.Run("tap BLUETOOTH");
+            _app.Run("tap BLEButton");
             Assert.True(_app.WaitForUnit("unit: meter group 01", mark, 15));
             Assert.True(_app.WaitFor(() => !_app.Shows("MidiDeviceList"), 10));
         }
@@ -39,7 +39,7 @@ namespace SuperWingman.Tests
             _app.Unit.Password = "1234";
             try
             {
-                _app.Run("tap BLUETOOTH");
+                _app.Run("tap BLEButton");
                 Assert.True(_app.WaitFor(() => _app.Shows("PasswordEntry"), 10));
                 var mark = _app.UnitMark();
                 _app.Run("set PasswordEntry 9999");
@@ -54,14 +54,14 @@ namespace SuperWingman.Tests
                 // The stored hash answers the unit's next request without the prompt.
                 Disconnect();
                 mark = _app.UnitMark();
-                _app.Run("tap BLUETOOTH");
+                _app.Run("tap BLEButton");
                 Assert.True(_app.WaitForUnit("unit: password ok", mark, 15));
                 Assert.False(_app.Shows("PasswordEntry"));
 
                 // Cancel goes back to the list.
                 Disconnect();
                 _app.Unit.Password = "5678";
-                _app.Run("tap BLUETOOTH");
+                _app.Run("tap BLEButton");
                 Assert.True(_app.WaitFor(() => _app.Shows("PasswordEntry"), 15));
                 _app.Run("tap Cancel");
                 Assert.True(_app.WaitFor(() => _app.Host.Run("show MidiDeviceList").Contains(_app.Unit.Serial), 10));
@@ -142,7 +142,7 @@ namespace SuperWingman.Tests
             _app.Unit.ProductFamily = 1;
             try
             {
-                _app.Run("tap BLUETOOTH");
+                _app.Run("tap BLEButton");
                 Assert.True(_app.WaitFor(() => _app.Shows("dialog showing: Unsupported Device"), 15));
                 Assert.False(_app.Unit.IsConnected);
                 _app.Run("dialog OK");
