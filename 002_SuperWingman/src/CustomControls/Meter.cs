@@ -1290,12 +1290,6 @@ namespace SuperWingman.CustomControls
 				_cachedInfo = info;
 			}
 
-			// A meter squeezed by its limiter indicators or tick margins has no room for its bar
-			// bitmap, so it is left blank rather than allocating a bitmap of negative size.
-			SKRect meterRect = MakeMeterBackgroundRect(info);
-			if (meterRect.Width < 1 || meterRect.Height < 1)
-				return;
-
 			SKSurface surface = e.Surface;
 			canvas = surface.Canvas;
 
