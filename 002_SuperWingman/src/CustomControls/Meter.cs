@@ -185,11 +185,12 @@ namespace SuperWingman.CustomControls
 						float lowerTrimBound = trimY + faderHeight + touchYHeight;
 
 						// The left half of the meter strip selects trim and the right half selects
-						// the fader, but only when both are enabled.
+						// the fader, but only when both are enabled; a bus or output meter has no
+						// trim, so its whole width selects the fader.
 						touchLeftSide = (rightVertX - ((rightVertX - leftVertX) / 2f)) > e.Location.X;
 
 						if (lowerFaderBound > e.Location.Y && upperFaderBound < e.Location.Y &&
-							((_fadersEnabled && _trimEnabled && !touchLeftSide) || (_fadersEnabled && !_trimEnabled)))
+							((_fadersEnabled && _trimEnabled && (!touchLeftSide || IsBusOrOut)) || (_fadersEnabled && !_trimEnabled)))
 						{
 							currentIsFaderDrag = true;
 							faderStartVal = e.Location.Y;
