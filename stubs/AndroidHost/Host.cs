@@ -156,6 +156,9 @@ namespace AndroidHost
                 case "usb" when words.Count >= 2 && words[1] == "off":
                     UnplugUsb();
                     break;
+                case "swipe" when words.Count >= 3:
+                    OnUi(() => Swipe(Find(string.Join(" ", words.Skip(1).Take(words.Count - 2))), words[words.Count - 1]));
+                    break;
                 case "wait":
                     Thread.Sleep(TimeSpan.FromSeconds(words.Count > 1 ? Number(words[1]) : 1));
                     break;
@@ -358,6 +361,20 @@ namespace AndroidHost
         {
             for (var p = e.Parent; p != null; p = p.Parent)
                 yield return p;
+        }
+
+        // ---- swipe ----
+
+        /// <summary>A finger swipes across the element: the swipe recognizer of that direction on it or on the nearest view under it.</summary>
+        void Swipe(Element target, string direction)
+        {
+            var towards = (SwipeDirection)Enum.Parse(typeof(SwipeDirection), direction, true);
+            var view = new[] { target }.Concat(Ancestors(target)).OfType<View>()
+                .FirstOrDefault(v => v.GestureRecognizers.OfType<SwipeGestureRecognizer>().Any(r => r.Direction.HasFlag(towards)))
+                ?? throw new InvalidOperationException($"nothing at {Describe(target)} takes a swipe {direction}");
+            Print($"swipe: {direction} across {Describe(view)}" + (view == target ? "" : $" (at {Describe(target)})"));
+            foreach (var recognizer in view.GestureRecognizers.OfType<SwipeGestureRecognizer>().Where(r => r.Direction.HasFlag(towards)).ToList())
+                recognizer.SendSwiped(view, towards);
         }
 
         // ---- set ----

@@ -28,9 +28,10 @@ namespace SuperWingman.Views.Routing
         /// </summary>
         private const int SquareSize = 41;
         /// <summary>
-        /// When false, expanding a group collapses the other groups on the same axis.
+        /// When false, expanding a group collapses the other groups on the same axis. The user sets
+        /// it on the view model (transport bar toggle, preferences).
         /// </summary>
-        private bool AllowMultipleGroupsExpanded = false;
+        private bool AllowMultipleGroupsExpanded => _viewModel.AllowMultipleGroupsExpanded;
 
         /// <summary>
         /// Results of GetRoutingGroupInformation: the groups of a matrix cell and its position in
