@@ -1,7 +1,7 @@
 // The start (stand-in for the Android device the app runs on, driven by a person or a test): it sets
 // up the stand-in Android (tablet or phone), switches on the unit stand-ins, launches the app's
 // MainLauncher activity (SplashActivity, which starts MainActivity, which creates App), and then runs
-// typed commands on the UI thread: tap, set, drag, show, dialog, pause, resume, usb, wait.
+// typed commands on the UI thread: tap, set, drag, swipe, show, dialog, pause, resume, usb, wait.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -135,6 +135,9 @@ namespace AndroidHost
                     var name = string.Join(" ", words.Skip(1).Take(words.Count - 3));
                     OnUi(() => Drag(Find(name), Number(words[words.Count - 2]), Number(words[words.Count - 1])));
                     break;
+                case "swipe" when words.Count >= 3:
+                    OnUi(() => Swipe(Find(string.Join(" ", words.Skip(1).Take(words.Count - 2))), words[words.Count - 1]));
+                    break;
                 case "show":
                     OnUi(() => Show(words.Count > 1 ? Find(rest) : CurrentPage));
                     break;
@@ -156,14 +159,11 @@ namespace AndroidHost
                 case "usb" when words.Count >= 2 && words[1] == "off":
                     UnplugUsb();
                     break;
-                case "swipe" when words.Count >= 3:
-                    OnUi(() => Swipe(Find(string.Join(" ", words.Skip(1).Take(words.Count - 2))), words[words.Count - 1]));
-                    break;
                 case "wait":
                     Thread.Sleep(TimeSpan.FromSeconds(words.Count > 1 ? Number(words[1]) : 1));
                     break;
                 default:
-                    Print("commands: tap NAME | set NAME VALUE | drag NAME Y1 Y2 | show [NAME] | dialog BUTTON | pause | resume | usb on [midi|mtp|ptp|audio_source] | usb off | wait [SECONDS] | quit");
+                    Print("commands: tap NAME | set NAME VALUE | drag NAME Y1 Y2 | swipe NAME up|down|left|right | show [NAME] | dialog BUTTON | pause | resume | usb on [midi|mtp|ptp|audio_source] | usb off | wait [SECONDS] | quit");
                     break;
             }
         }
@@ -316,8 +316,8 @@ namespace AndroidHost
                 ?? Ancestors(target).FirstOrDefault(a => Tappable(a) || IsListRow(a));
             if (tappable == null)
                 throw new InvalidOperationException("nothing to tap at " + Describe(target));
-            if (tappable is VisualElement visual && !visual.IsEnabled)
-                throw new InvalidOperationException(Describe(tappable) + " is disabled");
+            if (Disabled(tappable) is VisualElement visual)
+                throw new InvalidOperationException(Describe(visual) + " is disabled");
             Print("tap: " + Describe(tappable) + (tappable == target ? "" : " (at " + Describe(target) + ")"));
             switch (tappable)
             {
@@ -355,26 +355,17 @@ namespace AndroidHost
             e is Button || e is ImageButton || e is Switch || e is CheckBox
             || (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any());
 
+        /// <summary>The element, or the ancestor, that is disabled: as on Android, a disabled view's
+        /// renderer takes the touches meant for the views inside it.</summary>
+        static VisualElement Disabled(Element e) =>
+            new[] { e }.Concat(Ancestors(e)).OfType<VisualElement>().FirstOrDefault(v => !v.IsEnabled);
+
         static bool IsListRow(Element e) => e is Cell && (e.Parent is ListView || e.Parent is TableView);
 
         static IEnumerable<Element> Ancestors(Element e)
         {
             for (var p = e.Parent; p != null; p = p.Parent)
                 yield return p;
-        }
-
-        // ---- swipe ----
-
-        /// <summary>A finger swipes across the element: the swipe recognizer of that direction on it or on the nearest view under it.</summary>
-        void Swipe(Element target, string direction)
-        {
-            var towards = (SwipeDirection)Enum.Parse(typeof(SwipeDirection), direction, true);
-            var view = new[] { target }.Concat(Ancestors(target)).OfType<View>()
-                .FirstOrDefault(v => v.GestureRecognizers.OfType<SwipeGestureRecognizer>().Any(r => r.Direction.HasFlag(towards)))
-                ?? throw new InvalidOperationException($"nothing at {Describe(target)} takes a swipe {direction}");
-            Print($"swipe: {direction} across {Describe(view)}" + (view == target ? "" : $" (at {Describe(target)})"));
-            foreach (var recognizer in view.GestureRecognizers.OfType<SwipeGestureRecognizer>().Where(r => r.Direction.HasFlag(towards)).ToList())
-                recognizer.SendSwiped(view, towards);
         }
 
         // ---- set ----
@@ -458,6 +449,23 @@ namespace AndroidHost
             for (int i = 1; i <= steps; i++)
                 canvas.SendTouch(new SKTouchEventArgs(1, SKTouchAction.Moved, new SKPoint(x, (float)(y1 + (y2 - y1) * i / steps) * scale)));
             canvas.SendTouch(new SKTouchEventArgs(1, SKTouchAction.Released, new SKPoint(x, (float)y2 * scale)));
+        }
+
+        // ---- swipe ----
+
+        /// <summary>A quick swipe over NAME where no view inside takes the touch: the swipe gesture of
+        /// NAME or of the nearest view around it that recognizes that direction.</summary>
+        void Swipe(Element target, string direction)
+        {
+            var way = (SwipeDirection)Enum.Parse(typeof(SwipeDirection), direction, true);
+            bool Swipes(Element e) => e is View v && v.GestureRecognizers.OfType<SwipeGestureRecognizer>().Any(g => (g.Direction & way) != 0);
+            var view = (View)(new[] { target }.Concat(Ancestors(target)).FirstOrDefault(Swipes)
+                ?? throw new InvalidOperationException($"nothing swipes {direction} at " + Describe(target)));
+            if (Disabled(view) is VisualElement visual)
+                throw new InvalidOperationException(Describe(visual) + " is disabled");
+            Print($"swipe: {Describe(view)} {direction}" + (view == target ? "" : " (at " + Describe(target) + ")"));
+            foreach (var swipe in view.GestureRecognizers.OfType<SwipeGestureRecognizer>().Where(g => (g.Direction & way) != 0).ToList())
+                swipe.SendSwiped(view, way);
         }
 
         // ---- show ----
