@@ -221,5 +221,32 @@ namespace SuperWingman.Tests
             UnitAnswers("tap Ch3", "unit: meter group 00");
             Assert.True(UiHolds(() => Seen("RoutingUI") == 1 && Seen("ArmToggle") == 0));
         }
+
+        /// <summary>The phone: a non-armable strip's button mutes (with arm lock off), a tap on a strip's
+        /// meter opens its settings, their routing matrix opens and closes, and a swipe brings the outputs.</summary>
+        [Fact]
+        public void PhoneStripsMuteOpenSettingsWithTheirRoutingMatrixAndSwipeToOutputs()
+        {
+            var output = Phone.Run("wait 4", "tap BLEButton", "wait 4",
+                "tap Prefs_Nav", "tap ArmLockSwitch", "tap BusOutputNav", "wait 1",
+                "tap ArmBtn#5", "wait 1", "show Bus3",
+                "drag Bus3 10 10", "wait 1", "show ArmToggle",
+                "tap MatrixRow", "tap 3", "wait 1", "tap Close", "show ArmToggle",
+                "tap BusOutputNav", "wait 1", "swipe Bus3 up", "wait 1", "tap ArmBtn#3", "wait 1", "show Bus1");
+            int at = 0;
+            foreach (var expected in new[]
+            {
+                "unit: mute bus 3 = on", "Label #MuteLabel \"Bus 3\"",
+                "unit: solo bus 3 = on", "Button #ArmToggle \"Bus 3\"",
+                "tap: Button #MatrixRow", "unit: route input 3 to bus 3 = 1", "tap: Button \"Close\"", "Button #ArmToggle \"Bus 3\"",
+                "unit: meter group 0A", "unit: mute out L = on", "Label #MuteLabel \"L Out\"",
+            })
+            {
+                int found = output.IndexOf(expected, at, StringComparison.Ordinal);
+                Assert.True(found >= 0, $"no \"{expected}\" after position {at} in:\n{output}");
+                at = found + expected.Length;
+            }
+            Assert.DoesNotContain("error:", output);
+        }
     }
 }
