@@ -197,14 +197,16 @@ namespace SuperWingman.Tests
 
             // A digital output goes out with its channel 0-based and comes back 1-based: the same square shows it.
             Group(5, true);
-            square = Square(RoutingGroups.Channel, 2, RoutingGroups.USBOut, 0);
-            route = UnitAnswers("tap " + square, "unit: route input 3 to USB out 1 = ");
+            square = Square(RoutingGroups.Channel, 2, RoutingGroups.USBOut, 1);
+            Assert.True(_app.Host.OnUi(() => Host.Absolute(_app.Host.Seen(_app.Host.CurrentPage).OfType<TopRoutingElement>()
+                .Single(h => h.ViewModel.DestinationGroup == RoutingGroups.USBOut && h.ViewModel.Index == 1)).X == Host.Absolute(Get<Frame>(square)).X), "USB 2's header is not over its column");
+            route = UnitAnswers("tap " + square, "unit: route input 3 to USB out 2 = ");
             var expected = new[] { RoutingValues.Unrouted, RoutingValues.Prefader, RoutingValues.Postfader, RoutingValues.Unrouted }[int.Parse(route.Split('=')[1])];
             Assert.True(UiHolds(() => ValueOf(square) == expected));
-            Assert.True(_app.Host.OnUi(() => ValueOf(Square(RoutingGroups.Channel, 1, RoutingGroups.USBOut, 0)) == RoutingValues.Unrouted
-                && ValueOf(Square(RoutingGroups.Channel, 3, RoutingGroups.USBOut, 0)) == RoutingValues.Unrouted));
+            Assert.True(_app.Host.OnUi(() => ValueOf(Square(RoutingGroups.Channel, 1, RoutingGroups.USBOut, 1)) == RoutingValues.Unrouted
+                && ValueOf(Square(RoutingGroups.Channel, 3, RoutingGroups.USBOut, 1)) == RoutingValues.Unrouted));
 
-            // One open group per axis unless "Multiple Tabs" is on; closing a group hides its squares.
+            // One open group per axis unless "Multiple Tabs" is on; a closed group keeps only its summary squares.
             Assert.Equal("+", Get<Button>("ToggleButton#1").Text);
             _app.Run("tap Multiple");
             Group(1, true);
@@ -212,7 +214,7 @@ namespace SuperWingman.Tests
             _app.Run("tap Multiple");
             Group(5, false);
             Group(1, false);
-            Assert.True(UiHolds(() => Seen("ToggleSquareFrame") == 0));
+            Assert.True(UiHolds(() => _app.Host.Seen(_app.Host.CurrentPage).Count(e => e.StyleId == "ToggleSquareFrame" && ((ToggleSquare)e.Parent).ViewModel != null) == 0));
 
             // A column header opens that bus's settings; closing them comes back here.
             Group(1, true);

@@ -97,31 +97,32 @@ namespace SuperWingman.Views.Routing
             };
             foreach (var (grid, horz, vert, both, rows, columns) in blocks)
             {
-                SetDefinitions(grid, rows, columns);
-                for (int y = 0; y < rows; y++)
-                {
-                    for (int x = 0; x < columns; x++)
-                    {
-                        var square = new ToggleSquare();
-                        Grid.SetRow(square, y);
-                        Grid.SetColumn(square, x);
-                        grid.Children.Add(square);
-                    }
-                }
+                Fill(grid, rows, columns, false);
                 // The summaries stand for a collapsed group: one row (Horz), one column (Vert) or
-                // one cell (both collapsed).
-                SetDefinitions(horz, 1, columns);
-                SetDefinitions(vert, rows, 1);
-                SetDefinitions(both, 1, 1);
+                // one cell (both collapsed). Their squares hold the collapsed group's place, so the
+                // blocks stay in line with the group headers.
+                Fill(horz, 1, columns, true);
+                Fill(vert, rows, 1, true);
+                Fill(both, 1, 1, true);
             }
         }
 
-        private static void SetDefinitions(Grid grid, int rows, int columns)
+        private static void Fill(Grid grid, int rows, int columns, bool summary)
         {
             for (int y = 0; y < rows; y++)
                 grid.RowDefinitions.Add(new RowDefinition { Height = SquareSize });
             for (int x = 0; x < columns; x++)
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = SquareSize });
+            for (int y = 0; y < rows; y++)
+            {
+                for (int x = 0; x < columns; x++)
+                {
+                    var square = new ToggleSquare { IsSummary = summary };
+                    Grid.SetRow(square, y);
+                    Grid.SetColumn(square, x);
+                    grid.Children.Add(square);
+                }
+            }
         }
     }
 }
