@@ -2,9 +2,11 @@
 // registered for its type (an Android view), whose OnElementChanged and OnElementPropertyChanged run
 // as on a device. The base renderers the app extends (Entry, Editor, Picker, DatePicker, TableView)
 // create their native views and keep them in step with the element both ways: text, focus, the
-// keyboard's action key (Entry: Completed) and losing focus (Editor: Completed).
+// keyboard's action key (Entry: Completed) and losing focus (Editor: Completed). A ScrollView
+// scrolls where the app asks and reports the scroll finished.
 using System;
 using System.ComponentModel;
+using System.Linq;
 using Android.Content;
 using Android.Views;
 using Android.Views.InputMethods;
@@ -18,6 +20,7 @@ using AView = Android.Views.View;
 [assembly: ExportRenderer(typeof(Picker), typeof(PickerRenderer))]
 [assembly: ExportRenderer(typeof(DatePicker), typeof(DatePickerRenderer))]
 [assembly: ExportRenderer(typeof(TableView), typeof(TableViewRenderer))]
+[assembly: ExportRenderer(typeof(ScrollView), typeof(ScrollViewRenderer))]
 
 namespace Xamarin.Forms.Platform.Android
 {
@@ -303,6 +306,35 @@ namespace Xamarin.Forms.Platform.Android
             Control.Hint = Element.Title;
             Control.Text = index >= 0 && index < Element.Items.Count ? Element.Items[index] : "";
         }
+
+        global::Android.App.AlertDialog _dialog;
+
+        /// <summary>As Android's picker: focusing it opens a list dialog; picking an item selects it, and the
+        /// dialog going away (item or Cancel) takes the focus off the picker.</summary>
+        protected override void OnFocusChangeRequested(object sender, VisualElement.FocusRequestArgs e)
+        {
+            e.Result = true;
+            if (!e.Focus)
+            {
+                _dialog?.Dismiss();
+                return;
+            }
+            if (_dialog != null)
+                return;
+            var controller = (IElementController)Element;
+            _dialog = new global::Android.App.AlertDialog.Builder(Context)
+                .SetTitle(Element.Title ?? "")
+                .SetItems(Element.Items.ToArray(), (s, a) => controller.SetValueFromRenderer(Picker.SelectedIndexProperty, a.Which))
+                .SetNegativeButton("Cancel", (s, a) => { })
+                .Create();
+            _dialog.DismissEvent += (s, a) =>
+            {
+                _dialog = null;
+                controller.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
+            };
+            controller.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
+            _dialog.Show();
+        }
     }
 
     public class DatePickerRenderer : ViewRenderer<DatePicker, EditText>
@@ -342,6 +374,34 @@ namespace Xamarin.Forms.Platform.Android
             base.OnElementChanged(e);
             if (e.NewElement != null && Control == null)
                 SetNativeControl(CreateNativeControl());
+        }
+    }
+
+    /// <summary>As Android's scroll view: a scroll the app asks for moves the content, within its range,
+    /// and then reports the scroll finished (ScrollToAsync completes).</summary>
+    public class ScrollViewRenderer : VisualElementRenderer<ScrollView>
+    {
+        public ScrollViewRenderer(Context context) : base(context) { }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<ScrollView> e)
+        {
+            if (e.OldElement != null)
+                e.OldElement.ScrollToRequested -= OnScrollToRequested;
+            if (e.NewElement != null)
+                e.NewElement.ScrollToRequested += OnScrollToRequested;
+            base.OnElementChanged(e);
+        }
+
+        void OnScrollToRequested(object sender, ScrollToRequestedEventArgs e)
+        {
+            var controller = (IScrollViewController)Element;
+            var point = e.Mode == ScrollToMode.Position
+                ? new Point(e.ScrollX, e.ScrollY)
+                : controller.GetScrollPositionForElement((VisualElement)e.Element, e.Position);
+            double x = Math.Max(0, Math.Min(point.X, Element.ContentSize.Width - Element.Width));
+            double y = Math.Max(0, Math.Min(point.Y, Element.ContentSize.Height - Element.Height));
+            controller.SetScrolledPosition(x, y);
+            controller.SendScrollFinished();
         }
     }
 }

@@ -27,7 +27,7 @@ namespace SuperWingman.Tests
         {
             Disconnect();
             var mark = _app.UnitMark();
-            _app.Run("tap BLUETOOTH");
+            _app.Run("tap BLEButton");
             Assert.True(_app.WaitForUnit("unit: meter group 01", mark, 15));
             Assert.True(_app.WaitFor(() => !_app.Shows("MidiDeviceList"), 10));
         }
@@ -39,9 +39,8 @@ namespace SuperWingman.Tests
             _app.Unit.Password = "1234";
             try
             {
-                var p0 = _app.OutputMark();
-                _app.Run("tap BLUETOOTH");
-                if (!_app.WaitFor(() => _app.Shows("PasswordEntry"), 10)) System.IO.File.WriteAllText("/tmp/pw.txt", _app.Host.Output.Substring(p0 - 2000));
+                _app.Run("tap BLEButton");
+                Assert.True(_app.WaitFor(() => _app.Shows("PasswordEntry"), 10));
                 var mark = _app.UnitMark();
                 _app.Run("set PasswordEntry 9999");
                 Assert.True(_app.WaitForUnit("unit: password wrong", mark));
@@ -55,23 +54,22 @@ namespace SuperWingman.Tests
                 // The stored hash answers the unit's next request without the prompt.
                 Disconnect();
                 mark = _app.UnitMark();
-                _app.Run("tap BLUETOOTH");
+                _app.Run("tap BLEButton");
                 Assert.True(_app.WaitForUnit("unit: password ok", mark, 15));
                 Assert.False(_app.Shows("PasswordEntry"));
 
                 // Cancel goes back to the list.
                 Disconnect();
                 _app.Unit.Password = "5678";
-                var p1 = _app.OutputMark();
-                _app.Run("tap BLUETOOTH");
-                if (!_app.WaitFor(() => _app.Shows("PasswordEntry"), 15)) System.IO.File.WriteAllText("/tmp/pw2.txt", _app.Host.Output.Substring(p1 - 1000));
-                Assert.True(_app.WaitFor(() => _app.Shows("PasswordEntry"), 1));
+                _app.Run("tap BLEButton");
+                Assert.True(_app.WaitFor(() => _app.Shows("PasswordEntry"), 15));
                 _app.Run("tap Cancel");
                 Assert.True(_app.WaitFor(() => _app.Host.Run("show MidiDeviceList").Contains(_app.Unit.Serial), 10));
             }
             finally
             {
                 _app.Unit.Password = null;
+                _app.Connect();
             }
         }
 
@@ -83,6 +81,7 @@ namespace SuperWingman.Tests
             _app.Run("tap IDENTIFY");
             Assert.True(_app.WaitForUnit("unit: identify Android tablet", mark, 15));
             Assert.True(_app.WaitForUnit("unit: bluetooth disconnected", mark, 15));
+            _app.Connect();
         }
 
         [Fact]
@@ -94,8 +93,7 @@ namespace SuperWingman.Tests
             Radio.SwitchOff(_app.Unit);
             Assert.True(_app.Printed("Attempting to reconnect...", printed));
             Radio.SwitchOn(_app.Unit);
-            if (!_app.WaitForUnit("unit: connect", mark, 20)) System.IO.File.WriteAllText("/tmp/dropped.txt", _app.Host.Output.Substring(printed - 3000));
-            Assert.True(_app.WaitForUnit("unit: connect", mark, 1));
+            Assert.True(_app.WaitForUnit("unit: connect", mark, 20));
             Assert.True(_app.WaitFor(() => _app.Unit.IsConnected && !_app.Shows("dialog showing"), 10));
         }
 
@@ -133,6 +131,7 @@ namespace SuperWingman.Tests
                 _app.Host.Run("dialog OK");
                 _app.Run("tap PrefsNav");
                 _app.Run("tap BLEButton");
+                _app.Connect();
             }
         }
 
@@ -143,7 +142,7 @@ namespace SuperWingman.Tests
             _app.Unit.ProductFamily = 1;
             try
             {
-                _app.Run("tap BLUETOOTH");
+                _app.Run("tap BLEButton");
                 Assert.True(_app.WaitFor(() => _app.Shows("dialog showing: Unsupported Device"), 15));
                 Assert.False(_app.Unit.IsConnected);
                 _app.Run("dialog OK");
@@ -151,6 +150,7 @@ namespace SuperWingman.Tests
             finally
             {
                 _app.Unit.ProductFamily = 0;
+                _app.Connect();
             }
         }
     }
