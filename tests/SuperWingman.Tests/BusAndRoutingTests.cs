@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text.RegularExpressions;
 using AndroidHost;
 using SuperWingman.Graphics;
 using SuperWingman.Models;
@@ -86,6 +85,8 @@ namespace SuperWingman.Tests
             _app.Run("tap ChannelButton#4");
             UnitAnswers("set ChEditor Boom", "unit: setting ONM X2 = Boom");
             Assert.True(UiHolds(() => Get<Button>("ChannelButton#4").Text == "Boom"));
+            _app.Run("tap ChannelButton#4");
+            UnitAnswers("set ChEditor X2", "unit: setting ONM X2 = X2");
             muted = On(UnitAnswers("tap MuteBtn#1", "unit: mute out L = "));
             Assert.True(UiHolds(() => buses.GetBusMute(EightSeriesSignals.OutL) == muted
                 && Get<Button>("MuteBtn#1").BackgroundColor == (muted ? Art.CHANNEL_MUTED_COLOR : Art.ChannelButtonColor)));
@@ -151,6 +152,7 @@ namespace SuperWingman.Tests
             {
                 bool on = On(UnitAnswers("tap " + toggle, $"unit: setting {key} X1 = "));
                 Assert.True(UiHolds(() => state() == on && Get<Switch>(toggle).IsToggled == on), toggle);
+                UnitAnswers("tap " + toggle, $"unit: setting {key} X1 = ");
             }
             route = UnitAnswers("tap 5", "unit: route input 5 to X1 = ");
             Assert.True(UiHolds(() => Tile("5").RoutingColor == RouteColors[int.Parse(route.Split('=')[1])]));
