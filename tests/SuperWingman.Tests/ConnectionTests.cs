@@ -26,10 +26,20 @@ namespace SuperWingman.Tests
         public void DisconnectShowsTheListAndPickingTheUnitConnectsAgain()
         {
             Disconnect();
-            var mark = _app.UnitMark();
-            _app.Run("tap BLEButton");
-            Assert.True(_app.WaitForUnit("unit: meter group 01", mark, 15));
-            Assert.True(_app.WaitFor(() => !_app.Shows("MidiDeviceList"), 10));
+            // This time the unit challenges the app, which must answer with its own key.
+            _app.Unit.Challenge = true;
+            try
+            {
+                var mark = _app.UnitMark();
+                _app.Run("tap BLEButton");
+                Assert.True(_app.WaitForUnit("unit: challenge response ok", mark, 15));
+                Assert.True(_app.WaitForUnit("unit: meter group 01", mark, 15));
+                Assert.True(_app.WaitFor(() => !_app.Shows("MidiDeviceList"), 10));
+            }
+            finally
+            {
+                _app.Unit.Challenge = false;
+            }
         }
 
         [Fact]
