@@ -222,7 +222,7 @@ namespace SuperWingman.MidiCommunication
 			X2 = 3,
 			X3 = 4,
 			X4 = 5,
-			_X5 = 6,
+			X5 = 6,
 			X6 = 7,
 			X7 = 8,
 			X8 = 9,

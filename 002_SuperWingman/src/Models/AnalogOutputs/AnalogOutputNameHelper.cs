@@ -90,7 +90,7 @@ namespace SuperWingman.Models.AnalogOutputs
                     case EightSeriesSignals._7:
                         odd = "X5";
                         even = "X6";
-                        return AnalogOutput._X5;
+                        return AnalogOutput.X5;
                     case EightSeriesSignals._8:
                         odd = "X5";
                         even = "X6";
