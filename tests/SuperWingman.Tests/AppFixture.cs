@@ -6,6 +6,8 @@ using System.Text;
 using System.Threading;
 using AndroidHost;
 using EightSeries.Unit;
+using SuperWingman.CustomControls;
+using Xamarin.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -87,6 +89,21 @@ namespace SuperWingman.Tests
             Run("tap BLEButton");
             Assert.True(WaitFor(() => Unit.IsConnected && !Shows("MidiDeviceList"), 15));
         }
+
+        /// <summary>Breaks the connection as the user does (ConnectButton, then OK), which leaves the device list showing.</summary>
+        public void Disconnect()
+        {
+            Connect();
+            var mark = UnitMark();
+            Run("tap EightChannelNav1");
+            Assert.Contains("Break Connection", Run("tap ConnectButton"));
+            Run("dialog OK");
+            Assert.True(WaitForUnit("unit: bluetooth disconnected", mark));
+            Assert.True(WaitFor(() => Host.Run("show MidiDeviceList").Contains(Unit.Serial), 10));
+        }
+
+        /// <summary>Whether a transport button is lit.</summary>
+        public bool Lit(string button) => Host.OnUi(() => ((ImgButton)Host.Find(button)).FindByName<Image>("OnImg").Opacity == 1);
 
         public void Dispose() => Host.Dispose();
     }

@@ -10,22 +10,10 @@ namespace SuperWingman.Tests
         readonly AppFixture _app;
         public ConnectionTests(AppFixture app) { _app = app; }
 
-        /// <summary>Breaks the connection as the user does (ConnectButton, then OK), which leaves the device list showing.</summary>
-        void Disconnect()
-        {
-            _app.Connect();
-            var mark = _app.UnitMark();
-            _app.Run("tap EightChannelNav1");
-            Assert.Contains("Break Connection", _app.Run("tap ConnectButton"));
-            _app.Run("dialog OK");
-            Assert.True(_app.WaitForUnit("unit: bluetooth disconnected", mark));
-            Assert.True(_app.WaitFor(() => _app.Host.Run("show MidiDeviceList").Contains(_app.Unit.Serial), 10));
-        }
-
         [Fact]
         public void DisconnectShowsTheListAndPickingTheUnitConnectsAgain()
         {
-            Disconnect();
+            _app.Disconnect();
             // This time the unit challenges the app, which must answer with its own key.
             _app.Unit.Challenge = true;
             try
@@ -45,7 +33,7 @@ namespace SuperWingman.Tests
         [Fact]
         public void PasswordIsCheckedThenRememberedForTheNextConnect()
         {
-            Disconnect();
+            _app.Disconnect();
             _app.Unit.Password = "1234";
             try
             {
@@ -62,14 +50,14 @@ namespace SuperWingman.Tests
                 Assert.True(_app.WaitFor(() => _app.Unit.IsConnected && !_app.Shows("PasswordEntry"), 10));
 
                 // The stored hash answers the unit's next request without the prompt.
-                Disconnect();
+                _app.Disconnect();
                 mark = _app.UnitMark();
                 _app.Run("tap BLEButton");
                 Assert.True(_app.WaitForUnit("unit: password ok", mark, 15));
                 Assert.False(_app.Shows("PasswordEntry"));
 
                 // Cancel goes back to the list.
-                Disconnect();
+                _app.Disconnect();
                 _app.Unit.Password = "5678";
                 _app.Run("tap BLEButton");
                 Assert.True(_app.WaitFor(() => _app.Shows("PasswordEntry"), 15));
@@ -86,7 +74,7 @@ namespace SuperWingman.Tests
         [Fact]
         public void IdentifySendsThePhonesNameToTheUnit()
         {
-            Disconnect();
+            _app.Disconnect();
             var mark = _app.UnitMark();
             _app.Run("tap IDENTIFY");
             Assert.True(_app.WaitForUnit("unit: identify Android tablet", mark, 15));
@@ -148,7 +136,7 @@ namespace SuperWingman.Tests
         [Fact]
         public void AUnitOfAnotherProductFamilyIsRefused()
         {
-            Disconnect();
+            _app.Disconnect();
             _app.Unit.ProductFamily = 1;
             try
             {

@@ -32,9 +32,7 @@ namespace SuperWingman.Tests
             Assert.True(_app.WaitFor(() => _app.Host.Run("show RowContent#2").Contains("\"Record Folder\""), 10));
 
             // After a reconnect the app shows what the unit kept.
-            _app.Run("tap EightChannelNav1");
-            _app.Run("tap ConnectButton");
-            _app.Run("dialog OK");
+            _app.Disconnect();
             _app.Connect();
             _app.Run("tap ReportsNav");
             Assert.True(_app.WaitFor(() => _app.Host.Run("show ReportTable") is var rows

@@ -25,9 +25,6 @@ namespace SuperWingman.Tests
         /// <summary>The take table's row that shows the take's name.</summary>
         string Row(string name) => Show("TakeTable").Split('\n').FirstOrDefault(l => l.Contains($"\"{name}\"")) ?? "";
 
-        /// <summary>Whether a transport button is lit.</summary>
-        bool Lit(string button) => _app.Host.OnUi(() => ((ImgButton)_app.Host.Find(button)).FindByName<Image>("OnImg").Opacity == 1);
-
         /// <summary>Whether the take details' circle button shows the take circled.</summary>
         bool Circled() => _app.Host.OnUi(() => ((VisualElement)_app.Host.Find("CircleButton")).BackgroundColor == Art.CHANNEL_MUTED_COLOR);
 
@@ -53,10 +50,7 @@ namespace SuperWingman.Tests
 
         void Reconnect()
         {
-            _app.Run("tap EightChannelNav1");
-            _app.Run("tap ConnectButton");
-            _app.Run("dialog OK");
-            Assert.True(_app.WaitFor(() => !_app.Unit.IsConnected, 10));
+            _app.Disconnect();
             _app.Connect();
         }
 
@@ -100,14 +94,14 @@ namespace SuperWingman.Tests
         {
             OpenTakeList();
             _app.Run("tap StopButton");
-            Assert.True(_app.WaitFor(() => Lit("StopButton"), 10));
+            Assert.True(_app.WaitFor(() => _app.Lit("StopButton"), 10));
             Select("T001");
             var mark = _app.UnitMark();
             _app.Run("tap PlayButton");
             Assert.True(UnitGot("unit: play take 1", mark));
-            Assert.True(_app.WaitFor(() => Lit("PlayButton") && Show("RecordTimeLabel").Contains("/-"), 10));
+            Assert.True(_app.WaitFor(() => _app.Lit("PlayButton") && Show("RecordTimeLabel").Contains("/-"), 10));
             _app.Run("tap StopButton");
-            Assert.True(_app.WaitFor(() => Lit("StopButton"), 10));
+            Assert.True(_app.WaitFor(() => _app.Lit("StopButton"), 10));
         }
 
         [Fact]
@@ -181,7 +175,7 @@ namespace SuperWingman.Tests
             Assert.True(UnitGot("unit: transport record", mark));
             Assert.True(_app.WaitFor(() => Show("TakeTable").Split('\n')[2].Contains($"\"{next}\"") && Row(next).Contains("[Current]") && Row(next).Contains("#TakeTime"), 10));
             _app.Run("tap StopButton");
-            Assert.True(_app.WaitFor(() => Lit("StopButton"), 10));
+            Assert.True(_app.WaitFor(() => _app.Lit("StopButton"), 10));
             _app.Run("tap FalseTakeButton");
             _app.Run("dialog OK");
             Assert.True(UnitGot("unit: false take", mark));

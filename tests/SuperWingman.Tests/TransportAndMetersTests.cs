@@ -21,7 +21,6 @@ namespace SuperWingman.Tests
         T Ui<T>(Func<T> func) => _app.Host.OnUi(func);
         T Find<T>(string name) where T : Element => (T)_app.Host.Find(name);
         string Text(string name) => Ui(() => Find<Label>(name).Text);
-        bool Lit(string button) => Ui(() => Find<ImgButton>(button).FindByName<Image>("OnImg").Opacity == 1);
         /// <summary>The frame behind the timecode, coloured by the transport state.</summary>
         Color TimecodeColour() => Ui(() => ((Frame)Find<Grid>("settingsGrid").Parent).BackgroundColor);
         int UnitLines(string line, int from) { lock (_app.Unit.Log) return _app.Unit.Log.Skip(from).Count(l => l.Contains(line)); }
@@ -31,7 +30,7 @@ namespace SuperWingman.Tests
             var mark = _app.UnitMark();
             _app.Run("tap " + button);
             Assert.True(_app.WaitForUnit("unit: transport " + unitLine, mark, 10), unitLine);
-            Assert.True(_app.WaitFor(() => TransportButtons.All(b => Lit(b) == (b == button)) && TimecodeColour() == colour, 10), button);
+            Assert.True(_app.WaitFor(() => TransportButtons.All(b => _app.Lit(b) == (b == button)) && TimecodeColour() == colour, 10), button);
         }
 
         [Fact]
