@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using OblaNix;
 
@@ -198,9 +199,10 @@ namespace Commons.Music.Midi
             var ble = new OblaNixDevice(adapter, bleDevice);
             lock (_ble) _ble.Add(ble);
             MidiDevice device = null;
-            ble.ConnectionChanged += (s, status) =>
+            int opened = 0;
+            void OnStatus(OblaNixDevice.ConnectionStatus status)
             {
-                if (status == OblaNixDevice.ConnectionStatus.Opened && device == null)
+                if (status == OblaNixDevice.ConnectionStatus.Opened && Interlocked.Exchange(ref opened, 1) == 0)
                 {
                     device = Add(bleDevice.Name, MidiInterfaceType.BluetoothLE);
                     device.Send = (data, offset, length) => ble.Send(data, offset, length, 0);
@@ -215,7 +217,11 @@ namespace Commons.Music.Midi
                     if (device != null)
                         Remove(device);
                 }
-            };
+            }
+            ble.ConnectionChanged += (s, status) => OnStatus(status);
+            // The device starts connecting as it is made, so its link may be open already.
+            if (OblaNixDevice.OpenDevice == ble)
+                OnStatus(OblaNixDevice.ConnectionStatus.Opened);
         }
 
         /// <summary>The host plugs a unit's USB cable: its ports appear.</summary>
