@@ -238,6 +238,9 @@ namespace SuperWingman
             _sixteenMeterView.SetFadersUsable(_PreferencesViewModel.FadersEnabled);
             _sixteenMeterView.UpdateArmEnables(_PreferencesViewModel.ArmEnabled);
 
+            _eightMeterView.SetChannelMuteButtons(_PreferencesViewModel.ChannelMuteHidden);
+            _twelveMeterView.SetChannelMuteButtons(_PreferencesViewModel.ChannelMuteHidden);
+
             // Handle Common Events: Individual straight to _SettingsModel
             _eightMeterView.ChannelMuteUpdated += _SettingsModel.MuteStatusChangeRequest;
             _eightMeterView.ChannelArmUpdated += _SettingsModel.ArmStatusChangeRequest;
@@ -1982,7 +1985,7 @@ namespace SuperWingman
             _busSettings.SetCurrentChannel(args.Name, args.Channel, (_pages[Tabs.Buses] as Views.Buses.BusesView).ViewType);
             _busSettings.ConfigureView((_pages[Tabs.Buses] as Views.Buses.BusesView).ViewType);
 
-            if (_SettingsModel.AutoAFLBus && !_busesViewModel.GetSolo(args.Channel))
+            if (_SettingsModel.AutoAFLBus && !_busSettings.IsOutput && !_busesViewModel.GetSolo(args.Channel))
             {
                 _busesViewModel.ToggleBusSolo(args.Channel, true);
             }

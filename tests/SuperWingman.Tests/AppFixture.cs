@@ -115,10 +115,14 @@ namespace SuperWingman.Tests
     /// script's commands are typed into the host one by one and everything printed comes back.</summary>
     public static class Phone
     {
-        public static string Run(params string[] commands)
+        public static string Run(params string[] commands) =>
+            RunWith($"--phone --data \"{Path.Combine(Path.GetTempPath(), "swphone-" + Guid.NewGuid().ToString("N"))}\"", commands);
+
+        /// <summary>The same, started with these options instead (a tablet, unless they say --phone).</summary>
+        public static string RunWith(string options, params string[] commands)
         {
             var dir = Path.GetDirectoryName(typeof(Host).Assembly.Location);
-            var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(dir, "AndroidHost.dll")}\" --phone --data \"{Path.Combine(Path.GetTempPath(), "swphone-" + Guid.NewGuid().ToString("N"))}\"")
+            var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(dir, "AndroidHost.dll")}\" {options}")
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,

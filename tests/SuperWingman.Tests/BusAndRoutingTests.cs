@@ -156,7 +156,12 @@ namespace SuperWingman.Tests
             }
             route = UnitAnswers("tap 5", "unit: route input 5 to X1 = ");
             Assert.True(UiHolds(() => Tile("5").RoutingColor == RouteColors[int.Parse(route.Split('=')[1])]));
-            UnitAnswers("tap Ch3", "unit: meter group 0A");
+            // Moving to X2 in the header solos nothing, even with auto-AFL.
+            int mark = _app.UnitMark();
+            _app.Run("tap Ch4");
+            Assert.True(UiHolds(() => Get<Button>("ArmToggle").Text == "X2"));
+            Assert.False(_app.WaitForUnit("unit: solo", mark, 2));
+            UnitAnswers("tap Ch4", "unit: meter group 0A");
             Assert.True(UiHolds(() => Seen("ArmToggle") == 0));
         }
 

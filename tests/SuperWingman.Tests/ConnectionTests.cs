@@ -63,6 +63,7 @@ namespace SuperWingman.Tests
                 Assert.True(_app.WaitFor(() => _app.Shows("PasswordEntry"), 15));
                 _app.Run("tap Cancel");
                 Assert.True(_app.WaitFor(() => _app.Host.Run("show MidiDeviceList").Contains(_app.Unit.Serial), 10));
+                Assert.False(_app.Shows("dialog showing"));   // no reconnect to the unit just cancelled
             }
             finally
             {
@@ -122,6 +123,17 @@ namespace SuperWingman.Tests
                 _app.Run("usb on");
                 Assert.True(_app.WaitForUnit("unit: meter group", mark, 15));
                 Assert.True(_app.WaitForUnit("unit: usb attached", mark));
+
+                // Back on Bluetooth, the device list's USB button switches to USB and connects.
+                _app.Run("tap PrefsNav");
+                _app.Run("tap BLEButton");
+                _app.Run("tap EightChannelNav1");
+                if (!_app.Shows("MidiDeviceList"))
+                    _app.Run("tap ConnectButton");
+                mark = _app.UnitMark();
+                _app.Run("tap USBBtn");
+                Assert.True(_app.WaitForUnit("unit: connect", mark, 15));
+                Assert.True(_app.WaitFor(() => !_app.Shows("MidiDeviceList"), 10));
             }
             finally
             {

@@ -144,6 +144,17 @@ namespace SuperWingman.Tests
         }
 
         [Fact]
+        public void HiddenChannelMutesStayHiddenAfterARestart()
+        {
+            var data = $"--data \"{Path.Combine(Path.GetTempPath(), "swrestart-" + Guid.NewGuid().ToString("N"))}\"";
+            Phone.RunWith(data, "wait 3", "dialog OK", "usb on", "wait 4", "tap PrefsNav", "set HideChannelMuteSwitch on");
+            var output = Phone.RunWith(data, "wait 3", "dialog OK", "show", "tap PrefsNav", "show HideChannelMuteSwitch");
+            Assert.Contains("ArmBtn", output);
+            Assert.DoesNotContain("MuteBtn", output);
+            Assert.Contains("Switch #HideChannelMuteSwitch on", output);
+        }
+
+        [Fact]
         public void UnitSettingsFromTheStatusShow()
         {
             _app.Connect();

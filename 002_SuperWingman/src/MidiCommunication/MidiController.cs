@@ -2075,6 +2075,7 @@ namespace SuperWingman.MidiCommunication
         public void CancelPassword()
         {
 			HidePasswordScreen(this, new EventArgs());
+			DisableAutoReconnect();
 			SendBleDisconnectRequest();
 			// This blocks the caller for a second before reopening, giving the Bluetooth stack
 			// time to drop the link.

@@ -230,7 +230,7 @@ namespace SuperWingman.Models.Connection
         #region Connection type selection screen
         public void OnConnectUSB(object sender, EventArgs args)
         {
-            _MidiComm.ConnectToUSB(true);
+            ConnectionType = ConnectionType.USB;
         }
         public ConnectionType ConnectionType { get => _MidiComm.ConnectionType; set => _MidiComm.ConnectionType = value; }
 

@@ -127,9 +127,6 @@ namespace SuperWingman.Views.PrefsView
             HideFaderSwitch.IsToggled = this._fadersHidden;
             HideBusesSwitch.IsToggled = this._busFadersHidden;
             HideOutputsSwitch.IsToggled = this._outputFadersHidden;
-            // This uses the field's value at this point, before the stored HideChannelMute
-            // preference is read further down.
-            HideChannelMuteSwitch.IsToggled = _muteHidden;
 
             AutoAFLBusSwitch.Toggled += AutoAFLBusSwitch_Toggled;
             AutoPFLChannelSwitch.Toggled += AutoPFLChannelSwitch_Toggled;
@@ -196,6 +193,7 @@ namespace SuperWingman.Views.PrefsView
 
                 }
             }
+            HideChannelMuteSwitch.IsToggled = _muteHidden;
             _transportModel = transport;
             HandleTransportState(transport.TransportState);
             _transportModel.TransportStateChanged += OnTransportStateUpdated; 
@@ -222,6 +220,7 @@ namespace SuperWingman.Views.PrefsView
         public bool FadersEnabled => !_fadersHidden;
         public bool BusFadersEnabled => !_busFadersHidden;
         public bool OutputFadersEnabled => !_outputFadersHidden;
+        public bool ChannelMuteHidden => _muteHidden;
 
         /// <summary>
         /// Receives the device's file transfer state: 0 means off, and any other value means on.
