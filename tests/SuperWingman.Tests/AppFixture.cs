@@ -71,13 +71,7 @@ namespace SuperWingman.Tests
             if (Shows("PasswordEntry"))
                 Run("tap Cancel");
             if (!Shows("MidiDeviceList"))
-            {
-                Run("tap PrefsNav");
-                Run("tap BLEButton");
-                Run("tap EightChannelNav1");
-                if (!Shows("MidiDeviceList"))
-                    Run("tap ConnectButton");
-            }
+                ShowDeviceList();
             // A list left empty by a stopped scan is refreshed as the user does, by pulling it.
             if (!WaitFor(() => Host.Run("show MidiDeviceList").Contains(Unit.Serial), 5))
                 Run("pull MidiDeviceList");
@@ -88,6 +82,16 @@ namespace SuperWingman.Tests
                 return;
             Run("tap BLEButton");
             Assert.True(WaitFor(() => Unit.IsConnected && !Shows("MidiDeviceList"), 15));
+        }
+
+        /// <summary>Opens the device list as the user does: Bluetooth in Prefs, then the 1-8 tab's connect button.</summary>
+        public void ShowDeviceList()
+        {
+            Run("tap PrefsNav");
+            Run("tap BLEButton");
+            Run("tap EightChannelNav1");
+            if (!Shows("MidiDeviceList"))
+                Run("tap ConnectButton");
         }
 
         /// <summary>Breaks the connection as the user does (ConnectButton, then OK), which leaves the device list showing.</summary>

@@ -125,11 +125,7 @@ namespace SuperWingman.Tests
                 Assert.True(_app.WaitForUnit("unit: usb attached", mark));
 
                 // Back on Bluetooth, the device list's USB button switches to USB and connects.
-                _app.Run("tap PrefsNav");
-                _app.Run("tap BLEButton");
-                _app.Run("tap EightChannelNav1");
-                if (!_app.Shows("MidiDeviceList"))
-                    _app.Run("tap ConnectButton");
+                _app.ShowDeviceList();
                 mark = _app.UnitMark();
                 _app.Run("tap USBBtn");
                 Assert.True(_app.WaitForUnit("unit: connect", mark, 15));
