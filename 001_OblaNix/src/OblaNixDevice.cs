@@ -59,9 +59,9 @@ namespace OblaNix
 
         public void Send(byte[] mevent, int offset, int length, long timestamp)
         {
-            int index = 0;
+            int index = offset;
             List<byte> outMidi = new List<byte>(MaxPacketLength);
-            while (index < length)
+            while (index < offset + length)
             {
                 // Checked before each packet so a write failure or disconnect ends the loop
                 // instead of building further packets.
@@ -70,7 +70,7 @@ namespace OblaNix
                 outMidi.Add(HEADER_BIT);                // Add the bluetooth header, ignore timestamps
                 // Each packet is at most 20 bytes: one header plus up to 19 data, status and
                 // timestamp bytes. For example, three 3-byte messages take 1 + 3 × 4 = 13 bytes.
-                while (outMidi.Count < MaxPacketLength && index < length)
+                while (outMidi.Count < MaxPacketLength && index < offset + length)
                 {
                     if ((mevent[index] & STATUS_BIT_MASK) != 0 )
                     {

@@ -76,6 +76,11 @@ namespace SuperWingman.Tests
             // Stripping the header and the timestamp before each status byte gives the stream back.
             var stream = packets.SelectMany(p => p.Skip(1).Where((b, i) => !(b == 0x80 && i + 1 < p.Length - 1 && p[i + 2] >= 0x80))).ToArray();
             Assert.Equal(sysex.Concat(notes).ToArray(), stream);
+
+            // A message taken from the middle of a buffer is sent from its offset.
+            peripheral.Writes.Clear();
+            device.Send(sysex.Concat(notes).ToArray(), sysex.Length, 3, 0);
+            Assert.Equal(new byte[] { 0x80, 0x80, 0x90, 0x5F, 0x7F }, Assert.Single(peripheral.Writes));
             Assert.Equal(3, OblaNixDevice.GetBytesPerMessage(0xE0));
             Assert.Equal(2, OblaNixDevice.GetBytesPerMessage(0xC5));
             Assert.Equal(0, OblaNixDevice.GetBytesPerMessage(0x45));
