@@ -146,12 +146,13 @@ namespace SuperWingman.CustomControls
 
         private void ValidateBackgroundBitmap(SKImageInfo info)
         {
-            // The background is rebuilt only when the canvas size changes, which also refreshes
-            // _trackLength.
+            // The background is rebuilt only when the canvas size changes; _trackLength is
+            // refreshed on every paint.
             if (BackgroundBitmap == null || BackgroundBitmap.Width != info.Width || BackgroundBitmap.Height != info.Height)
             {
                 MakeBackgroundBitmap(info);
             }
+            _trackLength = GetTrackHeight(info);
         }
 
         private void ValidateThumbBitmap(SKImageInfo info)
@@ -244,12 +245,10 @@ namespace SuperWingman.CustomControls
                     // thumb does nothing.
                     if (!_draggingThumb && _thumbRect.Contains(e.Location))
                     {
-                        float mid = _thumbRect.Top + _thumbRect.Height / 2;
                         _draggingThumb = true;
-                        // This stores the gap between the thumb centre and the finger. After the
-                        // first move it is reset to the finger Y, so later moves are measured from
-                        // one finger position to the next.
-                        _dragOffset = mid - e.Location.Y;
+                        // This stores the finger Y, and every move resets it to the finger Y, so
+                        // moves are measured from one finger position to the next.
+                        _dragOffset = e.Location.Y;
                         _dragId = e.Id;
                         e.Handled = true;
                     }
