@@ -588,7 +588,7 @@ namespace SuperWingman.CustomControls
 			Device.BeginInvokeOnMainThread(() =>
 			{
 				if (rightVertX > leftVertX)
-					IndCol.Width = vertXOffset < 0.01 ? (rightVertX - leftVertX) : ((rightVertX - leftVertX) / _scale);
+					IndCol.Width = (rightVertX - leftVertX) / _scale;
 				LimCol.Width = 20;
 				IndGrid.Margin = new Thickness(vertXOffset / _scale, 0, vertXOffset / _scale, 0);
 			});
