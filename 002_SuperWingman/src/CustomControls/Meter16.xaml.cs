@@ -443,8 +443,8 @@ namespace SuperWingman.CustomControls
             {
                 if (rightVertX > leftVertX) {
                     // On phones the lamp column is matched to the bar width, converted back to
-                    // layout units whenever the meter is centred.
-                    IndCol.Width = (vertXOffset < 0.01f) ? rightVertX - leftVertX : (rightVertX - leftVertX) / scale;
+                    // layout units.
+                    IndCol.Width = (rightVertX - leftVertX) / scale;
                 }
             }
 
