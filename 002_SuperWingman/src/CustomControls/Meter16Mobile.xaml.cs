@@ -513,6 +513,9 @@ namespace SuperWingman.CustomControls
                 return;
             }
 
+            scale = -1f;
+            rightVertX = -1f;
+
             if (!IsVertical)
             {
                 if (MeterStack.Orientation != StackOrientation.Horizontal || _doInitialSize)
