@@ -1574,13 +1574,13 @@ namespace SuperWingman.CustomControls
         }
 
         /// <summary>
-        /// This reads and writes HasPreFadeLimiterIndicatorProperty, so the two properties always
-        /// share one value.
+        /// This reads and writes NeedsStackedLimiterIndicatorsProperty, its own bindable
+        /// property.
         /// </summary>
         public bool NeedsStackedLimiterIndicators
         {
-            get => (bool)GetValue(HasPreFadeLimiterIndicatorProperty);
-            set => SetValue(HasPreFadeLimiterIndicatorProperty, value);
+            get => (bool)GetValue(NeedsStackedLimiterIndicatorsProperty);
+            set => SetValue(NeedsStackedLimiterIndicatorsProperty, value);
         }
 
         public bool HasPreFadeLimiterIndicator
