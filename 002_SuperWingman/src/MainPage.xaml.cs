@@ -1164,8 +1164,8 @@ namespace SuperWingman
             }
             else if (args.Status == ConnectionStatus.NotConnected || args.Status == ConnectionStatus.NoMidiConnections)
             {
-                // This mirrors the exit path of ToggleFileTransferScreen without resetting
-                // _showingFileTransferScreen, so that flag stays true after a disconnect.
+                // This mirrors the exit path of ToggleFileTransferScreen, including resetting
+                // _showingFileTransferScreen.
                 if (_currentTabDisplayed == Tabs.FileTransfer)
                 {
                     NavGrid.IsVisible = true;
@@ -1178,6 +1178,7 @@ namespace SuperWingman
                         TabContent.RaiseChild(_pages[_currentTabDisplayed]);
                     }
                     _isSettingsDisplayed = false;
+                    _showingFileTransferScreen = false;
                 }
                 if (_isSettingsDisplayed)
                 {

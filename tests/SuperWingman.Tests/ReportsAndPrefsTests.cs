@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using BluetoothLE.Core;
 using SuperWingman.Utilities;
 using Xunit;
 
@@ -104,6 +105,18 @@ namespace SuperWingman.Tests
             _app.Connect();
             _app.Run("tap PrefsNav");
             var mark = _app.UnitMark();
+            _app.Run("set FileTransferModeSwitch on");
+            Assert.True(_app.WaitForUnit("unit: file transfer mode 1", mark, 10));
+            Assert.True(_app.WaitFor(() => _app.Shows("Exit File Transfer Mode") && !_app.Shows("PrefsNav"), 10));
+            // A link dropped under the screen takes it down; once reconnected, the mode brings it back.
+            var printed = _app.OutputMark();
+            Radio.SwitchOff(_app.Unit);
+            Assert.True(_app.Printed("Attempting to reconnect...", printed));
+            Assert.True(_app.WaitFor(() => !_app.Shows("Exit File Transfer Mode"), 10));
+            Radio.SwitchOn(_app.Unit);
+            Assert.True(_app.WaitFor(() => _app.Unit.IsConnected && !_app.Shows("dialog showing"), 30));
+            _app.Run("tap PrefsNav");
+            mark = _app.UnitMark();
             _app.Run("set FileTransferModeSwitch on");
             Assert.True(_app.WaitForUnit("unit: file transfer mode 1", mark, 10));
             Assert.True(_app.WaitFor(() => _app.Shows("Exit File Transfer Mode") && !_app.Shows("PrefsNav"), 10));
