@@ -1052,13 +1052,14 @@ namespace SuperWingman
                     TransportControlBar.IsVisible = true;
                     ftv.WaitingText(true);
 
-                    _currentTabDisplayed = _previousContentDisplayed;
+                    _currentTabDisplayed = PageForTab(_previousContentDisplayed);
                     TabContent.LowerChild(_pages[Tabs.FileTransfer]);
                     if (_currentTabDisplayed != Tabs.None)
                     {
                         TabContent.RaiseChild(_pages[_currentTabDisplayed]);
                     }
                     _isSettingsDisplayed =false;
+                    _showingFileTransferScreen = false;
                 }
                 // Any settings overlay left open is closed by switching back to the content it was
                 // opened from.
@@ -1449,6 +1450,27 @@ namespace SuperWingman
             _alerts.HideAlert();
         }
 
+        /// <summary>
+        /// Maps a bank tab to the shared page key that is raised for it.
+        /// </summary>
+        private Tabs PageForTab(Tabs tab)
+        {
+            switch (tab)
+            {
+                case Tabs._5_12:
+                case Tabs._9_16:
+                case Tabs._13_20:
+                case Tabs._17_24:
+                case Tabs._25_32:
+                    return Tabs._1_8;
+                case Tabs._17_32:
+                case Tabs._5_20:
+                    return Tabs._1_16;
+                default:
+                    return tab;
+            }
+        }
+
         public void ToggleFileTransferScreen(object i, byte Enabled)
         {
             // A repeat of the current mode does nothing, so duplicate device messages do not
@@ -1464,7 +1486,7 @@ namespace SuperWingman
                 TransportControlBar.IsVisible = true;
                 ftv.WaitingText(true);
 
-                _currentTabDisplayed = _previousContentDisplayed;
+                _currentTabDisplayed = PageForTab(_previousContentDisplayed);
                 TabContent.LowerChild(_pages[Tabs.FileTransfer]);
                 if (_currentTabDisplayed != Tabs.None){
                     TabContent.RaiseChild(_pages[_currentTabDisplayed]);
@@ -1643,6 +1665,19 @@ namespace SuperWingman
                                     new ChannelEventArg(
                                         MidiBankHelper.ToMidiBankChannel_busesAndOutputs(currentChannelStrip.Channel),
                                 SignalType.BusOrOutput_asMIDIBank,
+                                        true
+                                    )
+                                );
+                            }
+                        }
+                        else
+                        {
+                            if (_SettingsModel.AutoPFLChannel)
+                            {
+                                _SettingsModel.SoloStatusChangeRequest(i,
+                                    new ChannelEventArg(
+                                        MidiBankHelper.ToMidiBankChannel_ch(currentChannelStrip.Channel),
+                                        SignalType.Channel_asMIDIBank,
                                         true
                                     )
                                 );
