@@ -832,7 +832,7 @@ namespace SuperWingman.MidiCommunication
                             }
 
                             LogToConsole("Connected MIDI Device is now Gone! status = "+ AppConnectionStatus + ", reconnect = "+ connecting);
-                            CloseMidiPorts(true, true);
+                            CloseMidiPorts(true, false);
 
                             if (connecting)
                             {
