@@ -43,6 +43,12 @@ namespace SuperWingman.Tests
             framer.ReceiveData(Bytes("F0 01 F8 02 F7"), 0, 5, 0);
 
             Assert.Equal(new[] { "F0 01", "F8", "02 F7" }, collector.Messages.Select(Hex));
+
+            // Two in a row, or one opening the next chunk, stay out of the SysEx parts.
+            collector.Messages.Clear();
+            framer.ReceiveData(Bytes("F0 01 F8 F8 02"), 0, 5, 0);
+            framer.ReceiveData(Bytes("F8 03 F7"), 0, 3, 0);
+            Assert.Equal(new[] { "F0 01", "F8", "F8", "02", "F8", "03 F7" }, collector.Messages.Select(Hex));
         }
 
         [Fact]

@@ -112,6 +112,9 @@ namespace SuperWingman.MidiCommunication
 							if (InSysEx && offset - SysExStart > 0)
 							{
 								MessageHandler.HandleMessage(new ArraySegment<byte>(msg, SysExStart, offset - SysExStart));
+							}
+							if (InSysEx)
+							{
 								// Indicate sysex is resumed by the next byte (i.e. after the realtime message we're about to process).
 								SysExStart = offset + 1;
 							}
