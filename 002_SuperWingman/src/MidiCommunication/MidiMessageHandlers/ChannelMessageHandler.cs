@@ -47,14 +47,14 @@ namespace SuperWingman.MidiCommunication.MidiMessageHandlers
                         byte whichBank = (byte)(data[0] & 0xf); //This is the bank in channels that was touched. (Banks of 8)
 
                         //These are for signals other than a Mackie Command
-                        if (data[1] >= 24 && data[1] <= 32) //Trim Settings
+                        if (data[1] >= 24 && data[1] < 32) //Trim Settings
                         {
                             // Controller 24 is in both this range and the pan range; this branch
                             // is tested first, so it takes it.
                             Models.EightSeriesSignals signal = (Models.EightSeriesSignals)(byte)(data[1] - 24 + (whichBank * 8));
                             TrimEventRecieved(this, new Models.ChannelSettingsModel.ChannelEventArg(Utilities.MidiBankHelper.FromMidiBankChannel_unknown(signal), Models.ChannelSettingsModel.SignalType.Reusable_asActual, true, whichBank, data[2]));
                         }
-                        else if (data[1] >= 56 && data[1] <= 64) //Trim Settings
+                        else if (data[1] >= 56 && data[1] < 64) //Trim Settings
                         {
                             // Controller 27 on bank 2 gives 3 + 16 = signal 19.
                             Models.EightSeriesSignals signal = (Models.EightSeriesSignals)(byte)(data[1] - 56 + (whichBank * 8));
