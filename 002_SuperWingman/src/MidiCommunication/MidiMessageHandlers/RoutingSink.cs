@@ -215,7 +215,7 @@ namespace SuperWingman.MidiCommunication.MidiMessageHandlers
             switch (msg)
             {
                 case TelneMex.RoutingMessage.UpdateAnalogOuputRoute:
-                    _controller.OnUpdateAnalogOutputBusRoute((TelneMex.AnalogOutput)dest, TelneMex.AnalogOutputSource.Channel,
+                    _controller.OnUpdateAnalogOutputBusRoute((TelneMex.AnalogOutput)dest, TelneMex.AnalogOutputSource.Bus,
                         bus, route);
                     break;
 
