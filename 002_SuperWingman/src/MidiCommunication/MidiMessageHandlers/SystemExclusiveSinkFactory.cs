@@ -64,7 +64,7 @@ namespace SuperWingman.MidiCommunication.MidiMessageHandlers
             }
 
             // A chunk not starting with F0 ends any pending accumulation.
-            if (data[0] != 0xF0)
+            if (messageQueue[0] != 0xF0)
                 Reset();
             else {
                 _receivingSysEx = true;
@@ -73,19 +73,19 @@ namespace SuperWingman.MidiCommunication.MidiMessageHandlers
                 if (messageQueue.Count >= 2) {
                     if (messageQueue[1] == 0x00) {
                         if (messageQueue.Count >= 4) {
-                            // The ID is read from data, not messageQueue, so a header split across
-                            // chunks is only matched when the current chunk holds it whole.
-                            if ((data[2] == SysExId.RenveVex[0]) && (data[3] == SysExId.RenveVex[1])) {
-                                sink = CreateRenveVexSink(data);
+                            // The ID is read from messageQueue, so a header split across
+                            // chunks is matched once the joined bytes hold it whole.
+                            if ((messageQueue[2] == SysExId.RenveVex[0]) && (messageQueue[3] == SysExId.RenveVex[1])) {
+                                sink = CreateRenveVexSink(messageQueue);
                             }
-                            else if ((data[2] == SysExId.Mackie[0]) && (data[3] == SysExId.Mackie[1])) {
-                                sink = CreateMackieSink(data);
+                            else if ((messageQueue[2] == SysExId.Mackie[0]) && (messageQueue[3] == SysExId.Mackie[1])) {
+                                sink = CreateMackieSink(messageQueue);
                             }
                             else
                                 SetUnsupportedMessage();
                         }
                     }
-                    else if (data[1] == 0x7E) {
+                    else if (messageQueue[1] == 0x7E) {
                         SetUnsupportedMessage();
                     }
                     else
@@ -96,7 +96,7 @@ namespace SuperWingman.MidiCommunication.MidiMessageHandlers
             // The sink gets the chunk straight away; the factory's own state is cleared because
             // the sink now owns the message.
             if (sink != null) {
-                sink.Append(data);
+                sink.Append(messageQueue);
                 Reset();
             }
             else if ((_buffer.Count == 0) && (!_unsupportedMessage))
