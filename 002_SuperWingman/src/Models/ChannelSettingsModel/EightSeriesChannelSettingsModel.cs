@@ -465,10 +465,10 @@ namespace SuperWingman.Models.ChannelSettingsModel
                 }
 
                 var myArgs = new ChannelSettingsUpdateArg<bool>(c, SignalType.Reusable_asActual, false);
-                ArmStatusChange(this, myArgs);
-                MuteStatusChange(this, myArgs);
-                SoloStatusChange(this, myArgs);
-                OnOffStatusChange(this, myArgs);
+                ArmStatusChange?.Invoke(this, myArgs);
+                MuteStatusChange?.Invoke(this, myArgs);
+                SoloStatusChange?.Invoke(this, myArgs);
+                OnOffStatusChange?.Invoke(this, myArgs);
             }
         }
 
