@@ -42,11 +42,11 @@ namespace SuperWingman.Models.SoundReportsModel
             _MidiContorller.SoundReportHeaderRecieved += OnHeaderRecieved;
             _MidiContorller.SoundReportDataRecieved += OnDataRecieved;
             _MidiContorller.SoundReportStatusUpdated += OnSoundReportStatusUpdated;
-            // On Android a fixed external app-data folder is used; elsewhere it is the local
-            // application data folder.
+            // On Android a fixed external app-data folder is used; elsewhere it is a dedicated
+            // subfolder of the local application data folder.
             _TempFilePath = Device.RuntimePlatform == Device.Android ?
                             AndroidFilePath :
-                            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+                            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SoundReportTemp");
             // Empties the temp folder on start, so files left from an earlier run are never
             // attached to a new email.
             VerifyTempDir();
