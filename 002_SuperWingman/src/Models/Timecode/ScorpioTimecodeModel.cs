@@ -219,8 +219,11 @@ namespace SuperWingman.Models.Timecode
 
             // The anchor moves to now, which drops the fractional frame left over.
             lastTimecodeIncrement = now;
-            TimecodeChanged?.Invoke(this, new EventArgs());
-            FileTimeChanged?.Invoke(this, new EventArgs());
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                TimecodeChanged?.Invoke(this, new EventArgs());
+                FileTimeChanged?.Invoke(this, new EventArgs());
+            });
         }
 
         /// <summary>
