@@ -253,7 +253,7 @@ namespace SuperWingman.Models.UnitSettingsModel
                 // Setting stays Unknown when the key or type was not recognised, so nothing is
                 // published for those properties.
                 if (setting != DisplayedUnitSettings.Unknown)
-                    MainThread.BeginInvokeOnMainThread(() => UnitSettingUpdated.Invoke(this, new UnitSettingsUpdatedArgs(setting, displayString)));
+                    MainThread.BeginInvokeOnMainThread(() => UnitSettingUpdated?.Invoke(this, new UnitSettingsUpdatedArgs(setting, displayString)));
             }
         }
 
@@ -373,13 +373,13 @@ namespace SuperWingman.Models.UnitSettingsModel
                 {
                     isoFloat = 0;
                     bitDepth = BitDepthNone;
-                    UnitSettingUpdated.Invoke(this, new UnitSettingsUpdatedArgs(DisplayedUnitSettings.BitDepth, BitDepthNone));
-                    UnitSettingUpdated.Invoke(this, new UnitSettingsUpdatedArgs(DisplayedUnitSettings.Sync, SyncNone));
-                    UnitSettingUpdated.Invoke(this, new UnitSettingsUpdatedArgs(DisplayedUnitSettings.SampleRate, SampleRateNone));
-                    UnitSettingUpdated.Invoke(this, new UnitSettingsUpdatedArgs(DisplayedUnitSettings.SSDTime, DriveOffline));
-                    UnitSettingUpdated.Invoke(this, new UnitSettingsUpdatedArgs(DisplayedUnitSettings.SD1Time, DriveOffline));
-                    UnitSettingUpdated.Invoke(this, new UnitSettingsUpdatedArgs(DisplayedUnitSettings.SD2Time, DriveOffline));
-                    UnitSettingUpdated.Invoke(this, new UnitSettingsUpdatedArgs(DisplayedUnitSettings.CurrentFilename, CurrentFilenameNone));
+                    UnitSettingUpdated?.Invoke(this, new UnitSettingsUpdatedArgs(DisplayedUnitSettings.BitDepth, BitDepthNone));
+                    UnitSettingUpdated?.Invoke(this, new UnitSettingsUpdatedArgs(DisplayedUnitSettings.Sync, SyncNone));
+                    UnitSettingUpdated?.Invoke(this, new UnitSettingsUpdatedArgs(DisplayedUnitSettings.SampleRate, SampleRateNone));
+                    UnitSettingUpdated?.Invoke(this, new UnitSettingsUpdatedArgs(DisplayedUnitSettings.SSDTime, DriveOffline));
+                    UnitSettingUpdated?.Invoke(this, new UnitSettingsUpdatedArgs(DisplayedUnitSettings.SD1Time, DriveOffline));
+                    UnitSettingUpdated?.Invoke(this, new UnitSettingsUpdatedArgs(DisplayedUnitSettings.SD2Time, DriveOffline));
+                    UnitSettingUpdated?.Invoke(this, new UnitSettingsUpdatedArgs(DisplayedUnitSettings.CurrentFilename, CurrentFilenameNone));
                     PowerUpdated?.Invoke(this, new EightSeriesPowerStatusArgs() { IsReal = false });
                     RecordableTracksUpdated?.Invoke(this, new EightSeriesRecordableTracks(0xFFFFFFFFF));
                     PhantomVoltageUpdated?.Invoke(this, new EightSeriesPhantomVoltage(48));
