@@ -232,7 +232,7 @@ namespace SuperWingman.ViewModels
 
             _connectionModel.ConnectionStatusChanged += (e, args) =>
             {
-                OnConnected(e, args);
+                OnConnected?.Invoke(e, args);
             };
 
         }
