@@ -798,7 +798,7 @@ namespace SuperWingman.ViewModels
         public void RefreshSource()
         {
             var source = _channelSettingsModel.GetSource(Channel);
-            SourceChanged.Invoke(this, new ChannelSettingsUpdateArg<InputSource>(Channel, SignalType.Channel_asActual, source));
+            SourceChanged?.Invoke(this, new ChannelSettingsUpdateArg<InputSource>(Channel, SignalType.Channel_asActual, source));
         }
 
         public void RefreshPhantom()
