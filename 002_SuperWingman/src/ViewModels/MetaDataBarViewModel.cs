@@ -348,9 +348,9 @@ namespace SuperWingman.ViewModels
 
         public void OnTakeParameterChangedByDevice(object sender, TakeParameterChangeArgs args)
         {
-            // NextTake is dereferenced without a null check, so a device change arriving while the
-            // list has no next take throws; the current take branch uses ?. instead.
-            if (args.TakeHandle == _TakeList.Takes.NextTake.TakeHandle)
+            // Both branches use ?. so a device change arriving while the list has no next or
+            // current take falls through to the other branch.
+            if (args.TakeHandle == _TakeList.Takes.NextTake?.TakeHandle)
             {
                 // Only name, scene and take number edits refresh the display; the same Take instance is
                 // kept, so PropertyChanged is raised by hand to make bindings re-read it.
