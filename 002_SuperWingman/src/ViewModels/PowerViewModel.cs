@@ -27,7 +27,7 @@ namespace SuperWingman.ViewModels
             // Each 500 ms tick flips the font colour, so one full red and black blink cycle takes
             // one second.
             _blinkTimer.Interval = 500;
-            // Elapsed is raised on a thread-pool thread, so BlinkTimerTick sets PowerFontColor off
+            // Elapsed is raised on a thread-pool thread, so BlinkTimerTick sets PowerFontColor on
             // the UI thread.
             _blinkTimer.Elapsed += BlinkTimerTick;
         }
@@ -232,9 +232,17 @@ namespace SuperWingman.ViewModels
 
         private void BlinkTimerTick(object sender, ElapsedEventArgs e)
         {
-            PowerFontColor = PowerFontColor == Color.Black
-                ? Color.Red
-                : Color.Black;
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                if (!_blinkTimer.Enabled)
+                {
+                    return;
+                }
+
+                PowerFontColor = PowerFontColor == Color.Black
+                    ? Color.Red
+                    : Color.Black;
+            });
         }
     }
 }
