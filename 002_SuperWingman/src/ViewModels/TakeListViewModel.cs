@@ -325,15 +325,15 @@ namespace SuperWingman.ViewModels
             get { return (Take)GetValue(SelectedTakeProperty); }
             set
             {
-                // TakeSelectionChanging is raised before the null-conditional check on value; a
-                // null value passes here and then throws on value.TakeHandle below.
+                // TakeSelectionChanging is raised before the null check on value; a null value
+                // passes here and is then handled like any take other than NextTake below.
                 TakeSelectionChanging?.Invoke(this, new TakeSelectedArgs(value));
 
                 // Selecting the NextTake placeholder stores the value before raising TakeSelected,
                 // so handlers already read it through the getter. Any other take raises
                 // TakeSelected first and stores it after, so handlers still see the previous
                 // selection. Keep both orders as they are.
-                if (value.TakeHandle == TakeList.Takes.NextTake.TakeHandle)
+                if (value != null && value.TakeHandle == TakeList.Takes.NextTake.TakeHandle)
                 {
                     SetValue(SelectedTakeProperty, value);
                     TakeSelected(this, new TakeSelectedArgs(value));
