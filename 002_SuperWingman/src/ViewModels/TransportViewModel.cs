@@ -57,7 +57,7 @@ namespace SuperWingman.ViewModels
         {
             // Device status can arrive off the main thread, so the event is raised on the UI
             // thread, where bound views may be updated.
-            Device.BeginInvokeOnMainThread(() => { TransportStateUpdated(this, args); });            
+            Device.BeginInvokeOnMainThread(() => { TransportStateUpdated?.Invoke(this, args); });            
         }
 
         public TransportState TransportState
