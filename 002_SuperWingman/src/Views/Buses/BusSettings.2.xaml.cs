@@ -497,7 +497,7 @@ namespace SuperWingman.Views.Buses
 
         void UpdateDelayReading(object sender, ChannelSettingsUpdateArg<uint> e)
         {
-            if (e.Channel != _viewModel.CurrentChannel && _currentViewType == BusesViewType.Output)
+            if (e.Channel != _viewModel.CurrentChannel)
             {
                 return;
             }
