@@ -184,14 +184,15 @@ namespace SuperWingman.Views.Buses
                              _viewModel.CurrentAnalogOutput == AnalogOutput.L);
 
             // The cache key is a string built from the extra-channel flag, the model byte, the
-            // view type and the four flags. The first `+` adds an int to a string, so it
+            // view type and the five flags. The first `+` adds an int to a string, so it
             // concatenates. For example, extras on, model byte 3, view type 0, isBusOne true,
-            // isPortOne false, viewingBus true and viewingOutput false give "1301010". Any setting
+            // isPortOne false, viewingBus true, viewingOutput false and isBusTwo false give
+            // "13010100". Any setting
             // that changes which rows are shown must be part of this key, or a stale layout is
             // reused.
             var key = ((_viewModel.Has4ExtraChannels().Int() + ((byte) _viewModel.DeviceModel).ToString() +
                         ((int) _currentViewType)).ToString() + isBusOne.Int() + isPortOne.Int() + viewingBus.Int() +
-                      viewingOutput.Int());
+                      viewingOutput.Int() + isBusTwo.Int());
 
             // The cached layouts still hold their old routing state. Each element is refreshed
             // from the current arrays, indexed by the element's own channel, bus or return id
