@@ -288,9 +288,8 @@ namespace SuperWingman.Views.Buses
 
                 // Each element takes about 65 px across, after 50 px of margin, and each row is 50
                 // px high. For example, a width of 700 fits 10 per row, so 14 buses give 2 rows
-                // and a height of 100. If the width is below 115, the divisor is 0 or negative and
-                // the result is not a usable row count.
-                var rows = Math.Ceiling(busIndx / Math.Floor((Width - 50) / 65.0));
+                // and a height of 100. If the width is below 115, one element per row is assumed.
+                var rows = Math.Ceiling(busIndx / Math.Max(1.0, Math.Floor((Width - 50) / 65.0)));
                 BusRow.Height = 50 * rows;
 
                 //Not really updating the bus routing here, but the Com and Return routing
