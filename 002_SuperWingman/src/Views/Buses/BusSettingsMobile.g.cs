@@ -432,7 +432,7 @@ namespace SuperWingman.Views.Buses
                 Margin = new Thickness(10, 0, 10, 0),
                 BackgroundColor = Art.GeneralButtonBackgroundColor
             };
-            Grid.SetRow(MatrixRow, 20);
+            Grid.SetRow(MatrixRow, 21);
             MatrixRow.Pressed += OpenRoutingMatrix;
             MatrixRow.Text = "Routing";
             MatrixRow.TextColor = Color.White;
