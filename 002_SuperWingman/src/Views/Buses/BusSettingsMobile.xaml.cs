@@ -610,7 +610,7 @@ namespace SuperWingman.Views.Buses
         {
             //Check if we're viewing the item that was updated
             //This may be called redundantly!
-            if (_viewModel.CurrentBus == e.Destination)
+            if (_currentViewType == BusesViewType.Bus && _viewModel.CurrentBus == e.Destination)
             {
                 // Element arrays can have null slots for sources not shown in the current matrix.
                 // Updates for those sources are ignored.
@@ -622,7 +622,7 @@ namespace SuperWingman.Views.Buses
         }
         private void BusRoutingChanged(object sender, BusRoutingEventArgs<Bus, bool> e)
         {
-            if (_viewModel.CurrentBus == e.Destination)
+            if (_currentViewType == BusesViewType.Bus && _viewModel.CurrentBus == e.Destination)
             {
                 if (_busElements[(byte)e.Source] != null)
                 {
@@ -633,7 +633,7 @@ namespace SuperWingman.Views.Buses
 
         private void ComReturnRoutingChanged(object sender, BusRoutingEventArgs<ComReturn, bool> e)
         {
-            if (_viewModel.CurrentBus == e.Destination)
+            if (_currentViewType == BusesViewType.Bus && _viewModel.CurrentBus == e.Destination)
             {
                 if (_comReturnElements[(byte)e.Source] != null)
                 {
