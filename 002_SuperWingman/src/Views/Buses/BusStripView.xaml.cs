@@ -100,6 +100,7 @@ namespace SuperWingman.Views.Buses {
 			this.ChannelName = channelName;
 			this.IsOutput = isOutput;
 			this.TrackName = channelName;
+			_cacheTrackName = channelName;
 
 
 
@@ -155,7 +156,7 @@ namespace SuperWingman.Views.Buses {
 
 				this.TrackName = name;
 				// Kept so RevertFaderReadout can restore the name after a fader readout; until
-				// this runs, the cache is null.
+				// this runs, the cache holds the channel name from SetBusParameters.
 				_cacheTrackName = name;
 
 				//Color the settings button to indicate that we have updated the name
