@@ -272,7 +272,7 @@ namespace SuperWingman.Views.MetaDataBar
             if (sender is Entry entry)
             {
                 // Nothing is reported unless the next take already has non-null Notes.
-                if (entry.Text != _PreeditText && _MetaDataBarViewModel.NextTake.Notes != null) 
+                if (entry.Text != _PreeditText && _MetaDataBarViewModel.NextTake?.Notes != null) 
                 {
                     _MetaDataBarViewModel.NextTake.Notes = entry.Text;
                     TakeParameterUpdated(this, new TakeParameterChangeArgs(_MetaDataBarViewModel.NextTake.TakeHandle, TakeParameters.Notes));
