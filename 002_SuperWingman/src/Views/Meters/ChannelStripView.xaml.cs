@@ -181,7 +181,10 @@ namespace SuperWingman.Views.Meters
         public void MutePressed(object sender, System.EventArgs args)
         {
             // do this to avoid a cycle
-            MuteStatusChangedFromApp(this,new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, true, 0, 0, false, false));
+            if (MuteEnabled && ChannelOn)
+            {
+                MuteStatusChangedFromApp?.Invoke(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, true, 0, 0, false, false));
+            }
         }
         public void ChannelPressed(object sender, System.EventArgs args)
         {
@@ -194,7 +197,7 @@ namespace SuperWingman.Views.Meters
             // do this to avoid a cycle
             if (MuteEnabled && ChannelOn)
             {
-                MuteStatusChangedFromApp(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, false, 0, 0, false, false));
+                MuteStatusChangedFromApp?.Invoke(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, false, 0, 0, false, false));
             }
         }
         public void ArmReleased(object sender, System.EventArgs args)
