@@ -302,7 +302,7 @@ namespace SuperWingman.Views.Meters
             // the suffix once and greys every button, ignoring mute, solo and arm.
             if (ChannelOn)
             {
-                bool soloing = LinkedStateManager.GetSolo_ignoreLinkedState(Channel);
+                bool soloing = (LinkedStateManager ?? LinkedStateManager.Instance).GetSolo_ignoreLinkedState(Channel);
                 //Remove Off indicator
                 ChannelName = ChannelName.Replace(OFF_INDICATION, "");
                 ChannelButton.TextColor = Graphics.Art.ChannelOnTextColor;
