@@ -83,6 +83,7 @@ namespace SuperWingman.Views.Meters
             {
                 stripView.LinkedStateManager = vm.LinkedStateManager;
             }
+            UpdateStrips();
 
             // The initial status is applied once here so the button, the faders and the editing
             // flag match the connection before any change event arrives.
@@ -476,7 +477,7 @@ namespace SuperWingman.Views.Meters
             var count = ChannelsGrid.Children.Count;
             for (int i = 0; i < count; i++)
             {
-                (ChannelsGrid.Children[i] as ChannelStripView16).MuteEnabled = false;
+                (ChannelsGrid.Children[i] as ChannelStripView16).MuteEnabled = enable;
             }
         }
 
