@@ -28,6 +28,18 @@ namespace Xamarin.Essentials
             else
                 Dispatcher(action);
         }
+
+        /// <summary>As Essentials does: runs the action on the main thread; the task ends when it has run.</summary>
+        public static Task InvokeOnMainThreadAsync(Action action)
+        {
+            var done = new TaskCompletionSource<bool>();
+            BeginInvokeOnMainThread(() =>
+            {
+                try { action(); done.SetResult(true); }
+                catch (Exception e) { done.SetException(e); }
+            });
+            return done.Task;
+        }
     }
 
     public readonly struct DevicePlatform : IEquatable<DevicePlatform>

@@ -520,7 +520,7 @@ namespace SuperWingman.Views.Meters
             int cnt = ChannelsGrid.Children.Count;
             for (int i = 0; i < cnt; i++)
             {
-                (ChannelsGrid.Children[i] as ChannelStripView16Mobile).MuteEnabled = false;
+                (ChannelsGrid.Children[i] as ChannelStripView16Mobile).MuteEnabled = enable;
             }
         }
         #endregion
@@ -736,7 +736,7 @@ namespace SuperWingman.Views.Meters
             var orignalY = mainStackLayout.TranslationY;
 
             // set start position above screen and behind view
-            await Task.Run(() =>
+            await MainThread.InvokeOnMainThreadAsync(() =>
             {
                 mainStackLayout.Opacity = 0;
                 // The view is moved up by its own height and hidden, so it can slide in from
@@ -761,7 +761,7 @@ namespace SuperWingman.Views.Meters
             var orignalY = mainStackLayout.TranslationY;
 
             // shift down (and behind view)
-            await Task.Run(() => mainStackLayout.TranslationY = mainStackLayout.TranslationY + mainStackLayout.Height);
+            await MainThread.InvokeOnMainThreadAsync(() => mainStackLayout.TranslationY = mainStackLayout.TranslationY + mainStackLayout.Height);
 
             await Task.Delay(10);
 
