@@ -81,6 +81,7 @@ namespace SuperWingman.Views.Meters
             // Once this is set, UpdateStrips can register callbacks. The order matches the grid
             // columns.
             ChannelStrips = new List<ChannelStripView>() { Ch1View, Ch2View, Ch3View, Ch4View, Ch5View, Ch6View, Ch7View, Ch8View };
+            UpdateStrips();
 
             // deal with each time of the view being created different than when trim slider is updated:
             if (Xamarin.Forms.Application.Current.Properties.ContainsKey(PropertyKeys.HideTrims))
