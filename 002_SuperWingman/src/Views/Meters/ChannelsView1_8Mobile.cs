@@ -762,7 +762,7 @@ namespace SuperWingman.Views.Meters
             // The layout is moved one full height up and hidden, then slides back to its starting
             // offset while fading in: 250 ms for the slide, 180 ms for the fade.
             double orignalY = mainStackLayout.TranslationY;
-            await Task.Run(() =>
+            await MainThread.InvokeOnMainThreadAsync(() =>
             {
                 mainStackLayout.Opacity = 0;
                 mainStackLayout.TranslationY = mainStackLayout.TranslationY - mainStackLayout.Height;
@@ -776,7 +776,7 @@ namespace SuperWingman.Views.Meters
             // Same as SwipedDown, but the layout starts one height below and only slides back,
             // without a fade.
             double orignalY = mainStackLayout.TranslationY;
-            await Task.Run(() =>
+            await MainThread.InvokeOnMainThreadAsync(() =>
             {
                 mainStackLayout.TranslationY = mainStackLayout.TranslationY + mainStackLayout.Height;
             });
