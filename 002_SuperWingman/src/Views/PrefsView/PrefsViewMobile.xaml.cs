@@ -483,7 +483,7 @@ namespace SuperWingman.Views.PrefsView
 
         private void OnConnectionTypeChanged(object sender, EventArgs e)
         {
-            UpdateConnectionTypeButtons(_ConnectionViewModel.ConnectionType);
+            Device.BeginInvokeOnMainThread(() => UpdateConnectionTypeButtons(_ConnectionViewModel.ConnectionType));
         }
 
         private void UpdateConnectionTypeButtons(ConnectionType type)
