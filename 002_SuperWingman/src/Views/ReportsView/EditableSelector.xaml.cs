@@ -79,6 +79,7 @@ namespace SuperWingman.Views.ReportsView
             // turn off rec folder toggle switch once when edit is complete
             // just makes it easier for our users to always know when they're
             // using it instead of typing.
+            _ToggledInternally = true;
             RecFolderSwitch.IsToggled = false;
         }
        
