@@ -198,7 +198,11 @@ namespace SuperWingman.Views.ReportsView
                             return;
 
                         case ReportFieldType.DateField:
-                            (cell as DateCell).DateValue = (field as DateField).FieldValue;
+                            // The constructor builds date fields as plain ReportRows.
+                            if (cell is DateCell dateCell)
+                                dateCell.DateValue = (field as DateField).FieldValue;
+                            else
+                                (cell as ReportRow).Content = $"{(field as DateField).FieldValue}";
                             return;
                     }
                 }
