@@ -67,8 +67,8 @@ namespace SuperWingman.Views.ReportsView
             foreach (var report in _ReportModel.ReportFields)
             {
                 IReportRow row;
-                // The date type falls to the default ReportRow here, but OnReportFieldUpdated
-                // casts DateField rows to DateCell.
+                // The date type falls to the default ReportRow here; OnReportFieldUpdated
+                // handles DateField rows as either DateCell or ReportRow.
                 switch (report.Value.FieldType)
                 {
                     case ReportFieldType.StringField:
@@ -204,7 +204,10 @@ namespace SuperWingman.Views.ReportsView
                                 (row as ReportRow).Content = (rf as StringField).FieldValue;
                             break;
                         case ReportFieldType.DateField:
-                            (row as DateCell).DateValue = (rf as DateField).FieldValue; ;
+                            if (row is DateCell dateCell)
+                                dateCell.DateValue = (rf as DateField).FieldValue;
+                            else if (row is ReportRow dateRow)
+                                dateRow.Content = (rf as DateField).FieldValue.ToString();
                             break;
                     }
                     // Stops at the first row whose Field matches; any later row for the same field
