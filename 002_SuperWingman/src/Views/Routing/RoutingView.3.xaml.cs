@@ -17,6 +17,8 @@ namespace SuperWingman.Views.Routing
 {
     public partial class RoutingView : ContentView
     {
+        private int pendingHeaderScrolls;
+
         /// <summary>
         /// Keeps the main grid's horizontal offset in step with this header while leaving its
         /// vertical offset alone; async void because it is an event handler.
@@ -27,7 +29,8 @@ namespace SuperWingman.Views.Routing
             {
                 // Unhook the grid's own Scrolled handler first, so the programmatic scroll below
                 // does not raise RoutingGridScrolled and bounce the position back to this header.
-                RoutingGridScroll.Scrolled -= RoutingGridScrolled;
+                if (pendingHeaderScrolls++ == 0)
+                    RoutingGridScroll.Scrolled -= RoutingGridScrolled;
                 // Only X follows the header; passing the grid's current ScrollY keeps vertical
                 // position unchanged. No animation, so the grid jumps in one step.
                 await RoutingGridScroll.ScrollToAsync(e.ScrollX, RoutingGridScroll.ScrollY, false);
@@ -36,7 +39,8 @@ namespace SuperWingman.Views.Routing
             {
                 // Re-attach in finally so the grid keeps syncing even if ScrollToAsync throws;
                 // otherwise the grid would stop driving the header for good.
-                RoutingGridScroll.Scrolled += RoutingGridScrolled;
+                if (--pendingHeaderScrolls == 0)
+                    RoutingGridScroll.Scrolled += RoutingGridScrolled;
             }
         }
 
