@@ -36,8 +36,7 @@ namespace SuperWingman.Views.Routing
                     _viewModel.PropertyChanged += ViewModel_PropertyChanged;
                 }
 
-                // Child views are appended and never cleared, so assigning a second view model
-                // adds its routes after the old ones.
+                // Route tiles from a previous view model are removed before the new routes are added.
                 GenerateElements();
             }
         }
@@ -54,6 +53,8 @@ namespace SuperWingman.Views.Routing
 
         private void GenerateElements()
         {
+            ElementListHeader.Children.Clear();
+
             if (_viewModel == null)
                 return;
 
