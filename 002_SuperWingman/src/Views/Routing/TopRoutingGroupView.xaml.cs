@@ -55,6 +55,8 @@ namespace SuperWingman.Views.Routing {
 
         private void GenerateElements()
         {
+            ElementListHeader.Children.Clear();
+
             // With no view model there are no entries to build.
             if (_viewModel == null)
                 return;
