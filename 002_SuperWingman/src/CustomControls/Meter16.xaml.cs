@@ -368,6 +368,9 @@ namespace SuperWingman.CustomControls
                 return;
             }
 
+            scale = -1;
+            rightVertX = -1;
+
             // The children are only rebuilt when the orientation flips, or on the first
             // allocation.
             if (IsVertical == false)

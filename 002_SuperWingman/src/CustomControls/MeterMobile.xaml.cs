@@ -431,6 +431,9 @@ namespace SuperWingman.CustomControls
                 return;
             }
 
+            scale = -1f;
+            rightVertX = -1f;
+
             // The layout is rebuilt only when the orientation flips, or on the first size pass.
             // Otherwise every size change would clear and re-add the children.
             if (!IsVertical)
@@ -697,7 +700,7 @@ namespace SuperWingman.CustomControls
         void SetScale(SKImageInfo info)
         {
             // The pixels-per-unit ratio between the Skia surface and Forms units is never allowed
-            // below 1. It is computed once, on the first paint.
+            // below 1. It is computed on the first paint after each size change.
             scale = (float)(info.Width / Width);
             if (scale < 1f)
                 scale = 1f;

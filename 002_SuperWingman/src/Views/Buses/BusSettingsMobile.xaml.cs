@@ -398,8 +398,7 @@ namespace SuperWingman.Views.Buses
         private void UpdateDelayReading(object sender, ChannelSettingsModel.ChannelSettingsUpdateArg<uint> e)
         {
 
-            // In bus view, updates for other channels are not filtered here.
-            if (e.Channel != _viewModel.CurrentChannel && _currentViewType == BusesViewType.Output) return;
+            if (e.Channel != _viewModel.CurrentChannel) return;
             DelayLabel.Text = $"{e.Value} ms";
             // The handler is detached while Value is set, so a reading from the device is not
             // written back as a new delay.
@@ -646,7 +645,7 @@ namespace SuperWingman.Views.Buses
         {
             //Check if we're viewing the item that was updated
             //This may be called redundantly!
-            if (_viewModel.CurrentAnalogOutput == e.Output)
+            if (_currentViewType == BusesViewType.Output && _viewModel.CurrentAnalogOutput == e.Output)
             {
                 if (_isoElements[(byte)e.Source] != null)
                 {
@@ -656,7 +655,7 @@ namespace SuperWingman.Views.Buses
         }
         private void BusToAnalogOutputRoutingChange(object sender, AnalogOutputRoutingEventArgs<Bus, bool> e)
         {
-            if (_viewModel.CurrentAnalogOutput == e.Output)
+            if (_currentViewType == BusesViewType.Output && _viewModel.CurrentAnalogOutput == e.Output)
             {
                 if (_busElements[(byte)e.Source] != null)
                 {
@@ -667,7 +666,7 @@ namespace SuperWingman.Views.Buses
 
         private void ComReturnToAnalogOutputRoutingChange(object sender, AnalogOutputRoutingEventArgs<ComReturn, bool> e)
         {
-            if (_viewModel.CurrentAnalogOutput == e.Output)
+            if (_currentViewType == BusesViewType.Output && _viewModel.CurrentAnalogOutput == e.Output)
             {
                 if (_comReturnElements[(byte)e.Source] != null)
                 {

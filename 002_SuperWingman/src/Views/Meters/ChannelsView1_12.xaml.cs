@@ -69,8 +69,7 @@ namespace SuperWingman.Views.Meters
             ConnectButton.ButtonReleased   += _viewModel.OnConnectionButton;
 
             // ChannelStrips is still null at this point, so the UpdateStrips call inside
-            // SetCurrentBank returns early. The strip callbacks are only registered on a later
-            // call.
+            // SetCurrentBank returns early; it is called again once the strips are listed.
             SetCurrentBank(EightSeriesChannelBanks._1);
             Ch1View.Channel = EightSeriesSignals._1;
             Ch2View.Channel = EightSeriesSignals._2;
@@ -89,6 +88,7 @@ namespace SuperWingman.Views.Meters
                 Ch1View, Ch2View, Ch3View, Ch4View, Ch5View, Ch6View, Ch7View, Ch8View,
                 Ch9View, Ch10View, Ch11View, Ch12View
             };
+            UpdateStrips();
 
             // See if the settings file requires the trim views to be visible at start.
             if (Application.Current.Properties.ContainsKey(PropertyKeys.HideTrims))

@@ -86,6 +86,7 @@ namespace SuperWingman.Views.Meters
             ChannelStrips[7] = Ch6View;
             ChannelStrips[8] = Ch7View;
             ChannelStrips[9] = Ch8View;
+            UpdateStrips();
 
             OnConnectionStatusChanged(status);
         }
@@ -93,7 +94,7 @@ namespace SuperWingman.Views.Meters
         public void UpdateStrips()
         {
             // SetCurrentBank runs in the constructor before ChannelStrips is filled, so this first
-            // call returns here and the callbacks are registered only on later bank changes.
+            // call returns here; the constructor calls it again once the strips are in place.
             if (this.ChannelStrips == null) return;
 
             // The callback list is cleared before re-registering, so after each bank change it
@@ -491,7 +492,7 @@ namespace SuperWingman.Views.Meters
         public void UpdateMuteEnables(bool enable)
         {
             for (int i = 0, count = ChannelsGrid.Children.Count; i < count; i++)
-                ((ChannelStripViewMobile)ChannelsGrid.Children[i]).MuteEnabled = false;
+                ((ChannelStripViewMobile)ChannelsGrid.Children[i]).MuteEnabled = enable;
         }
 
         public event EventHandler<ChannelEventArg> ChannelMuteUpdated;

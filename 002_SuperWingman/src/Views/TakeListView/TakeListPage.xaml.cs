@@ -144,7 +144,7 @@ namespace SuperWingman.Views.TakeListView
 			{
 				CircleButton.Opacity = 1;
 				CircleButton.IsEnabled = true;
-				CircleTakeUpdated(e.Take.Circled);
+				CircleTakeUpdated(e.Take?.Circled == true);
 			}
 			UpdateTrackNameTable(e.Take);
             SetStickyVisable(isNext);

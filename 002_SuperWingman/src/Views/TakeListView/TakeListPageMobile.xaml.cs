@@ -204,7 +204,7 @@ namespace SuperWingman.Views.TakeListView
                 {
                     CircleButton.Opacity = 1;
                     CircleButton.IsEnabled = true;
-                    CircleTakeUpdated(e.Take.Circled);
+                    CircleTakeUpdated(e.Take?.Circled == true);
                 }
                 // The take row needs a fixed height, or the grid holding the circle button does
                 // not size properly.
