@@ -1175,17 +1175,17 @@ namespace SuperWingman.ViewModels
             // The channel source index for analog output cycling is one-based: channel 0 is sent
             // as 1. Bus and com return sources are sent as-is.
             var sourceRoundIndex = (byte)source + 1;
-            _midiController.OnCycleAnalogOutputRoute(Convert.ToByte(destination), Convert.ToByte((byte)TelneMex.AnalogOutputSource.Channel), Convert.ToByte(sourceRoundIndex));
+            _midiController.OnCycleAnalogOutputRoute(Convert.ToByte(destination), (byte)TelneMex.AnalogOutputSource.Channel, Convert.ToByte(sourceRoundIndex));
         }
 
         internal void ToggleBusToAnalogOutputRouting(TelneMex.AnalogOutput destination, TelneMex.Bus source)
         {
-            _midiController.OnCycleAnalogOutputRoute(Convert.ToByte(destination), Convert.ToByte((byte)TelneMex.AnalogOutputSource.Bus), Convert.ToByte(source));
+            _midiController.OnCycleAnalogOutputRoute(Convert.ToByte(destination), (byte)TelneMex.AnalogOutputSource.Bus, Convert.ToByte(source));
         }
 
         internal void ToggleComReturnToAnalogOutputRouting(TelneMex.AnalogOutput destination, TelneMex.ComReturn source)
         {
-            _midiController.OnCycleAnalogOutputRoute(Convert.ToByte(destination), Convert.ToByte((byte)TelneMex.AnalogOutputSource.ComReturn), Convert.ToByte(source));
+            _midiController.OnCycleAnalogOutputRoute(Convert.ToByte(destination), (byte)TelneMex.AnalogOutputSource.ComReturn, Convert.ToByte(source));
         }
 
         internal void ToggleBusToDigitalOutRoute(TelneMex.Bus bus, DigitalOutputType type, uint output)
