@@ -187,9 +187,8 @@ namespace SuperWingman.Views.Buses
             // view type and the five flags. The first `+` adds an int to a string, so it
             // concatenates. For example, extras on, model byte 3, view type 0, isBusOne true,
             // isPortOne false, viewingBus true, viewingOutput false and isBusTwo false give
-            // "13010100". Any setting
-            // that changes which rows are shown must be part of this key, or a stale layout is
-            // reused.
+            // "13010100". Any setting that changes which rows are shown must be part of this key,
+            // or a stale layout is reused.
             var key = ((_viewModel.Has4ExtraChannels().Int() + ((byte) _viewModel.DeviceModel).ToString() +
                         ((int) _currentViewType)).ToString() + isBusOne.Int() + isPortOne.Int() + viewingBus.Int() +
                       viewingOutput.Int() + isBusTwo.Int());
