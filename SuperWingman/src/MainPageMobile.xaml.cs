@@ -1052,9 +1052,9 @@ namespace SuperWingman
                     TransportControlBar.IsVisible = true;
                     ftv.WaitingText(true);
 
-                    _currentTabDisplayed = PageForTab(_previousContentDisplayed);
+                    _currentTabDisplayed = _previousContentDisplayed;
                     TabContent.LowerChild(_pages[Tabs.FileTransfer]);
-                    if (_currentTabDisplayed != Tabs.None)
+                    if (_currentTabDisplayed != Tabs.None && _pages.ContainsKey(_currentTabDisplayed))
                     {
                         TabContent.RaiseChild(_pages[_currentTabDisplayed]);
                     }
@@ -1450,27 +1450,6 @@ namespace SuperWingman
             _alerts.HideAlert();
         }
 
-        /// <summary>
-        /// Maps a bank tab to the shared page key that is raised for it.
-        /// </summary>
-        private Tabs PageForTab(Tabs tab)
-        {
-            switch (tab)
-            {
-                case Tabs._5_12:
-                case Tabs._9_16:
-                case Tabs._13_20:
-                case Tabs._17_24:
-                case Tabs._25_32:
-                    return Tabs._1_8;
-                case Tabs._17_32:
-                case Tabs._5_20:
-                    return Tabs._1_16;
-                default:
-                    return tab;
-            }
-        }
-
         public void ToggleFileTransferScreen(object i, byte Enabled)
         {
             // A repeat of the current mode does nothing, so duplicate device messages do not
@@ -1486,9 +1465,9 @@ namespace SuperWingman
                 TransportControlBar.IsVisible = true;
                 ftv.WaitingText(true);
 
-                _currentTabDisplayed = PageForTab(_previousContentDisplayed);
+                _currentTabDisplayed = _previousContentDisplayed;
                 TabContent.LowerChild(_pages[Tabs.FileTransfer]);
-                if (_currentTabDisplayed != Tabs.None){
+                if (_currentTabDisplayed != Tabs.None && _pages.ContainsKey(_currentTabDisplayed)){
                     TabContent.RaiseChild(_pages[_currentTabDisplayed]);
                 }
                 _isSettingsDisplayed =false;
