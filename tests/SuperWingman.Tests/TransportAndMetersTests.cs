@@ -3,7 +3,10 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using SuperWingman.CustomControls;
 using SuperWingman.Graphics;
+using SuperWingman.Models;
+using SuperWingman.Models.Connection;
 using SuperWingman.Utilities;
+using SuperWingman.Views;
 using SuperWingman.Views.TranportControls;
 using Xamarin.Forms;
 using Xunit;
@@ -180,6 +183,27 @@ namespace SuperWingman.Tests
             _app.Run("tap MuteBtn#1");
             Assert.True(_app.WaitFor(() => UnitLines("unit: mute input 9 =", muteMark) == 1, 10));
             _app.Run("tap EightChannelNav1");
+        }
+
+        /// <summary>The bank a tab sets again on a reconnect (UpdateState) maps each strip to a channel
+        /// that maps back to the same strip; on 5-20 strip 1 is input 5.</summary>
+        [Fact]
+        public void EachTabsBankMapsItsStripsToChannelsAndBack()
+        {
+            _app.Connect();
+            var model = MidiBankHelper.Model;
+            try
+            {
+                foreach (var tab in new[] { Tabs._1_8, Tabs._5_12, Tabs._9_16, Tabs._13_20, Tabs._17_24, Tabs._25_32, Tabs._1_16, Tabs._17_32, Tabs._5_20 })
+                    for (var strip = EightSeriesSignals._1; strip <= EightSeriesSignals._8; strip++)
+                        Assert.Equal(strip, Ui(() => { MidiBankHelper.UpdateState(tab, ModelID._888); return MidiBankHelper.ToMidiBankChannel_ch(MidiBankHelper.FromMidiBankChannel_ch(strip)); }));
+                Assert.Equal(EightSeriesSignals._5, Ui(() => MidiBankHelper.FromMidiBankChannel_ch(EightSeriesSignals._1)));
+            }
+            finally
+            {
+                Ui(() => { MidiBankHelper.UpdateState(Tabs._1_8, model); return 0; });
+                _app.Run("tap EightChannelNav1");
+            }
         }
 
         [Fact]

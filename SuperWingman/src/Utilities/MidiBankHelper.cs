@@ -142,7 +142,7 @@ namespace SuperWingman.Utilities
                     break;
                 case _5_20:
                     BusesOrOuts = Views.Buses.BusesViewType.None;
-                    Bank = Bank._2;
+                    Bank = Bank.Plugin888;
                     MeterGroup = MeterGroup.Chan5_20;
                     break;
                 case _1_32:
