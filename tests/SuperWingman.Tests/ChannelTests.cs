@@ -255,6 +255,8 @@ namespace SuperWingman.Tests
             Assert.True(_app.WaitForUnit("unit: pan input 6 = 20", mark, 10));
             Assert.True(_app.WaitFor(() => Model.GetFader(EightSeriesSignals._6) == 8263 && Model.GetTrim(EightSeriesSignals._6) == 8191 && Model.GetPan(EightSeriesSignals._6) == 20, 10));
             Assert.True(_app.WaitFor(() => Find<Label>("FaderLabel").Text == "-12.0 dB" && Find<Label>("PanLabel").Text == "L60", 10));
+            // A move shows at once the level it sends (-26.5 dB), not its own slider position.
+            Assert.Equal("-26.5 dB", _app.Host.OnUi(() => { ((Slider)_app.Host.Find("FaderSlider")).Value = 0.25; return ((Label)_app.Host.Find("FaderLabel")).Text; }));
 
             mark = _app.UnitMark();
             _app.Run("tap ArmToggle");
@@ -314,7 +316,7 @@ namespace SuperWingman.Tests
             var output = Phone.Run("wait 4", "tap BLEButton", "wait 4",
                 "tap Prefs_Nav", "tap ArmLockSwitch", "tap CH1_8_Nav", "wait 1",
                 "drag _meter#3 210 30 250 30", "tap ArmBtn#4", "drag _meter#5 100 30 100 30", "wait 1",
-                "tap MuteToggle", "tap PhaseToggle", "set TrackNameEntry Lav3", "wait 1", "show TrackNameEntry",
+                "tap MuteToggle", "tap PhaseToggle", "set TrackNameEntry Lav3", "wait 1", "show TrackNameEntry", "set FaderSlider 0.25", "show FaderLabel",
                 "tap CH1_8_Nav", "wait 1", "show");
             Assert.Contains("unit: fader input 1 = ", output);
             Assert.Contains("unit: arm input 2 = off", output);
@@ -323,6 +325,7 @@ namespace SuperWingman.Tests
             Assert.Contains("unit: setting PHI input 3 = on", output);
             Assert.Contains("unit: track name 0 4 = Lav3", output);
             Assert.Contains("Entry #TrackNameEntry \"Lav3\"", output);
+            Assert.Contains("Label #FaderLabel \"-26.5dB\"", output);
             // Back on the strips, strip 3 shows the unit's mute (its muted overlay) with the new name.
             Assert.Contains("Label #MuteLabel \"Lav3\"", output.Substring(output.LastIndexOf("> show")));
         }

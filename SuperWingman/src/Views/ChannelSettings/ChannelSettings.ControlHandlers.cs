@@ -92,10 +92,6 @@ namespace SuperWingman.Views.ChannelSettings
                 return;
             }
 
-            // The fader label is driven from the raw slider position times maxGain, not from the
-            // dB value sent below.
-            UpdateFaderText((float)e.NewValue * maxGain);
-
             var dbValueRange = 56.5f;
             // Maps the 0..1 slider onto a dB scale from -40.5 to +16 (range 56.5), rounded to the
             // nearest 0.5 dB. Example: 0.5 gives 28.25 - 40.5 = -12.25, which doubles to -24.5,
@@ -108,6 +104,8 @@ namespace SuperWingman.Views.ChannelSettings
             // device level range. A dB value outside those bounds gives a negative or too-large
             // intermediate before the ushort cast, so the slider span must stay within them.
             ushort newlevel = (ushort)(((dbRaw - dBMin) / (dBMax - dBMin)) * 16383);
+            // The fader label shows the level sent, as the unit's echo will.
+            UpdateFaderText(newlevel);
             ChannelFaderUpdated.Invoke(this, new ChannelEventArg(Channel, SignalType.Channel_asActual, false, 0, newlevel, false, false));
 
 
@@ -301,11 +299,13 @@ namespace SuperWingman.Views.ChannelSettings
                 return;
             }
 
-            // toSpecific only sets the switch state to mirror the device. This raises Toggled
-            // again, which then takes the non-specific path and flips the view model state.
+            // toSpecific only sets the switch state to mirror the device, with its Toggled
+            // handler detached so the change is not sent back as a user toggle.
             if (toSpecific)
             {
+                HPFToggle.Toggled -= LowCutEnableToggle;
                 HPFToggle.IsToggled = isEnabled;
+                HPFToggle.Toggled += LowCutEnableToggle;
                 return;
             }
 

@@ -191,7 +191,9 @@ namespace SuperWingman.Views.ChannelSettings
                 return;
             if (toSpecific)
             {
+                HPFToggle.Toggled -= LowCutEnableToggle;
                 HPFToggle.IsToggled = isEnabled;
+                HPFToggle.Toggled += LowCutEnableToggle;
                 return;
             }
             _viewModel.ToggleLowcutEnabled();
@@ -220,10 +222,6 @@ namespace SuperWingman.Views.ChannelSettings
                 FaderOriginIsCode = false;
                 return;
             }
-            // The label is fed the raw slider value scaled to 0..16383, not the rounded value that
-            // is sent.
-            UpdateFaderText((float)(e.NewValue * 16383));
-
 
             // The slider's 0 to 1 range spans 56.5 dB, from -40.5 dB up to +16 dB. The value is
             // rounded to the nearest half dB and then rescaled over dbMinValue..dbMaxValue onto
@@ -238,6 +236,8 @@ namespace SuperWingman.Views.ChannelSettings
             // The result must stay within 0..16383. A dB value outside dbMinValue..dbMaxValue
             // would fall outside that range before the ushort cast.
             ushort tst2 = (ushort)(16383*((roundedvalue - (dbMinValue))/(dbMaxValue-dbMinValue)));
+            // The label shows the level sent, as the unit's echo will.
+            UpdateFaderText(tst2);
 
 
             ChannelFaderUpdated.Invoke(this, new ChannelSettingsModel.ChannelEventArg(Channel, ChannelSettingsModel.SignalType.Channel_asActual, false, 0, tst2,false,false));
