@@ -61,14 +61,14 @@ namespace SuperWingman.Views.TakeListView
 				case TakeListStatus.Loading:
 					Device.BeginInvokeOnMainThread(() => { 
 						TakeListLoadingInd.IsRunning = true;
+						IndStack.IsVisible = true;
 					});
-					IndStack.IsVisible = true;
 					break;
 				case TakeListStatus.FinishedLoading:
 					Device.BeginInvokeOnMainThread(() => {
 						IndStack.IsVisible = false;
+						TakeListLoadingInd.IsRunning = false;
 					});
-					TakeListLoadingInd.IsRunning = false;
 					break;
 				default:
 					break;
