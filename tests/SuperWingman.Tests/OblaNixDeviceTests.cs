@@ -39,10 +39,9 @@ namespace SuperWingman.Tests
 
             var device = new OblaNixDevice(adapter, found);
             var received = new List<string>();
-            using var opened = new ManualResetEventSlim();
-            device.ConnectionChanged += (s, status) => { if (status == OblaNixDevice.ConnectionStatus.Opened) opened.Set(); };
             device.DataReceived += (s, e) => { lock (received) received.Add(string.Join(" ", e.Data.Take(e.Length).Select(b => b.ToString("X2")))); };
-            Assert.True(opened.Wait(5000));
+            // The constructor starts the connection, which may open before a handler could be added.
+            Assert.True(SpinWait.SpinUntil(() => OblaNixDevice.OpenDevice == device, 5000));
             return (device, peripheral, received);
         }
 
